@@ -1,0 +1,31 @@
+using ConfigurationUtils;
+using InstallerUtils;
+using JobInfo;
+using NetworkUtils;
+using PixDefault;
+using PrinterInfo;
+using System.Runtime.Versioning;
+using WindowsPrintersUtils;
+using WinSpoolAPI;
+
+namespace WinPlatformSupport
+{
+	[SupportedOSPlatform("windows")]
+	public class WinPlatformSupport
+	{
+		/// <summary>
+		/// Installs the Windows implementation of each platform service, such as printers,
+		/// notifications, workstation management and Bonjour discovery; run at startup before they
+		/// are used.
+		/// </summary>
+		public static void Initialize()
+		{
+			PrinterInfoUtilsWin.Initialize();
+			UserNotificationWin.Initialize();
+			WindowsPrintersWin.Initialize();
+			WSManagerPlatformSpecificWin.Initialize();
+
+			BonjourMDNS.Initialize();
+		}
+	}
+}
