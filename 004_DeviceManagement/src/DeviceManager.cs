@@ -17,7 +17,6 @@ using PixDefault;
 using System.Net.Sockets;
 using NetworkUtils;
 using InstallerUtils;
-using ConfigInfo;
 using ConfigurationUtils;
 using ServerCommunication;
 using SimpleLog;

@@ -33,5 +33,13 @@ namespace DeviceManagement
         public static readonly string TOSHIBA = "TOSHIBA";
         public static readonly string XEROX = "XEROX";
         public static readonly string MICROSOFT = "MICROSOFT";
+        public static readonly string DELL = "DELL";
+        public static readonly string DEVELOP = "DEVELOP";
+        public static readonly string GENERIC = "GENERIC";
+        public static readonly string GESTETNER = "GESTETNER";
+        public static readonly string LANIER = "LANIER";
+        public static readonly string OKI = "OKI";
+        public static readonly string SAVIN = "SAVIN";
+        public static readonly string UTAX = "UTAX";
     }
 }

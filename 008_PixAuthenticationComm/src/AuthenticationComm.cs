@@ -16,7 +16,6 @@ using PixHttpClientLib;
 using PixDefault;
 using PixAuthenticationHandler;
 using System.Net.Http;
-using WSConfiguration_Info;
 
 namespace PixAuthenticationComm
 {

@@ -16,7 +16,6 @@ using System.Web;
 using AuditEventManager;
 using CertManagement;
 using CompCommunication;
-using ConfigInfo;
 using ConfigurationUtils;
 using ExternalJobMonitorManagement;
 using HttpMultipartParser;
@@ -1198,7 +1197,7 @@ namespace WebServerService
             UserInfo ui = new UserInfo();
             SimpleLog.Log.Info("WebService: Request parsed, print job id: {0}", response.jobId);
 
-            Configuration config = ConfigurationUtils.ConfigInfoUtils.getConfiguration();
+            ConfigInfo config = ConfigurationUtils.ConfigInfoUtils.getConfiguration();
 
             // getForceOfflineNoWait to online mode if set. We read this setting again because the print file will awaiting the true settings. - for further details see: TASK 2974
             bool offlineMode = PixDefault.DefaultValues.GetForceOfflineNoWait();

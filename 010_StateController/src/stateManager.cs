@@ -22,7 +22,16 @@ namespace StateController
             initial = 0,///< Initial state during setup
             stateOK,///< Everything is working
             stateOutsideNetwork,///< in a network that doesn't belong to me
-            stateNoNetwork///< Not able to connect to any network
+            stateNoNetwork,///< Not able to connect to any network
+            failedToConnect,///< Not able to connect to the server
+            Sleep,///< Computer is in sleep mode
+            online = stateOK,
+            STATE_READY = stateOK,
+            NO_PIX_ERROR = stateOK,
+            outsideNetwork = stateOutsideNetwork,
+            networkDown = stateNoNetwork,
+            STATE_DISCONNECTD = failedToConnect,
+            LAST_PROXY_ERROR = failedToConnect
         } ;
 
         public static void setState(string sender, stateValue state)

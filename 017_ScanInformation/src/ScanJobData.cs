@@ -70,6 +70,12 @@ namespace ScanInformation
         VALIDATED,
         UPLOADING,
         FAILED,
-        DONE
+        DONE,
+        PendingValidationFromScanner,
+        Validating,
+        Validated,
+        TransferedFromScanner,
+        UploadingFromScanner,
+        SendingErrorToBackend
     }
 }

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Encodings.Web;
 using System.Buffers.Text;
 using System.IO.Compression;
-using static PixHttpClient.HttpClinetEx;
 
 namespace IPPSharp
 {
@@ -16,7 +15,8 @@ namespace IPPSharp
     {
         Idle = 3,
         Processing,
-        Invalid
+        Invalid,
+        Stopped = Invalid
     }
 
     public class IPPJob

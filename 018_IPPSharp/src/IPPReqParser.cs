@@ -3,8 +3,6 @@
  */
 
 using System.Text;
-using PIX.Net;
-using PIX;
 using SimpleLog;
 
 namespace IPPSharp;

@@ -180,6 +180,10 @@ namespace JobInformation
         NONE = 0,
         LONG_EDGE,
         SHORT_EDGE,
+        simplex = NONE,
+        duplex = LONG_EDGE,
+        LongEdge = LONG_EDGE,
+        ShortEdge = SHORT_EDGE
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -187,7 +191,9 @@ namespace JobInformation
     {
         PORTRAIT = 0,
         LANDSCAPE,
-        AUTO
+        AUTO,
+        Portrait = PORTRAIT,
+        Landscape = LANDSCAPE
     }
 
     public class printJobParameters
@@ -764,7 +770,11 @@ namespace JobInformation
     {
         UNKNOWN = 0,
         NOW = 1,
-        LATER = 2
+        LATER = 2,
+        O = 3,
+        S = NOW,
+        H = LATER,
+        EvvivioMode_EStoreDirect = NOW
     }
     [JsonConverter(typeof(StringEnumConverter))]
     public enum PageCountStatus
@@ -776,6 +786,7 @@ namespace JobInformation
     public enum encryptionType
     {
         AES = 1,
+        simple = 2,
         OLD = 999
     }
 
@@ -787,7 +798,8 @@ namespace JobInformation
     {
         CREATE_PENDING = 1,		 // We have a file, but don't know where the job went on the server
         CREATED = 2,		      // Server told us where the job went on the server
-        DONE = 3		      // Job is for some reason done, it is not on the server
+        DONE = 3,		      // Job is for some reason done, it is not on the server
+        Deleted = 4		      // Job was deleted on the server
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -831,7 +843,29 @@ namespace JobInformation
         JISB5 = 33,
         JISB4 = 34,
         STATEMENT = 35,
-        UNKNOWN = 36
+        UNKNOWN = 36,
+        A0_4 = 37,
+        A1_4 = 38,
+        A2_4 = 39,
+        A3_4 = 40,
+        A4_4 = 41,
+        A5_4 = 42,
+        A6_4 = 43,
+        A0_5 = 44,
+        A1_5 = 45,
+        A2_5 = 46,
+        A3_5 = 47,
+        A4_5 = 48,
+        A5_5 = 49,
+        A6_5 = 50,
+        Unknown1 = 51,
+        Unknown2 = 52,
+        Unknown5 = 53,
+        Unknown6 = 54,
+        Letter = LETTER,
+        Legal = LEGAL,
+        Tabloid = TABLOID,
+        Statement = STATEMENT
     }
 
     [JsonConverter(typeof(StringEnumConverter))]
@@ -846,6 +880,8 @@ namespace JobInformation
 
         DONE,
 
-        EOF 		// End of list of actions
+        EOF, 		// End of list of actions
+
+        TrackingDeleted
     }
 }

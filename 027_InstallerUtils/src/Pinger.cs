@@ -203,7 +203,7 @@ namespace InstallerUtils
             // Clearing the list and closing the socket lets the instance run again; the pending
             // receive then ends with ObjectDisposedException, which rxCb ignores.
             pingers.Clear();
-            icmpSock.Close();
+            icmpSock?.Close();
             return result;
         }
 

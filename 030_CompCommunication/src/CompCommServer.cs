@@ -10,7 +10,7 @@ using System.Security.Authentication;
 using SimpleLog;
 using CertManagement;
 using System.Linq;
-using EvvivioDefault;
+using PixDefault;
 
 namespace CompCommunication
 {

@@ -17,7 +17,9 @@ namespace SimpleLog
         INFO = 2,
         DEBUG = 3,
         TRACE = 4,
-        SWAP = -1
+        SWAP = -1,
+        Info = INFO,
+        Debug = DEBUG
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace WinPlatformSupport
 				new WSManagerPlatformSpecificWin();
 		}
 
-		public void GetWorkstationInfo(out WSType wsType, out PowerState powerState)
+		public void GetWorkstationInfo(out WSType wsType, out WSConfigurationInfo.WSData.PowerState powerState)
 		{
 			System.Windows.Forms.PowerLineStatus powerLinestatus = SystemInformation.PowerStatus.PowerLineStatus;
 
@@ -22,7 +22,7 @@ namespace WinPlatformSupport
 			if (NetworkUtils.Win32Utils.IsServer())
 			{
 				wsType = WSType.Kiosk;
-				powerState = PowerState.PluggedIn;
+				powerState = WSConfigurationInfo.WSData.PowerState.PluggedIn;
 			}
 			else
 			{
@@ -31,7 +31,7 @@ namespace WinPlatformSupport
 				if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery)
 				{
 					wsType = WSType.ProofingStation;
-					powerState = PowerState.PluggedIn;
+					powerState = WSConfigurationInfo.WSData.PowerState.PluggedIn;
 				}
 				else
 				{
@@ -39,9 +39,9 @@ namespace WinPlatformSupport
 					// Any line status other than Online, including Unknown, is reported as
 					// Battery.
 					if (powerLinestatus == PowerLineStatus.Online)
-						powerState = PowerState.PluggedIn;
+						powerState = WSConfigurationInfo.WSData.PowerState.PluggedIn;
 					else
-						powerState = PowerState.Battery;
+						powerState = WSConfigurationInfo.WSData.PowerState.Battery;
 				}
 			}
 		}

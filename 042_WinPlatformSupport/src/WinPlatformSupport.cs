@@ -1,12 +1,9 @@
 using ConfigurationUtils;
 using InstallerUtils;
-using JobInfo;
 using NetworkUtils;
 using PixDefault;
-using PrinterInfo;
 using System.Runtime.Versioning;
 using WindowsPrintersUtils;
-using WinSpoolAPI;
 
 namespace WinPlatformSupport
 {
@@ -25,7 +22,7 @@ namespace WinPlatformSupport
 			WindowsPrintersWin.Initialize();
 			WSManagerPlatformSpecificWin.Initialize();
 
-			BonjourMDNS.Initialize();
+			BonjourZeroConf.Initialize();
 		}
 	}
 }

@@ -1220,7 +1220,16 @@ namespace ServerCommunication
             mergePatch,
             jsonPatch,
             json,
-            octetStream
+            octetStream,
+            None,
+            Brief,
+            NO = None,
+            NotPatched = None,
+            PATCH_UNSPECIFIED = None,
+            JSON = json,
+            patch = jsonPatch,
+            nogzip = json,
+            updLock_to_json = json
         }
 
         public class serviceUnavailable

@@ -1,4 +1,4 @@
-using EvvivioDefault;
+using PixDefault;
 using System;
 using System.Diagnostics;
 using System.Net.Http.Json;
@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Threading;
 using SecureTempManagement;
 using SimpleLog;
-using EvvivioHttpClientLib;
+using PixHttpClientLib;
 
 namespace CloudStatusManagement
 {

@@ -1,4 +1,4 @@
-using EvvivioDefault;
+using PixDefault;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,8 +6,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using EvvivioHttpClientLib;
-using EvvivioSimpleCrypt;
+using PixHttpClientLib;
+using PixSimpleCrypt;
 using SecureTempManagement;
 using SimpleLog;
 using System.Linq;
@@ -124,7 +124,7 @@ namespace CloudStatusManagement
                 var cloudPrintOverrideUri = DefaultValues.GetCloudStatusRootUrl() + "/" + cloudPrintOverrideConfigFileName;
                 Log.Debug($"CloudStatusReader: Downloading {cloudPrintOverrideUri}");
                 var uri = new Uri(cloudPrintOverrideUri);
-                using (var evvivioHttpClient = EvvivioHttpClient.Create("Default"))
+                using (var evvivioHttpClient = PixHttpClient.Create("Default"))
                 {
                     evvivioHttpClient.DownloadFile(uri, localCloudPrintOverrideConfigPath);
                 }

@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using CaptionInformation;
 using ConfigurationUtils;
 using Newtonsoft.Json;
-using NotifyPrint;
-using PipeCommunication;
 using PrinterInformation;
 using SimpleLog;
 using StateController;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PixBackgroundWorker;
 using PixDefault;
 using PixStreamCrypt;
 using SecureTempManagement;

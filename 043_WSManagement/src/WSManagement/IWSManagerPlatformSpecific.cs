@@ -1,6 +1,5 @@
 using PixDefault;
 using NetworkUtils;
-using ConfigInfo;
 using SimpleLog;
 using PixConfigSynchronization;
 using Microsoft.Win32;

@@ -41,11 +41,6 @@ using PrinterInformation;
 
 namespace WSManagement
 {
-     
-    public interface IWSManagerPlatformSpecific
-    {
-        void GetWorkstationInfo(out WSConfigurationInfo.WSData.WSType type, out WSConfigurationInfo.WSData.PowerState powerState);
-    }
 
     public class WSManager
     {
