@@ -16,6 +16,7 @@ using System.Web;
 using AuditEventManager;
 using CertManagement;
 using CompCommunication;
+using ConfigInformation;
 using ConfigurationUtils;
 using ExternalJobMonitorManagement;
 using HttpMultipartParser;

@@ -411,7 +411,7 @@ namespace WinPlatformSupport
                                 {
                                     // The clone is taken so the fields set below do not change the
                                     // cached entry.
-                                    q = tmpResq.DeepClone();
+                                    q = NetworkUtils.InstallerUtilities.DeepClone<QueueInfo>(tmpResq);
                                 }
                             }
                             PrinterInfo tmpPrinterInfo = PrinterInfoUtils.GetPrinterInfoBySignId(signId);
@@ -491,7 +491,7 @@ namespace WinPlatformSupport
                                     QueueInfo tmpResq = PrinterInfoUtils.GetQueueInfoByResId(tmpResId);
                                     if (tmpResq != null)
                                     {
-                                        q = tmpResq.DeepClone();
+                                        q = NetworkUtils.InstallerUtilities.DeepClone<QueueInfo>(tmpResq);
                                     }
                                 }
 

@@ -5,6 +5,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Security.Principal;
 using ConfigInformation;
+using PrinterInformation;
 using ConfigurationUtils;
 using PixDefault;
 using SimpleLog;

@@ -1,3 +1,5 @@
+using PrinterInformation;
+
 namespace AuditEventManager
 {
     /// <summary>
@@ -28,6 +30,15 @@ namespace AuditEventManager
         public static void AddAuditEvent(AuditErrorType type, int errorCode, string text, string signId, string jobId, string releaseId)
         {
             SimpleLog.Log.Error("Audit: {0}, code: {1}, {2}, printer signId: {3}, job: {4}, release: {5}", type, errorCode, text, signId, jobId, releaseId);
+        }
+
+        /// <summary>
+        /// An event about a job sent to a print queue, given by its records. Any of them may be null.
+        /// </summary>
+        public static void AddAuditEvent(AuditErrorType type, int errorCode, string text, PrinterInfo printer, QueueInfo queue, DriverInfo driver)
+        {
+            SimpleLog.Log.Error("Audit: {0}, code: {1}, {2}, printer: {3}, queue: {4}, driver: {5}", type, errorCode, text,
+                printer != null ? printer.ID : null, queue != null ? queue.ID : null, driver != null ? driver.name : null);
         }
 
         /// <summary>

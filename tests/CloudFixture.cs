@@ -1,0 +1,67 @@
+// Test helper around the cloud stand-in for tests and local runs: starts a CloudStandIn on
+// 127.0.0.1 and points the client's DefaultValues URLs and ports at it.
+using System;
+using System.IO;
+using PixDefault;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts a cloud stand-in on a free port, points every DefaultValues URL and port at it
+    /// (same paths as the real cloud) and gives the client a fresh root folder. Use it as an
+    /// xunit class fixture or in a using block; Dispose stops the stand-in.
+    /// </summary>
+    public class CloudFixture : IDisposable
+    {
+        public CloudStandIn.CloudStandIn Cloud { get; }
+
+        /// <summary>The client's root data folder (ConfPath, JobPath, ... below it).</summary>
+        public string RootPath { get; }
+
+        public CloudFixture()
+        {
+            Cloud = new CloudStandIn.CloudStandIn();
+            Cloud.Start();
+            PointAt(Cloud);
+            RootPath = Directory.CreateTempSubdirectory("cloud-standin-").FullName;
+            DefaultValues.SetRootPath(RootPath);
+        }
+
+        /// <summary>The DefaultValues the client derives from ServerURL, for the stand-in's port and tenant.</summary>
+        public static void PointAt(CloudStandIn.CloudStandIn cloud)
+        {
+            string host = "http://127.0.0.1:" + cloud.Port.ToString();
+            DefaultValues.TenantID = cloud.Tenant.Id;
+            DefaultValues.ApiServer = "127.0.0.1:" + cloud.Port.ToString();
+            DefaultValues.ServerPort = cloud.Port.ToString();
+            DefaultValues.authPort = cloud.Port.ToString();
+            DefaultValues.ServerURL = "http://127.0.0.1:{0}/api/tenants/{1}";
+            DefaultValues.TokenURL = "http://127.0.0.1:{0}/oauth/token";
+            DefaultValues.ClientAuthURL = "http://127.0.0.1:{0}/oauth/clienttoken";
+            DefaultValues.AuthOnBehalf = host + "/api/tenants/{0}/oauth/token";
+            DefaultValues.AuthSucces = host + "/{0}/loginsuccess";
+            DefaultValues.CloudStatusRootUrl = host + "/cloudstatus";
+
+            string tenantUrl = String.Format(DefaultValues.ServerURL, DefaultValues.ServerPort, DefaultValues.TenantID);
+            DefaultValues.ConfigURL = tenantUrl + "/configuration";
+            DefaultValues.PrinterURL = tenantUrl + "/printers";
+            DefaultValues.WSURL = tenantUrl + "/workstations";
+            DefaultValues.CertURL = tenantUrl + "/certificates";
+            DefaultValues.ScanURL = tenantUrl + "/scans";
+            DefaultValues.ScanErrorURL = tenantUrl + "/scans/errors";
+            DefaultValues.SoftwareDownloadURL = tenantUrl + "/software";
+        }
+
+        public void Dispose()
+        {
+            Cloud.Stop();
+            try
+            {
+                Directory.Delete(RootPath, true);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
