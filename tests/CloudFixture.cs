@@ -2,7 +2,9 @@
 // 127.0.0.1 and points the client's DefaultValues URLs and ports at it.
 using System;
 using System.IO;
+using System.Reflection;
 using PixDefault;
+using WSConfigurationInfo;
 
 namespace Tests
 {
@@ -50,6 +52,21 @@ namespace Tests
             DefaultValues.ScanURL = tenantUrl + "/scans";
             DefaultValues.ScanErrorURL = tenantUrl + "/scans/errors";
             DefaultValues.SoftwareDownloadURL = tenantUrl + "/software";
+        }
+
+        /// <summary>
+        /// The workstation id that the registry holds on Windows and macOS. This machine has no
+        /// registry, so it is put where WSConfigInfo keeps what it read from it.
+        /// </summary>
+        public static void UseWorkstation(string wsUrl)
+        {
+            setWSConfigInfo("_wsId", wsUrl);
+            setWSConfigInfo("_wsUId", DefaultValues.getResourceID(wsUrl));
+        }
+
+        private static void setWSConfigInfo(string field, object value)
+        {
+            typeof(WSConfigInfo).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
         }
 
         public void Dispose()

@@ -155,13 +155,13 @@ namespace CertManagement
         // Run() function
         private void CertManagerRun()
         {
-            SimpleLog.Log.Info("CertManager running", null);
+            SimpleLog.Log.Info("CertManager running");
             running = true;
 
             while ((string.IsNullOrEmpty(PixAuthHandler.GetAT(PixAuthenticationHandler.PixAuthHandler.Auth.PIXSERVER, null)) ||
                     string.IsNullOrEmpty(DefaultValues.CertURL)) && running)
             {
-                SimpleLog.Log.Debug("CertManager Waiting for WS authentication. Sleep 10 sec.", null);
+                SimpleLog.Log.Debug("CertManager Waiting for WS authentication. Sleep 10 sec.");
                 
                 for (int i = 0; i < 100; i++)
                 {
@@ -209,6 +209,10 @@ namespace CertManagement
                             CMRemoveServerCert(e.thumbprint);
                             break;
 
+                        case CertEvent.CertEventID.RemoveRootCert:
+                            CMRemoveRootCert(e.thumbprint);
+                            break;
+
                         case CertEvent.CertEventID.TestServerCert:
                             CMTestCert();
                             break;
@@ -222,7 +226,7 @@ namespace CertManagement
                 }
             } // while
 
-            SimpleLog.Log.Info("CertManager: Cleaning up", null);
+            SimpleLog.Log.Info("CertManager: Cleaning up");
 
             try
             {
@@ -233,7 +237,7 @@ namespace CertManagement
             {
             }
 
-            SimpleLog.Log.Info("CertManager stopped", null);
+            SimpleLog.Log.Info("CertManager stopped");
         }
        
         public static void cleanUpCertificates()
@@ -879,7 +883,7 @@ namespace CertManagement
 
             string url = DefaultValues.CertURL;
             ServerCommunication.ServerComm.srvResponse result = ServerCommunication.ServerComm.srvComm(
-                url, false, false, null, jsonString, true, "POST", null, ServerComm.patchContent.None, print_headers: false, debug_json: false);
+                url, false, false, null, jsonString, true, "POST", null, ServerComm.patchContent.None);
             switch (result.StatusCode)
             {
                 case System.Net.HttpStatusCode.Created:
@@ -1053,7 +1057,7 @@ namespace CertManagement
 
                     string url = DefaultValues.CertURL;
                     ServerCommunication.ServerComm.srvResponse result = ServerCommunication.ServerComm.srvComm(
-                        url, false, false, null, jsonString, true, "POST", null, ServerComm.patchContent.None, print_headers: false, debug_json: false);
+                        url, false, false, null, jsonString, true, "POST", null, ServerComm.patchContent.None);
 
                     switch (result.StatusCode)
                     {
@@ -1131,11 +1135,11 @@ namespace CertManagement
 
             if (type == "ROOT")
             {
-                EvtQ.EnqEvent(new CertEvent(CertEvent.CertEventID.RemoveRootCert, hash, null, null));
+                EvtQ.EnqEvent(new CertEvent(CertEvent.CertEventID.RemoveRootCert, certType.ROOT, hash));
             }
             else
             {
-                EvtQ.EnqEvent(new CertEvent(CertEvent.CertEventID.RemoveServerCert, hash, null, null));
+                EvtQ.EnqEvent(new CertEvent(CertEvent.CertEventID.RemoveServerCert, certType.SERVER, hash));
             }
 
             return true;

@@ -117,7 +117,7 @@ namespace CloudStatusManagement
                 environmentSuffix + CloudPrintOverrideConfigFileExtension;
             // The file is downloaded into a temporary directory that is removed on dispose, so the
             // text is read before the directory is disposed.
-            using (var tempDir = new TempDir("cloudPrintOverride", autoCleanup: true))
+            using (var tempDir = new TempDir("cloudPrintOverride", true))
             {
                 var localCloudPrintOverrideConfigPath = Path.Combine(tempDir.DirPath,
                     cloudPrintOverrideConfigFileName);
