@@ -5,6 +5,9 @@ using Torrario.ExternalJobMonitor;
 using PixDefault;
 using PixRegistryAccess;
 using SimpleLog;
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Security.Cryptography.X509Certificates;
@@ -128,7 +131,7 @@ public static class ExternalJobMonitorManager
                                     {
                                         string name = "Unknown";
                                         string version = "";
-                                        instance.GetExternalJobMonitorInfo(ref name, ref version);
+                                        instance.GetExternalJobMonitorInfo(out name, out version);
                                         Log.Info("ExternalJobMonitorManager: Using external job monitor '{0}' : {1}", name, version);
                                         // Monitors are keyed by the name they report, so two
                                         // plug-ins reporting the same name leave only the last one
