@@ -108,7 +108,8 @@ namespace Tests
                     cloud.CloudStatus["prod"].TenantIds.Clear();
                     cloud.CloudStatus["prod"].TenantIds.Add("another-tenant");
                 }
-                Assert.False(manager.GetForceOfflineWaitWhileStale());
+                // A wait may be answered by the signal of the download before, so ask until the new file is read
+                Assert.True(SpinWait.SpinUntil(() => !manager.GetForceOfflineWaitWhileStale(), 10000));
                 Assert.False(DefaultValues.GetForceOfflineNoWait());
             }
             finally

@@ -1,0 +1,46 @@
+// Small replacement of the NetCoreServer library (HTTP/HTTPS server), written from its callers in
+// this repository (009 WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
+using Microsoft.AspNetCore.Http;
+using AspNetHttpContext = Microsoft.AspNetCore.Http.HttpContext;
+
+namespace NetCoreServer
+{
+    /// <summary>
+    /// Serves one request of a connection (Kestrel keeps the connection alive between requests):
+    /// OnReceivedRequest gets the request, SendResponse answers it.
+    /// </summary>
+    public class HttpSession
+    {
+        private AspNetHttpContext httpContext;
+
+        internal void Process(AspNetHttpContext context)
+        {
+            httpContext = context;
+            OnReceivedRequest(new HttpRequest(context));
+        }
+
+        protected virtual void OnReceivedRequest(HttpRequest request)
+        {
+        }
+
+        /// <summary>Writes status, headers and body; Content-Length is the body's length.</summary>
+        public void SendResponse(HttpResponse response)
+        {
+            Microsoft.AspNetCore.Http.HttpResponse target = httpContext.Response;
+
+            target.StatusCode = response.Status;
+            foreach ((string name, string value) in response.HeaderList)
+            {
+                target.Headers.Append(name, value);
+            }
+            target.ContentLength = response.Body.Length;
+            target.Body.Write(response.Body, 0, response.Body.Length);
+            target.Body.Flush();
+        }
+    }
+
+    /// <summary>A session of an HttpsServer.</summary>
+    public class HttpsSession : HttpSession
+    {
+    }
+}
