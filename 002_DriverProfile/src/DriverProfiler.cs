@@ -23,6 +23,8 @@ using PrinterInformation;
 using ServerCommunication;
 using SimpleLog;
 using SecureTempManagement;
+using SharpCompress.Readers;
+using SharpCompress.Writers;
 
 using WindowsPrintersUtils;
 using WindowsSpool;

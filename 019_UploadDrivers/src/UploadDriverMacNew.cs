@@ -130,7 +130,7 @@ namespace UploadDrivers
             DirectoryInfo diSource = new DirectoryInfo(sourceDir);
             DirectoryInfo diTarget = new DirectoryInfo(targetDir);
 
-            InstallerUtilities.CopyAll(diSource, diTarget);
+            InstallerUtilities.CopyAll(diSource, diTarget, null);
         }
 
         /// <summary>

@@ -151,7 +151,7 @@ namespace UploadDrivers
                 }
 
                 string sa = JsonConvert.SerializeObject(ud);
-                response = srvComm(getConfiguration().driverUpload, json: sa);
+                response = srvComm(getConfiguration().driverUpload, false, false, string.Empty, sa);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     Error("UploadDriverNew: response, cc: {0}", response.StatusCode);
@@ -300,7 +300,7 @@ namespace UploadDrivers
 
             // tell Server Done!
             string json = JsonConvert.SerializeObject(inf);
-            if (srvComm(finish, json: json).StatusCode != System.Net.HttpStatusCode.OK)
+            if (srvComm(finish, false, false, string.Empty, json).StatusCode != System.Net.HttpStatusCode.OK)
             {
                 return false;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
@@ -77,6 +78,24 @@ namespace InstallerUtils
                 throw new IOException(string.Format("lstat {0} failed, errno {1}", path, Marshal.GetLastPInvokeError()));
             }
             return BitConverter.ToUInt16(buf, statModeOffset);
+        }
+
+        /// <summary>
+        /// Fills accessRights of each file from getStat; a file that cannot be read keeps its value.
+        /// </summary>
+        public static void getFileStat(List<UploadDrivers.fileInfoSha256> files)
+        {
+            foreach (UploadDrivers.fileInfoSha256 file in files)
+            {
+                try
+                {
+                    file.accessRights = getStat(file.name);
+                }
+                catch (IOException ex)
+                {
+                    SimpleLog.Log.Debug("getFileStat: {0}", ex.Message);
+                }
+            }
         }
 
         /// <summary>
