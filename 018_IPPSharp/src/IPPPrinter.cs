@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using PixDefault;
 using PrinterInformation;
 using SimpleLog;
 using System.Text.Json;

@@ -2,6 +2,10 @@
  * IPP Request Parser
  */
 
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
 using SimpleLog;
 
