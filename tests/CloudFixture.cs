@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using PixAuthenticationHandler;
 using PixDefault;
 using WSConfigurationInfo;
 
@@ -24,6 +25,14 @@ namespace Tests
         {
             Cloud = new CloudStandIn.CloudStandIn();
             Cloud.Start();
+            // Tokens issued by the stand-in of another test class are unknown to this one
+            string userName;
+            while (!string.IsNullOrEmpty(PixAuthHandler.getAnyUserRT(out userName)) || !string.IsNullOrEmpty(userName = PixAuthHandler.getAnyUserAT()))
+            {
+                PixAuthHandler.forgetUserTokens(userName);
+            }
+            PixAuthHandler.SetRT(PixAuthHandler.Auth.CLIENT_TOKEN, string.Empty);
+            PixAuthHandler.SetAT(PixAuthHandler.Auth.CLIENT_TOKEN, string.Empty, -1);
             PointAt(Cloud);
             RootPath = Directory.CreateTempSubdirectory("cloud-standin-").FullName;
             DefaultValues.SetRootPath(RootPath);

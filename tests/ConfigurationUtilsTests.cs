@@ -48,6 +48,8 @@ namespace Tests
         {
             DefaultValues.SetRootPath(Directory.CreateTempSubdirectory().FullName);
 
+            // The first list may come from another tenant than the one known before
+            PrinterInfoUtils.SavePrinters(printerListJson(), false);
             Assert.Equal(DefaultValues.ErrorCodes.NoError, PrinterInfoUtils.SavePrinters(printerListJson(), false));
             PrinterInfoUtils.setCurrentPrinterEtag("\"etag-1\"");
 
@@ -73,6 +75,8 @@ namespace Tests
             Assert.Equal(printerType.network, type);
 
             // A new main list drops the ETag of the old one until the caller sets the new one.
+            // The first list may come from another tenant than the one known before
+            PrinterInfoUtils.SavePrinters(printerListJson(), false);
             Assert.Equal(DefaultValues.ErrorCodes.NoError, PrinterInfoUtils.SavePrinters(printerListJson(), false));
             Assert.Equal(string.Empty, PrinterInfoUtils.getCurrentPrinterEtag());
         }

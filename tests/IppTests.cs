@@ -211,57 +211,11 @@ namespace Tests
         [Fact]
         public void PrintJobReachesIppEverywherePrinter()
         {
-            string root = Path.Combine(Path.GetTempPath(), "ipptest-" + Guid.NewGuid().ToString("N"));
-            string spool = Path.Combine(root, "spool");
-            Directory.CreateDirectory(spool);
-            Process bus = null;
-            Process printerProcess = null;
-            try
+            string root = Directory.CreateTempSubdirectory("ipptest-").FullName;
+            using (IppEvePrinter ippPrinter = new IppEvePrinter())
             {
-                // ippeveprinter opens a DNS-SD (Avahi) client even with -r off, which needs a D-Bus
-                // system bus: a private bus in the temp folder serves.
-                string busSocket = Path.Combine(root, "bus");
-                File.WriteAllText(Path.Combine(root, "bus.conf"),
-                    "<!DOCTYPE busconfig PUBLIC \"-//freedesktop//DTD D-Bus Bus Configuration 1.0//EN\" \"http://www.freedesktop.org/standards/dbus/1.0/busconfig.dtd\">\n" +
-                    "<busconfig><type>session</type><listen>unix:path=" + busSocket + "</listen>" +
-                    "<policy context=\"default\"><allow send_destination=\"*\" eavesdrop=\"true\"/><allow eavesdrop=\"true\"/><allow own=\"*\"/></policy></busconfig>\n");
-                ProcessStartInfo busStart = new ProcessStartInfo("dbus-daemon") { UseShellExecute = false };
-                busStart.ArgumentList.Add("--config-file=" + Path.Combine(root, "bus.conf"));
-                busStart.ArgumentList.Add("--nofork");
-                bus = Process.Start(busStart);
-                waitFor(() => File.Exists(busSocket));
-
-                int port = freePort();
-
-                // -n localhost: ippeveprinter listens on the host name's IPv4 and IPv6 addresses,
-                // 127.0.0.1 and ::1. -k keeps the document in the spool directory.
-                ProcessStartInfo printerStart = new ProcessStartInfo("/usr/sbin/ippeveprinter") { UseShellExecute = false, RedirectStandardError = true };
-                printerStart.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = "unix:path=" + busSocket;
-                foreach (string arg in new[] { "-r", "off", "-k", "-d", spool, "-p", port.ToString(), "-n", "localhost", "-f", "application/octet-stream,application/pdf", "-v", "IppTestPrinter" })
-                {
-                    printerStart.ArgumentList.Add(arg);
-                }
-                printerProcess = Process.Start(printerStart);
-                StringBuilder printerLog = new StringBuilder();
-                printerProcess.ErrorDataReceived += (s, e) => { lock (printerLog) { printerLog.AppendLine(e.Data); } };
-                printerProcess.BeginErrorReadLine();
-                waitFor(() =>
-                {
-                    try
-                    {
-                        using (TcpClient c = new TcpClient())
-                        {
-                            c.Connect(IPAddress.Loopback, port);
-                            return true;
-                        }
-                    }
-                    catch (SocketException)
-                    {
-                        Assert.False(printerProcess.HasExited, "ippeveprinter ended: " + printerLog);
-                        return false;
-                    }
-                });
-
+                int port = ippPrinter.Port;
+                string spool = ippPrinter.SpoolDir;
                 // ippeveprinter takes application/octet-stream documents it can identify: a PDF.
                 byte[] document = Encoding.ASCII.GetBytes("%PDF-1.4\n%test document\n")
                     .Concat(Enumerable.Range(0, 200000).Select(i => (byte)(i * 7))).ToArray();
@@ -302,22 +256,7 @@ namespace Tests
                     " EXPECT media WITH-VALUE iso_a4_210x297mm\n}\n");
                 runIpptool("ipp://127.0.0.1:" + port + "/ipp/print", check);
             }
-            finally
-            {
-                foreach (Process p in new[] { printerProcess, bus })
-                {
-                    if (p != null)
-                    {
-                        if (!p.HasExited)
-                        {
-                            p.Kill();
-                            p.WaitForExit();
-                        }
-                        p.Dispose();
-                    }
-                }
-                Directory.Delete(root, true);
-            }
+            Directory.Delete(root, true);
         }
 
         /// <summary>
@@ -348,14 +287,5 @@ namespace Tests
             return port;
         }
 
-        private static void waitFor(Func<bool> ready)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!ready())
-            {
-                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15), "service did not start");
-                Thread.Sleep(100);
-            }
-        }
     }
 }

@@ -82,6 +82,7 @@ namespace CloudStandIn
             mapScans(app);
             mapDrivers(app);
             mapSoftware(app);
+            mapPrintJobs(app);
             // The WebSocket of 025 Proxy (config.wsEndpoint, see WebSocketUrl) is mapped here in a
             // later step.
 
