@@ -1175,7 +1175,8 @@ namespace PixConfigSynchronization
                     updated = WindowsMigrate.doMigrate(
                         result,
                         ref prtShares,
-                        ConfigInfoUtils.getConfiguration().clientChangePrintDriver);
+                        ConfigInfoUtils.getConfiguration().clientChangePrintDriver,
+                        shuttingDownEvent);
 
                     lock (t_allShares)
                     {

@@ -1128,7 +1128,7 @@ namespace WSManagement
                 if (!String.IsNullOrEmpty(nwId))
                 {
                     Probe probe = new Probe();
-                    Probe.resultProbe probePrinters = probe.probeMainWS(dm);
+                    Probe.resultProbe probePrinters = probe.probeMainWS(dm, null);
                     if (probePrinters.prts.Count() > 0)
                     {
                         foreach (Probe.probePrinter prt in probePrinters.prts)
