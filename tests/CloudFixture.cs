@@ -78,16 +78,13 @@ namespace Tests
             typeof(WSConfigInfo).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
         }
 
+        /// <summary>
+        /// Stops the stand-in; the root folder stays, as the client's temp folder is fixed below
+        /// the first root it used in this process.
+        /// </summary>
         public void Dispose()
         {
             Cloud.Stop();
-            try
-            {
-                Directory.Delete(RootPath, true);
-            }
-            catch (Exception)
-            {
-            }
         }
     }
 }

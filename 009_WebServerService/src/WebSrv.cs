@@ -442,6 +442,7 @@ namespace WebServerService
 
             try
             {
+                vendor = Uri.UnescapeDataString(vendor);
                 switch (vendor.ToLower())
                 {
                     case "hp":
@@ -837,7 +838,7 @@ namespace WebServerService
                     {
                         startIndex += prefix.Length;
                         SimpleLog.Log.Debug("Xerox ImageCount startIdx {0} ", startIndex);
-                        int endIndex = sr.IndexOf(";", startIndex, 10);
+                        int endIndex = sr.IndexOf(";", startIndex, Math.Min(10, sr.Length - startIndex));
                         SimpleLog.Log.Debug("Xerox ImageCount endIdx {0} ", endIndex);
                         if ((startIndex > 0 && endIndex > 0) || endIndex > startIndex)
                         {
@@ -1115,7 +1116,7 @@ namespace WebServerService
                 if (queue == null)
                 {
                     SimpleLog.Log.Error("WebService: IPP request from unknown printer: {0}:{1}", signID, resId);
-                    return CreateSimpleHttpResponse(HttpStatusCode.OK);
+                    return CreateSimpleHttpResponse(HttpStatusCode.NotFound);
                 }
 
                 requestStream = request.BodyStream;

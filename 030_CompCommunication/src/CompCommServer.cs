@@ -531,8 +531,8 @@ namespace CompCommunication
                     }
                     clients.Clear();
                 }
-                tcpListener.Stop();
-                tcpListener.Server.Close();
+                tcpListener?.Stop();
+                tcpListener?.Server.Close();
                 Log.Debug("CompCommServer[{0}]: Listener stopped", port);
             }
 
