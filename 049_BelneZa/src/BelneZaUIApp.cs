@@ -874,10 +874,16 @@ namespace BelneZa
 
                             case UItasks.InstallProgress:
                             case UItasks.InstallUIErrorWarning:
+                            case UItasks.GetJobServerState:
+                            case UItasks.utClosePrinterDialog:
                                 //
                                 // Must be sent back to service
                                 //
                                 sendMessage((int)uiEvent.type, uiEvent.data);
+                                break;
+
+                            case UItasks.utSaveUserInformation:
+                                sendMessage((int)uiEvent.type, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(Userinfo)));
                                 break;
                             case UItasks.InstallUIProgress:
                                 if (uiEvent.data != null && uiEvent.data.Count() > 0)
