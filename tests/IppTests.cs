@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using IPPSharp;
 using JobInformation;
 using NetworkUtils;
@@ -136,79 +133,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ServerSideAnswersCupsClient()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "ipptest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            int port = freePort();
-            string uri = "ipp://127.0.0.1:" + port + "/ipp/print";
-            IPPPrinter queue = new IPPPrinter(new PrinterInfo() { name = "Queue 1", colorSupport = true, duplexSupport = true }, uri);
-            List<byte[]> documents = new List<byte[]>();
-
-            // As WebSrv.DoPrint: IPPReqParser reads the request, the document follows in the same
-            // stream, and the response goes back as application/ipp.
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://+:" + port + "/");
-            listener.Start();
-            Thread server = new Thread(() =>
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = listener.GetContext();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    IPPServerResponse answer = new IPPReqParser(queue, 100).ParseRequest(context.Request.InputStream);
-                    MemoryStream document = new MemoryStream();
-                    context.Request.InputStream.CopyTo(document);
-                    lock (documents)
-                    {
-                        documents.Add(document.ToArray());
-                    }
-                    byte[] bytes = answer.ippResponse.ToBytes();
-                    context.Response.ContentType = "application/ipp";
-                    context.Response.ContentLength64 = bytes.Length;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true };
-            server.Start();
-            try
-            {
-                string documentFile = Path.Combine(root, "doc.ps");
-                File.WriteAllText(documentFile, "%!PS\nshowpage\n");
-                string test = Path.Combine(root, "server.test");
-                string operation = " GROUP operation-attributes-tag\n ATTR charset attributes-charset utf-8\n" +
-                    " ATTR naturalLanguage attributes-natural-language en\n ATTR uri printer-uri $uri\n";
-                File.WriteAllText(test,
-                    "{\n OPERATION Get-Printer-Attributes\n" + operation +
-                    " ATTR keyword requested-attributes media-col-ready,operations-supported,copies-supported,sides-supported\n STATUS successful-ok\n" +
-                    " EXPECT media-col-ready OF-TYPE collection\n EXPECT operations-supported OF-TYPE enum WITH-VALUE 11\n" +
-                    " EXPECT copies-supported OF-TYPE rangeOfInteger\n EXPECT sides-supported OF-TYPE keyword WITH-VALUE two-sided-short-edge\n}\n" +
-                    "{\n OPERATION Print-Job\n" + operation + " ATTR name requesting-user-name bob\n ATTR name job-name J1\n" +
-                    " FILE " + documentFile + "\n STATUS successful-ok\n EXPECT job-id OF-TYPE integer WITH-VALUE 100\n EXPECT job-state OF-TYPE enum\n}\n");
-
-                string output = runIpptool(uri, test);
-                Assert.Contains("media-col-ready (collection) = {media-size={x-dimension=21000 y-dimension=29700} media-top-margin=423", output);
-                lock (documents)
-                {
-                    Assert.Equal(File.ReadAllBytes(documentFile), documents[1]);
-                }
-                Assert.Equal(IPPJobState.Processing, queue.getJob(100).state);
-            }
-            finally
-            {
-                listener.Stop();
-                Directory.Delete(root, true);
-            }
-        }
-
-        [Fact]
         public void PrintJobReachesIppEverywherePrinter()
         {
             string root = Directory.CreateTempSubdirectory("ipptest-").FullName;
@@ -262,7 +186,7 @@ namespace Tests
         /// <summary>
         /// Runs the ipptool test file against uri; every test in it must pass.
         /// </summary>
-        private static string runIpptool(string uri, string testFile)
+        internal static string runIpptool(string uri, string testFile)
         {
             ProcessStartInfo start = new ProcessStartInfo("ipptool") { UseShellExecute = false, RedirectStandardOutput = true };
             foreach (string arg in new[] { "-tv", uri, testFile })
@@ -277,15 +201,5 @@ namespace Tests
                 return output;
             }
         }
-
-        private static int freePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
     }
 }

@@ -23,7 +23,7 @@ namespace IPPSharp
             new IPPAttribute(IPPAttributeType.Keyword, "pdl-override-supported", "not-attempted"),
             new IPPAttribute(IPPAttributeType.Keyword, "uri-security-supported", "none"),
             new IPPAttribute(IPPAttributeType.Keyword, "uri-authentication-supported", "none"),
-            new IPPAttribute(IPPAttributeType.Keyword, "printer-state", IPPPrinterState.Idle.ToString()),
+            new IPPAttribute(IPPAttributeType.Enum, "printer-state", IPPPrinterState.Idle),
             new IPPAttribute(IPPAttributeType.Keyword, "printer-state-reasons", "none"),
             new IPPAttribute(IPPAttributeType.Boolean,"printer-is-accepting-jobs", true),
 
@@ -157,13 +157,13 @@ namespace IPPSharp
             {
                 this.values.Add(new IPPAttribute(IPPAttributeType.URI, "printer-uri-supported", printeruri));
                 string uuid = printeruri.Split('/').LastOrDefault();
-                this.values.Add(new IPPAttribute(IPPAttributeType.Keyword, "printer-uuid", $"urn:uuid:{uuid}"));
+                this.values.Add(new IPPAttribute(IPPAttributeType.URI, "printer-uuid", $"urn:uuid:{uuid}"));
             }
             else
             {
                 // Fixed fallback identifier, so every instance built without a URI reports the
                 // same printer-uuid.
-                this.values.Add(new IPPAttribute(IPPAttributeType.Keyword, "printer-uuid", "urn:uuid:12864f3f-ca65-484a-afac-d40625b3abab"));
+                this.values.Add(new IPPAttribute(IPPAttributeType.URI, "printer-uuid", "urn:uuid:12864f3f-ca65-484a-afac-d40625b3abab"));
             }
             this.values.Add(new IPPAttribute(IPPAttributeType.NameWithoutLanguage, "printer-name", prt.name));
 
@@ -208,14 +208,11 @@ namespace IPPSharp
             // the attribute out of the response entirely, rather than sending an empty one.
             if(!string.IsNullOrEmpty(prt.location))
             {
-                // The location is sent with the Keyword tag. It is not sent as text, so the value
-                // is passed through unchanged.
-                this.values.Add(new IPPAttribute(IPPAttributeType.Keyword, "printer-location", prt.location));
+                this.values.Add(new IPPAttribute(IPPAttributeType.TextWithoutLanguage, "printer-location", prt.location));
             }
             if (!string.IsNullOrEmpty(prt.model))
             {
-                // The model string is sent as-is, with the Keyword tag like the location.
-                this.values.Add(new IPPAttribute(IPPAttributeType.Keyword, "printer-make-and-model", prt.model));
+                this.values.Add(new IPPAttribute(IPPAttributeType.TextWithoutLanguage, "printer-make-and-model", prt.model));
             }
         }
 

@@ -264,25 +264,27 @@ namespace IPPSharp
         }
 
         /// <summary>
-        /// Replaces any attribute with the same name so each key appears once in the list.
+        /// Replaces any attribute with the same name so each key appears once in the list that
+        /// Get-Printer-Attributes answers from: the printer's own, else the queue's defaults.
         /// </summary>
         private void internalSet(string key, IPPAttributeType type, object value)
         {
-            lock (printerAttributes)
+            List<IPPAttribute> attributes = printerAttributes.Count > 0 ? printerAttributes : defaultQueueAttributes;
+            lock (attributes)
             {
-                var item = printerAttributes.Find(a => a.Name.Equals(key));
+                var item = attributes.Find(a => a.Name.Equals(key));
                 if (item != null)
                 {
-                    printerAttributes.Remove(item);
+                    attributes.Remove(item);
                 }
-                printerAttributes.Add(new IPPAttribute(type, key, value));
+                attributes.Add(new IPPAttribute(type, key, value));
             }
         }
 
         public void setPrinterState(IPPPrinterState pstate)
         {
             this.printerState = pstate;
-            internalSet("printer-state", IPPAttributeType.Keyword, pstate.ToString());
+            internalSet("printer-state", IPPAttributeType.Enum, (int)pstate);
         }
 
         public void setPrinterStateReason(string pstate)

@@ -125,7 +125,7 @@ public class IPPReqParser {
          if (e.Message.Equals ("Unknown operation type")) {
             Log.Debug ("IPP Exception request (not supp): {0}", e);
 
-            result.ippResponse = new IPPResponse (0,
+            result.ippResponse = new IPPResponse ((int) e.Data["request-id"],
                IPPStatus.ServerErrorOperationNotSupported, new List<IPPGroup> () {
                   new (IPPGroupType.OperationAttributes, new List<IPPAttribute> () {
                      new (IPPAttributeType.Charset, "attributes-charset", "utf-8"),
@@ -612,6 +612,11 @@ public class IPPReqParser {
          }
       }
 
+      IPPAttribute copiesAttr = request.Groups.Find (g => g.Type.Equals (IPPGroupType.JobAttributes))?.Attributes.Find (a => a.Name=="copies");
+      if (copiesAttr!=null && copiesAttr.Length>0) {
+         srvRsp.copies = (int) copiesAttr.DecodeValue ();
+      }
+
       IPPGroup jobAttrG = ippResponse.Groups.Find (g => g.Type.Equals (IPPGroupType.JobAttributes));
       if (jobAttrG==null) { // if none are available, create groups "jobs"  to get attributes
          jobAttrG = new (IPPGroupType.JobAttributes);
@@ -626,7 +631,7 @@ public class IPPReqParser {
       jobAttrG.Attributes.Add (new (IPPAttributeType.Enum, "job-state", (object) IPPJobState.Processing));
       jobAttrG.Attributes.Add (new (IPPAttributeType.Keyword, "job-state-reasons", (object) "none"));
 
-      prt.addJob (srvRsp.jobId, jobUri, srvRsp.jobName, requestingusername, 1, IPPJobState.Processing);
+      prt.addJob (srvRsp.jobId, jobUri, srvRsp.jobName, requestingusername, srvRsp.copies, IPPJobState.Processing);
 
       Log.Debug ("IPP: Printjob, user: {0}, jobId: {1}", requestingusername, srvRsp.jobId);
 
@@ -851,6 +856,9 @@ public class IPPReqParser {
       else
          getRequestedAttributes (prt.defaultQueueAttributes, request, prtGroup, unsuppGroup);
 
+      if (unsuppGroup.Attributes.Count>0) {
+         ippResponse.Groups.Add (unsuppGroup);
+      }
       if (prtGroup.Attributes.Count>0) {
          ippResponse.Groups.Add (prtGroup);
       }

@@ -24,7 +24,8 @@ namespace IPPSharp
         public bool IsValid { get; private set; }
 
         /// <summary>
-        /// Throws "Unknown operation type" for an operation-id this library does not know.
+        /// Throws "Unknown operation type" for an operation-id this library does not know, with the
+        /// request-id in its Data["request-id"].
         /// </summary>
         public IPPRequest(Stream stream)
         {
@@ -36,7 +37,7 @@ namespace IPPSharp
             RequestID = BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(4));
             if (!Enum.IsDefined(typeof(IPPOperation), operation))
             {
-                throw new Exception("Unknown operation type");
+                throw new Exception("Unknown operation type") { Data = { ["request-id"] = RequestID } };
             }
             Operation = (IPPOperation)operation;
 
