@@ -68,7 +68,8 @@ namespace TorrarioService
 
         private bool sendResult(string payloadId, string payloadType, DefaultValues.ErrorCodes code, object result)
         {
-            taskResult r = new taskResult() { payloadType = payloadType, errorCode = code.ToString(), result = result };
+            // ErrorCodes has seven names for 0, and ToString picks any of them: success is sent as OK.
+            taskResult r = new taskResult() { payloadType = payloadType, errorCode = code == DefaultValues.ErrorCodes.OK ? "OK" : code.ToString(), result = result };
             proxy.sendData(payloadId, JsonConvert.SerializeObject(r));
             return true;
         }

@@ -150,11 +150,8 @@ namespace TorrarioService
                         break;
 
                     case UItasks.utClosePrinterDialog:
-                        {
-                            UserInfo ui = UserInfoUtil.getUserInfo(userName) ?? new UserInfo();
-                            ui.ShowCloseDialog = false;
-                            UserInfoUtil.setUserInfo(userName, ui);
-                        }
+                        // The user is done with the printers: the workstation's queues go to the cloud
+                        wsManager.usersQueuesUpdate();
                         break;
 
                     case UItasks.LoginRsp:

@@ -83,8 +83,7 @@ namespace CloudStandIn
             mapDrivers(app);
             mapSoftware(app);
             mapPrintJobs(app);
-            // The WebSocket of 025 Proxy (config.wsEndpoint, see WebSocketUrl) is mapped here in a
-            // later step.
+            mapProxy(app);
 
             app.StartAsync().GetAwaiter().GetResult();
 
@@ -101,7 +100,7 @@ namespace CloudStandIn
             }
         }
 
-        /// <summary>The URL the client's Proxy connects to (served in a later step).</summary>
+        /// <summary>The URL the client's Proxy connects to (config.wsEndpoint, see Proxy.cs).</summary>
         public string WebSocketUrl
         {
             get { return "ws://127.0.0.1:" + Port.ToString() + "/proxy"; }

@@ -82,10 +82,14 @@ namespace CloudStandIn
 
         private void mapConfiguration(WebApplication web)
         {
-            map(web, "GET", "/api/tenants/{tenant}/configuration", Need.AnyToken, call =>
+            // ConfigSync reads it with a bodyless POST (srvComm's default method), findUser with GET.
+            foreach (string method in new[] { "GET", "POST" })
             {
-                return Answer.Hal(200, configurationJson(call));
-            });
+                map(web, method, "/api/tenants/{tenant}/configuration", Need.AnyToken, call =>
+                {
+                    return Answer.Hal(200, configurationJson(call));
+                });
+            }
 
             map(web, "GET", "/api/tenants/{tenant}/users/{id}", Need.AnyToken, call =>
             {
@@ -93,21 +97,25 @@ namespace CloudStandIn
                 return user == null ? Answer.Error(404, "USER_NOT_FOUND", "Unknown user") : Answer.Hal(200, userJson(user));
             });
 
-            map(web, "GET", "/api/tenants/{tenant}/snmpconfigurations", Need.AnyToken, call =>
+            // ConfigSync reads the profiles with a bodyless POST too.
+            foreach (string method in new[] { "GET", "POST" })
             {
-                JArray profiles = new JArray();
-                foreach (JObject profile in SnmpConfigurations)
+                map(web, method, "/api/tenants/{tenant}/snmpconfigurations", Need.AnyToken, call =>
                 {
-                    JObject item = (JObject)profile.DeepClone();
-                    item["_links"] = new JObject { ["self"] = link(TenantUrl + "/snmpconfigurations/" + (string)profile["id"]) };
-                    profiles.Add(item);
-                }
-                return Answer.Hal(200, new JObject
-                {
-                    ["_links"] = new JObject { ["self"] = link(TenantUrl + "/snmpconfigurations") },
-                    ["_embedded"] = new JObject { ["px:snmpConfigurationResources"] = profiles }
+                    JArray profiles = new JArray();
+                    foreach (JObject profile in SnmpConfigurations)
+                    {
+                        JObject item = (JObject)profile.DeepClone();
+                        item["_links"] = new JObject { ["self"] = link(TenantUrl + "/snmpconfigurations/" + (string)profile["id"]) };
+                        profiles.Add(item);
+                    }
+                    return Answer.Hal(200, new JObject
+                    {
+                        ["_links"] = new JObject { ["self"] = link(TenantUrl + "/snmpconfigurations") },
+                        ["_embedded"] = new JObject { ["px:snmpConfigurationResources"] = profiles }
+                    });
                 });
-            });
+            }
 
             map(web, "GET", "/captions/Caption_Client_ALL.json", Need.None, call =>
             {

@@ -172,8 +172,9 @@ namespace CloudStandIn
         private void mapPrinters(WebApplication web)
         {
             // The printer list of the tenant (home office printers of one network with
-            // ?homeOfficeNetwork=), with an ETag: a matching If-None-Match answers 304.
-            map(web, "GET", "/api/tenants/{tenant}/printers", Need.AnyToken, call =>
+            // ?homeOfficeNetwork=), with an ETag: a matching If-None-Match answers 304. ConfigSync
+            // also reads it with a bodyless POST (srvComm's default method).
+            Func<Call, Answer> printerList = call =>
             {
                 string os = call.Query("os");
                 string homeNetwork = call.Query("homeOfficeNetwork");
@@ -186,13 +187,18 @@ namespace CloudStandIn
                 Answer answer = bareTag(call.Header("If-None-Match")) == bareTag(tag) ? Answer.Empty(304) : Answer.Hal(200, list);
                 answer.Headers["ETag"] = tag;
                 return answer;
-            });
+            };
+            map(web, "GET", "/api/tenants/{tenant}/printers", Need.AnyToken, printerList);
 
             // ?list: probed printers (Probe.probePrinter) to add; failOnDuplicate refuses the
             // whole batch when one has the MAC address, or the address in the same network, of a
             // known printer; activateAllQueues makes their queues active.
             map(web, "POST", "/api/tenants/{tenant}/printers", Need.AnyToken, call =>
             {
+                if (String.IsNullOrEmpty(call.Body))
+                {
+                    return printerList(call);
+                }
                 JArray probed = call.Json() as JArray;
                 if (!call.Ctx.Request.Query.ContainsKey("list") || probed == null)
                 {

@@ -233,8 +233,9 @@ namespace CloudStandIn
                 return Answer.Hal(200, workstationJson(ws, embeds(call.Ctx)));
             });
 
-            // Networks whose name contains ?match=, a page at a time.
-            map(web, "GET", "/api/tenants/{tenant}/networks", Need.AnyToken, call =>
+            // Networks whose name contains ?match=, a page at a time. WSManager searches with a
+            // bodyless POST (srvComm's default method).
+            Func<Call, Answer> networkSearch = call =>
             {
                 int page;
                 int pageSize;
@@ -256,10 +257,15 @@ namespace CloudStandIn
                         ["px:networkResources"] = new JArray(found.Skip(page * pageSize).Take(pageSize).Select(networkJson))
                     }
                 });
-            });
+            };
+            map(web, "GET", "/api/tenants/{tenant}/networks", Need.AnyToken, networkSearch);
 
             map(web, "POST", "/api/tenants/{tenant}/networks", Need.AnyToken, call =>
             {
+                if (String.IsNullOrEmpty(call.Body))
+                {
+                    return networkSearch(call);
+                }
                 JObject body = call.Json() as JObject;
                 string name = body == null ? null : (string)body["name"];
                 if (String.IsNullOrEmpty(name))
