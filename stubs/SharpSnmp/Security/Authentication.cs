@@ -49,14 +49,14 @@ namespace Lextm.SharpSnmpLib.Security
     /// <summary>
     /// The shared part of the HMAC protocols; they differ only in the hash and the digest length.
     /// </summary>
-    internal sealed class UsmAuthentication
+    public abstract class UsmAuthentication : IAuthenticationProvider
     {
         private const int expansion = 1048576;
         private readonly HashAlgorithmName hash;
         private readonly byte[] phrase;
         private readonly Dictionary<string, byte[]> keys = new Dictionary<string, byte[]>();
 
-        public UsmAuthentication(HashAlgorithmName _hash, int _digestLength, OctetString _phrase)
+        protected UsmAuthentication(HashAlgorithmName _hash, int _digestLength, OctetString _phrase)
         {
             hash = _hash;
             DigestLength = _digestLength;
@@ -124,132 +124,42 @@ namespace Lextm.SharpSnmpLib.Security
     }
 
     /// <summary>HMAC-MD5-96.</summary>
-    public sealed class MD5AuthenticationProvider : IAuthenticationProvider
+    public sealed class MD5AuthenticationProvider : UsmAuthentication
     {
-        private readonly UsmAuthentication usm;
-
-        public MD5AuthenticationProvider(OctetString phrase)
+        public MD5AuthenticationProvider(OctetString phrase) : base(HashAlgorithmName.MD5, 12, phrase)
         {
-            usm = new UsmAuthentication(HashAlgorithmName.MD5, 12, phrase);
-        }
-
-        public int DigestLength
-        {
-            get { return usm.DigestLength; }
-        }
-
-        public byte[] PasswordToKey(byte[] secret, byte[] engineId)
-        {
-            return usm.PasswordToKey(secret, engineId);
-        }
-
-        public byte[] ComputeHash(byte[] message, byte[] engineId)
-        {
-            return usm.ComputeHash(message, engineId);
         }
     }
 
     /// <summary>HMAC-SHA-96.</summary>
-    public sealed class SHA1AuthenticationProvider : IAuthenticationProvider
+    public sealed class SHA1AuthenticationProvider : UsmAuthentication
     {
-        private readonly UsmAuthentication usm;
-
-        public SHA1AuthenticationProvider(OctetString phrase)
+        public SHA1AuthenticationProvider(OctetString phrase) : base(HashAlgorithmName.SHA1, 12, phrase)
         {
-            usm = new UsmAuthentication(HashAlgorithmName.SHA1, 12, phrase);
-        }
-
-        public int DigestLength
-        {
-            get { return usm.DigestLength; }
-        }
-
-        public byte[] PasswordToKey(byte[] secret, byte[] engineId)
-        {
-            return usm.PasswordToKey(secret, engineId);
-        }
-
-        public byte[] ComputeHash(byte[] message, byte[] engineId)
-        {
-            return usm.ComputeHash(message, engineId);
         }
     }
 
     /// <summary>HMAC-SHA-256-192 (RFC 7860).</summary>
-    public sealed class SHA256AuthenticationProvider : IAuthenticationProvider
+    public sealed class SHA256AuthenticationProvider : UsmAuthentication
     {
-        private readonly UsmAuthentication usm;
-
-        public SHA256AuthenticationProvider(OctetString phrase)
+        public SHA256AuthenticationProvider(OctetString phrase) : base(HashAlgorithmName.SHA256, 24, phrase)
         {
-            usm = new UsmAuthentication(HashAlgorithmName.SHA256, 24, phrase);
-        }
-
-        public int DigestLength
-        {
-            get { return usm.DigestLength; }
-        }
-
-        public byte[] PasswordToKey(byte[] secret, byte[] engineId)
-        {
-            return usm.PasswordToKey(secret, engineId);
-        }
-
-        public byte[] ComputeHash(byte[] message, byte[] engineId)
-        {
-            return usm.ComputeHash(message, engineId);
         }
     }
 
     /// <summary>HMAC-SHA-384-256 (RFC 7860).</summary>
-    public sealed class SHA384AuthenticationProvider : IAuthenticationProvider
+    public sealed class SHA384AuthenticationProvider : UsmAuthentication
     {
-        private readonly UsmAuthentication usm;
-
-        public SHA384AuthenticationProvider(OctetString phrase)
+        public SHA384AuthenticationProvider(OctetString phrase) : base(HashAlgorithmName.SHA384, 32, phrase)
         {
-            usm = new UsmAuthentication(HashAlgorithmName.SHA384, 32, phrase);
-        }
-
-        public int DigestLength
-        {
-            get { return usm.DigestLength; }
-        }
-
-        public byte[] PasswordToKey(byte[] secret, byte[] engineId)
-        {
-            return usm.PasswordToKey(secret, engineId);
-        }
-
-        public byte[] ComputeHash(byte[] message, byte[] engineId)
-        {
-            return usm.ComputeHash(message, engineId);
         }
     }
 
     /// <summary>HMAC-SHA-512-384 (RFC 7860).</summary>
-    public sealed class SHA512AuthenticationProvider : IAuthenticationProvider
+    public sealed class SHA512AuthenticationProvider : UsmAuthentication
     {
-        private readonly UsmAuthentication usm;
-
-        public SHA512AuthenticationProvider(OctetString phrase)
+        public SHA512AuthenticationProvider(OctetString phrase) : base(HashAlgorithmName.SHA512, 48, phrase)
         {
-            usm = new UsmAuthentication(HashAlgorithmName.SHA512, 48, phrase);
-        }
-
-        public int DigestLength
-        {
-            get { return usm.DigestLength; }
-        }
-
-        public byte[] PasswordToKey(byte[] secret, byte[] engineId)
-        {
-            return usm.PasswordToKey(secret, engineId);
-        }
-
-        public byte[] ComputeHash(byte[] message, byte[] engineId)
-        {
-            return usm.ComputeHash(message, engineId);
         }
     }
 }

@@ -48,9 +48,9 @@ namespace Lextm.SharpSnmpLib.Security
     /// (draft-reeder-snmpv3-usm-3desede) and CFB128-AES (RFC 3826; 192 and 256 bit keys extended
     /// the Reeder way).
     /// </summary>
-    internal sealed class UsmPrivacy
+    public abstract class UsmPrivacy : IPrivacyProvider
     {
-        public enum Cipher
+        protected enum Cipher
         {
             DES,
             TripleDES,
@@ -65,7 +65,7 @@ namespace Lextm.SharpSnmpLib.Security
         private readonly byte[] phrase;
         private readonly Dictionary<string, byte[]> keys = new Dictionary<string, byte[]>();
 
-        public UsmPrivacy(Cipher _cipher, OctetString _phrase, IAuthenticationProvider auth)
+        protected UsmPrivacy(Cipher _cipher, OctetString _phrase, IAuthenticationProvider auth)
         {
             if (auth == null || auth is DefaultAuthenticationProvider)
             {
@@ -77,6 +77,11 @@ namespace Lextm.SharpSnmpLib.Security
         }
 
         public IAuthenticationProvider Auth { get; private set; }
+
+        public IAuthenticationProvider AuthenticationProvider
+        {
+            get { return Auth; }
+        }
 
         private int keyLength
         {
@@ -236,128 +241,38 @@ namespace Lextm.SharpSnmpLib.Security
         }
     }
 
-    public sealed class DESPrivacyProvider : IPrivacyProvider
+    public sealed class DESPrivacyProvider : UsmPrivacy
     {
-        private readonly UsmPrivacy usm;
-
-        public DESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
+        public DESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth) : base(Cipher.DES, phrase, auth)
         {
-            usm = new UsmPrivacy(UsmPrivacy.Cipher.DES, phrase, auth);
-        }
-
-        public IAuthenticationProvider AuthenticationProvider
-        {
-            get { return usm.Auth; }
-        }
-
-        public byte[] Encrypt(byte[] scopedPdu, byte[] engineId, int engineBoots, int engineTime, out byte[] privacyParameters)
-        {
-            return usm.Encrypt(scopedPdu, engineId, engineBoots, engineTime, out privacyParameters);
-        }
-
-        public byte[] Decrypt(byte[] encrypted, byte[] engineId, int engineBoots, int engineTime, byte[] privacyParameters)
-        {
-            return usm.Decrypt(encrypted, engineId, engineBoots, engineTime, privacyParameters);
         }
     }
 
-    public sealed class TripleDESPrivacyProvider : IPrivacyProvider
+    public sealed class TripleDESPrivacyProvider : UsmPrivacy
     {
-        private readonly UsmPrivacy usm;
-
-        public TripleDESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
+        public TripleDESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth) : base(Cipher.TripleDES, phrase, auth)
         {
-            usm = new UsmPrivacy(UsmPrivacy.Cipher.TripleDES, phrase, auth);
-        }
-
-        public IAuthenticationProvider AuthenticationProvider
-        {
-            get { return usm.Auth; }
-        }
-
-        public byte[] Encrypt(byte[] scopedPdu, byte[] engineId, int engineBoots, int engineTime, out byte[] privacyParameters)
-        {
-            return usm.Encrypt(scopedPdu, engineId, engineBoots, engineTime, out privacyParameters);
-        }
-
-        public byte[] Decrypt(byte[] encrypted, byte[] engineId, int engineBoots, int engineTime, byte[] privacyParameters)
-        {
-            return usm.Decrypt(encrypted, engineId, engineBoots, engineTime, privacyParameters);
         }
     }
 
-    public sealed class AESPrivacyProvider : IPrivacyProvider
+    public sealed class AESPrivacyProvider : UsmPrivacy
     {
-        private readonly UsmPrivacy usm;
-
-        public AESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
+        public AESPrivacyProvider(OctetString phrase, IAuthenticationProvider auth) : base(Cipher.AES128, phrase, auth)
         {
-            usm = new UsmPrivacy(UsmPrivacy.Cipher.AES128, phrase, auth);
-        }
-
-        public IAuthenticationProvider AuthenticationProvider
-        {
-            get { return usm.Auth; }
-        }
-
-        public byte[] Encrypt(byte[] scopedPdu, byte[] engineId, int engineBoots, int engineTime, out byte[] privacyParameters)
-        {
-            return usm.Encrypt(scopedPdu, engineId, engineBoots, engineTime, out privacyParameters);
-        }
-
-        public byte[] Decrypt(byte[] encrypted, byte[] engineId, int engineBoots, int engineTime, byte[] privacyParameters)
-        {
-            return usm.Decrypt(encrypted, engineId, engineBoots, engineTime, privacyParameters);
         }
     }
 
-    public sealed class AES192PrivacyProvider : IPrivacyProvider
+    public sealed class AES192PrivacyProvider : UsmPrivacy
     {
-        private readonly UsmPrivacy usm;
-
-        public AES192PrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
+        public AES192PrivacyProvider(OctetString phrase, IAuthenticationProvider auth) : base(Cipher.AES192, phrase, auth)
         {
-            usm = new UsmPrivacy(UsmPrivacy.Cipher.AES192, phrase, auth);
-        }
-
-        public IAuthenticationProvider AuthenticationProvider
-        {
-            get { return usm.Auth; }
-        }
-
-        public byte[] Encrypt(byte[] scopedPdu, byte[] engineId, int engineBoots, int engineTime, out byte[] privacyParameters)
-        {
-            return usm.Encrypt(scopedPdu, engineId, engineBoots, engineTime, out privacyParameters);
-        }
-
-        public byte[] Decrypt(byte[] encrypted, byte[] engineId, int engineBoots, int engineTime, byte[] privacyParameters)
-        {
-            return usm.Decrypt(encrypted, engineId, engineBoots, engineTime, privacyParameters);
         }
     }
 
-    public sealed class AES256PrivacyProvider : IPrivacyProvider
+    public sealed class AES256PrivacyProvider : UsmPrivacy
     {
-        private readonly UsmPrivacy usm;
-
-        public AES256PrivacyProvider(OctetString phrase, IAuthenticationProvider auth)
+        public AES256PrivacyProvider(OctetString phrase, IAuthenticationProvider auth) : base(Cipher.AES256, phrase, auth)
         {
-            usm = new UsmPrivacy(UsmPrivacy.Cipher.AES256, phrase, auth);
-        }
-
-        public IAuthenticationProvider AuthenticationProvider
-        {
-            get { return usm.Auth; }
-        }
-
-        public byte[] Encrypt(byte[] scopedPdu, byte[] engineId, int engineBoots, int engineTime, out byte[] privacyParameters)
-        {
-            return usm.Encrypt(scopedPdu, engineId, engineBoots, engineTime, out privacyParameters);
-        }
-
-        public byte[] Decrypt(byte[] encrypted, byte[] engineId, int engineBoots, int engineTime, byte[] privacyParameters)
-        {
-            return usm.Decrypt(encrypted, engineId, engineBoots, engineTime, privacyParameters);
         }
     }
 }
