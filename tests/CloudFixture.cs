@@ -2,9 +2,12 @@
 // 127.0.0.1 and points the client's DefaultValues URLs and ports at it.
 using System;
 using System.IO;
+using System.Net;
 using System.Reflection;
+using CloudStandIn;
 using PixAuthenticationHandler;
 using PixDefault;
+using ServerCommunication;
 using WSConfigurationInfo;
 
 namespace Tests
@@ -61,6 +64,49 @@ namespace Tests
             DefaultValues.ScanURL = tenantUrl + "/scans";
             DefaultValues.ScanErrorURL = tenantUrl + "/scans/errors";
             DefaultValues.SoftwareDownloadURL = tenantUrl + "/software";
+        }
+
+        /// <summary>
+        /// A user of the stand-in (added when new), signed in with an authorization code as the
+        /// OAuth callback does.
+        /// </summary>
+        public void SignIn(User user)
+        {
+            lock (Cloud.Sync)
+            {
+                if (!Cloud.Users.Exists(u => u.Id == user.Id))
+                {
+                    Cloud.Users.Add(user);
+                }
+            }
+            string redirect = "https://localhost:21340/oauth/authorize";
+            HttpStatusCode status = ServerComm.srvGetToken(Cloud.IssueAuthorizationCode(user.Id, redirect), redirect, false, PixAuthHandler.Auth.USER_TOKEN, user.Name);
+            if (status != HttpStatusCode.OK)
+            {
+                throw new InvalidOperationException("sign-in of " + user.Name + ": " + status);
+            }
+        }
+
+        /// <summary>
+        /// This machine's workstation at the stand-in (added when new), with its client token.
+        /// </summary>
+        public void SignInWorkstation(string wsId)
+        {
+            lock (Cloud.Sync)
+            {
+                if (!Cloud.Workstations.Exists(w => w.Id == wsId))
+                {
+                    Workstation ws = new Workstation() { Id = wsId };
+                    ws.Data["name"] = Environment.MachineName;
+                    Cloud.Workstations.Add(ws);
+                }
+            }
+            UseWorkstation(Cloud.WorkstationUrl(wsId));
+            HttpStatusCode status = ServerComm.srvGetClientRF();
+            if (status != HttpStatusCode.OK)
+            {
+                throw new InvalidOperationException("client token: " + status);
+            }
         }
 
         /// <summary>

@@ -26,32 +26,8 @@ namespace Tests
         private string login(string userName)
         {
             User user = new User() { Id = "u-" + userName, Name = userName, Email = userName + "@example.com" };
-            lock (cloud.Sync)
-            {
-                cloud.Users.Add(user);
-            }
-            string redirect = "https://localhost:21340/oauth/authorize";
-            string code = cloud.IssueAuthorizationCode(user.Id, redirect);
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetToken(code, redirect, false, PixAuthHandler.Auth.USER_TOKEN, userName));
+            fixture.SignIn(user);
             return user.Id;
-        }
-
-        /// <summary>
-        /// The workstation of this machine at the cloud, with its client token.
-        /// </summary>
-        private void signInWorkstation()
-        {
-            lock (cloud.Sync)
-            {
-                if (!cloud.Workstations.Exists(w => w.Id == "ws-1"))
-                {
-                    Workstation ws = new Workstation() { Id = "ws-1" };
-                    ws.Data["name"] = Environment.MachineName;
-                    cloud.Workstations.Add(ws);
-                }
-            }
-            CloudFixture.UseWorkstation(cloud.WorkstationUrl("ws-1"));
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetClientRF());
         }
 
         [Fact]
@@ -62,7 +38,7 @@ namespace Tests
             Assert.False(string.IsNullOrEmpty(at));
             Assert.False(string.IsNullOrEmpty(PixAuthHandler.GetRT(PixAuthHandler.Auth.USER_TOKEN, "alice")));
 
-            signInWorkstation();
+            fixture.SignInWorkstation("ws-1");
             Assert.False(string.IsNullOrEmpty(PixAuthHandler.GetAT(PixAuthHandler.Auth.CLIENT_TOKEN, null)));
             Assert.Equal(PixAuthHandler.GetRT(PixAuthHandler.Auth.CLIENT_TOKEN, null), PixAuthHandler.GetRT());
 

@@ -55,21 +55,8 @@ namespace Tests
             File.Delete(Path.Combine(DefaultValues.ConfPath, "Releases.json"));
             JobManager.RetryIntervalMs = 2000;
 
-            User user = new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" };
-            Workstation ws = new Workstation() { Id = "ws-1" };
-            ws.Data["name"] = Environment.MachineName;
-            lock (cloud.Sync)
-            {
-                if (!cloud.Users.Exists(u => u.Id == user.Id))
-                {
-                    cloud.Users.Add(user);
-                    cloud.Workstations.Add(ws);
-                }
-            }
-            string redirect = "https://localhost:21340/oauth/authorize";
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetToken(cloud.IssueAuthorizationCode(user.Id, redirect), redirect, false, PixAuthHandler.Auth.USER_TOKEN, UserName));
-            CloudFixture.UseWorkstation(cloud.WorkstationUrl("ws-1"));
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetClientRF());
+            fixture.SignIn(new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" });
+            fixture.SignInWorkstation("ws-1");
 
             printer.Start();
             setPrinter("p-raw", "RAW1", "RAW", printer.RawPort, null);

@@ -44,22 +44,12 @@ namespace Tests
             DefaultValues.SetRootPath(fixture.RootPath);
 
             // A signed-in user and workstation give the client token the scan calls use
-            User user = new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" };
             lock (cloud.Sync)
             {
-                if (!cloud.Users.Exists(u => u.Id == user.Id))
-                {
-                    cloud.Users.Add(user);
-                    Workstation ws = new Workstation() { Id = "ws-scan" };
-                    ws.Data["name"] = Environment.MachineName;
-                    cloud.Workstations.Add(ws);
-                }
                 cloud.ScanStoreType = "AZURE_BLOB_STORAGE";
             }
-            string redirect = "https://localhost:21340/oauth/authorize";
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetToken(cloud.IssueAuthorizationCode(user.Id, redirect), redirect, false, PixAuthHandler.Auth.USER_TOKEN, UserName));
-            CloudFixture.UseWorkstation(cloud.WorkstationUrl("ws-scan"));
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetClientRF());
+            fixture.SignIn(new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" });
+            fixture.SignInWorkstation("ws-scan");
 
             DefaultValues.WebServerSecurePort = SlapdFixture.FreePort();
             DefaultValues.IppPrintPort = SlapdFixture.FreePort();

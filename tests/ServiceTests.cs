@@ -82,10 +82,8 @@ namespace Tests
                 }
                 cloud.Printers.Find(p => p.Id == "p-svc").PrintPort = printer.RawPort;
             }
-            string redirect = "https://localhost:21340/oauth/authorize";
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetToken(cloud.IssueAuthorizationCode("u-" + UserName, redirect), redirect, false, PixAuthHandler.Auth.USER_TOKEN, UserName));
-            CloudFixture.UseWorkstation(cloud.WorkstationUrl("ws-1"));
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetClientRF());
+            fixture.SignIn(new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" });
+            fixture.SignInWorkstation("ws-1");
             // The first printer list of a test is a full one.
             PrinterInfoUtils.setCurrentPrinterEtag(string.Empty);
         }

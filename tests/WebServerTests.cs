@@ -61,12 +61,8 @@ namespace Tests
             user.Groups.Add("g-staff");
             lock (cloud.Sync)
             {
-                if (!cloud.Users.Exists(u => u.Id == user.Id))
+                if (!cloud.Printers.Exists(p => p.Id == "p-web"))
                 {
-                    cloud.Users.Add(user);
-                    Workstation ws = new Workstation() { Id = "ws-1" };
-                    ws.Data["name"] = Environment.MachineName;
-                    cloud.Workstations.Add(ws);
                     Printer p = new Printer()
                     {
                         Id = "p-web", Name = "p-web", SignId = "WEB1", IpAddress = "127.0.0.1", Type = "Freedom", Protocol = "RAW", PrintPort = 9100,
@@ -79,10 +75,8 @@ namespace Tests
                     cloud.Printers.Add(p);
                 }
             }
-            string redirect = "https://localhost:21340/oauth/authorize";
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetToken(cloud.IssueAuthorizationCode(user.Id, redirect), redirect, false, PixAuthHandler.Auth.USER_TOKEN, UserName));
-            CloudFixture.UseWorkstation(cloud.WorkstationUrl("ws-1"));
-            Assert.Equal(HttpStatusCode.OK, ServerComm.srvGetClientRF());
+            fixture.SignIn(user);
+            fixture.SignInWorkstation("ws-1");
             Assert.NotNull(findUser.getUserInfo(UserName));
             ServerComm.srvResponse rsp = ServerComm.srvComm(DefaultValues.PrinterURL + "?embed=groups", false, false, null, string.Empty, true, "GET");
             Assert.Equal(HttpStatusCode.OK, rsp.StatusCode);
