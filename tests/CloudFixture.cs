@@ -4,11 +4,14 @@ using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using CloudStandIn;
 using PixAuthenticationHandler;
 using PixDefault;
+using Newtonsoft.Json.Linq;
 using ServerCommunication;
 using WSConfigurationInfo;
+using WSManagement;
 
 namespace Tests
 {
@@ -122,6 +125,57 @@ namespace Tests
         private static void setWSConfigInfo(string field, object value)
         {
             typeof(WSConfigInfo).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+        }
+
+        /// <summary>The host part WSManager needs (042's is the Windows one).</summary>
+        private class TestWorkstation : IWSManagerPlatformSpecific
+        {
+            public void GetWorkstationInfo(out WSData.WSType wsType, out WSData.PowerState powerState)
+            {
+                wsType = WSData.WSType.ProofingStation;
+                powerState = WSData.PowerState.PluggedIn;
+            }
+        }
+
+        /// <summary>
+        /// Before CommProcess.Start: the client at this stand-in and this root, free local ports
+        /// and the host part of WSManager.
+        /// </summary>
+        public void PrepareService()
+        {
+            PointAt(Cloud);
+            DefaultValues.SetRootPath(RootPath);
+            DefaultValues.IppPrintPort = SlapdFixture.FreePort();
+            DefaultValues.WebServerSecurePort = SlapdFixture.FreePort();
+            DefaultValues.pipePort = SlapdFixture.FreePort();
+            WSManager.PlatformSpecificImplementation = new TestWorkstation();
+        }
+
+        /// <summary>
+        /// A workstation whose adapter has its gateway (127.0.0.1) in a network of its own; call
+        /// inside a lock of Cloud.Sync.
+        /// </summary>
+        public void AddOfficeWorkstation(string wsId, string networkId)
+        {
+            Workstation ws = new Workstation() { Id = wsId, StateToken = "state-" + wsId };
+            ws.Data = JObject.Parse("{\"name\": \"" + Environment.MachineName + "\", \"networking\": {\"adapters\": [{\"mac\": \"AABBCCDDEEFF\", \"gateway\": {\"ip\": \"127.0.0.1\", \"mac\": \"001122334455\"}}]}}");
+            Cloud.Workstations.Add(ws);
+            Network office = new Network() { Id = networkId, Name = "office" };
+            office.Gateways.Add(new Gateway() { ip = "127.0.0.1", mac = "001122334455" });
+            Cloud.Networks.Add(office);
+        }
+
+        public static bool Until(Func<bool> condition, int ms = 30000)
+        {
+            return SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, ms);
+        }
+
+        public static string ServiceLog()
+        {
+            using (FileStream file = new FileStream(Path.Combine(DefaultValues.LogPath, "Service.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                return new StreamReader(file).ReadToEnd();
+            }
         }
 
         /// <summary>

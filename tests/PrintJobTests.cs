@@ -136,15 +136,10 @@ namespace Tests
             return System.Text.Encoding.ASCII.GetBytes("%!PS\n% " + text + " " + Guid.NewGuid() + "\nshowpage\n");
         }
 
-        private static bool until(Func<bool> condition, int ms = 30000)
-        {
-            return SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, ms);
-        }
-
         private JobDataForUI registered(string jobLocation)
         {
             JobDataForUI job = null;
-            Assert.True(until(() => (job = jm.getJobsForUI(UserName).Find(j => j.jdJobLocation == jobLocation + ".ipps" && j.serverState == JobServerState.CREATED)) != null));
+            Assert.True(CloudFixture.Until(() => (job = jm.getJobsForUI(UserName).Find(j => j.jdJobLocation == jobLocation + ".ipps" && j.serverState == JobServerState.CREATED)) != null));
             return job;
         }
 
@@ -201,18 +196,18 @@ namespace Tests
             byte[] rawDoc = document("raw"), lprDoc = document("lpr"), ippDoc = document("ipp");
             string[] jobs = { addJob("q-raw", rawDoc, ModeType.NOW), addJob("q-lpr", lprDoc, ModeType.S), addJob("q-ipp", ippDoc, ModeType.NOW) };
 
-            Assert.True(until(() => received(rawDoc) && received(lprDoc)));
+            Assert.True(CloudFixture.Until(() => received(rawDoc) && received(lprDoc)));
             lock (printer.Jobs)
             {
                 Assert.Equal("RAW", printer.Jobs.Find(j => j.Data.SequenceEqual(rawDoc)).Protocol);
                 Assert.Equal("lpq1", printer.Jobs.Find(j => j.Data.SequenceEqual(lprDoc)).Queue);
             }
-            Assert.True(until(() => ippReceived(ippDoc)));
+            Assert.True(CloudFixture.Until(() => ippReceived(ippDoc)));
 
-            Assert.True(until(() => { lock (events) { return events.Count(e => e.GetState == spoolJobState.JobDone) == 3; } }));
+            Assert.True(CloudFixture.Until(() => { lock (events) { return events.Count(e => e.GetState == spoolJobState.JobDone) == 3; } }));
             foreach (string id in new[] { "p-raw", "p-lpr", "p-ipp" })
             {
-                Assert.True(until(() => cloud.RequestsTo("/printers/" + id + "/lock/release", "POST").Count > 0));
+                Assert.True(CloudFixture.Until(() => cloud.RequestsTo("/printers/" + id + "/lock/release", "POST").Count > 0));
                 Assert.Contains(cloud.RequestsTo("/printers/" + id + "/lock", "POST"), r => r.PathAndQuery.EndsWith("/lock") && r.Status == 201);
                 lock (cloud.Sync)
                 {
@@ -221,8 +216,8 @@ namespace Tests
             }
 
             // Registered, tracked as printed, and gone from JobPath.
-            Assert.True(until(() => cloud.PrintJobs.Count(j => j.Tracking.Exists(t => (string)t["printJobStatus"] == "PRINT_OK")) >= 3));
-            Assert.True(until(() => jobs.All(jobFilesGone)));
+            Assert.True(CloudFixture.Until(() => cloud.PrintJobs.Count(j => j.Tracking.Exists(t => (string)t["printJobStatus"] == "PRINT_OK")) >= 3));
+            Assert.True(CloudFixture.Until(() => jobs.All(jobFilesGone)));
             Assert.Empty(jm.getJobsForUI(UserName));
         }
 
@@ -250,8 +245,8 @@ namespace Tests
 
             // Released at the LPR printer
             Assert.True(jm.releasePrintJob(cloud.ReleaseJobJson(DefaultValues.getResourceID(job.JobID), "q-lpr").ToString()));
-            Assert.True(until(() => received(doc)));
-            Assert.True(until(() => trackedOk(job.JobID) && jobFilesGone(held)));
+            Assert.True(CloudFixture.Until(() => received(doc)));
+            Assert.True(CloudFixture.Until(() => trackedOk(job.JobID) && jobFilesGone(held)));
             Assert.Empty(jm.getJobsForUI(UserName));
 
             // Deleted by the user, and in the cloud
@@ -260,7 +255,7 @@ namespace Tests
             string deletedUrl = registered(deleted).JobID;
             string goneId = DefaultValues.getResourceID(registered(gone).JobID);
             Assert.True(jm.deleteJob(deletedUrl));
-            Assert.True(until(() => jobFilesGone(deleted)));
+            Assert.True(CloudFixture.Until(() => jobFilesGone(deleted)));
             lock (cloud.Sync)
             {
                 Assert.True(cloud.PrintJobs.Find(j => cloud.PrintJobUrl(j.Id) == deletedUrl).Deleted);
@@ -269,7 +264,7 @@ namespace Tests
             }
             ServerComm.srvResponse ws = ServerComm.srvComm(WSConfigInfo.WSId + "?embed=workstationPrintjobs", false, false, null, string.Empty, true, "GET");
             jm.setLocalPrintJobs(WSData.getWSProperties(ws.JSON).printJobIds);
-            Assert.True(until(() => jobFilesGone(gone)));
+            Assert.True(CloudFixture.Until(() => jobFilesGone(gone)));
             Assert.Empty(jm.getJobsForUI(UserName));
         }
 
@@ -287,13 +282,13 @@ namespace Tests
             }
 
             Assert.True(jm.releasePrintJob(cloud.ReleaseJobJson(cloudJob.Id, "q-raw", "CLOUD_JOB").ToString()));
-            Assert.True(until(() => received(doc)));
-            Assert.True(until(() => trackedOk(cloud.PrintJobUrl(cloudJob.Id))));
+            Assert.True(CloudFixture.Until(() => received(doc)));
+            Assert.True(CloudFixture.Until(() => trackedOk(cloud.PrintJobUrl(cloudJob.Id))));
             lock (cloud.Sync)
             {
                 Assert.Null(cloudJob.Data);
             }
-            Assert.True(until(() => Directory.GetFiles(DefaultValues.JobPath).Length == 0));
+            Assert.True(CloudFixture.Until(() => Directory.GetFiles(DefaultValues.JobPath).Length == 0));
         }
 
         [Fact]
@@ -322,7 +317,7 @@ namespace Tests
             startJobs();
             byte[] doc = document("slow");
             string job = addJob("q-slow", doc, ModeType.NOW);
-            Assert.True(until(() => currentJobs().Exists(j => j.printerName == "p-slow" && j.state == spoolState.locking)));
+            Assert.True(CloudFixture.Until(() => currentJobs().Exists(j => j.printerName == "p-slow" && j.state == spoolState.locking)));
             Thread.Sleep(2000);
             Assert.Equal(0, got.Length);
             lock (cloud.Sync)
@@ -333,10 +328,10 @@ namespace Tests
 
             // The other workstation is done: the lock passes to this one.
             spool.testLocks();
-            Assert.True(until(() => currentJobs().Exists(j => j.printerName == "p-slow" && j.state == spoolState.printing)));
-            Assert.True(until(() => got.Length == doc.Length));
+            Assert.True(CloudFixture.Until(() => currentJobs().Exists(j => j.printerName == "p-slow" && j.state == spoolState.printing)));
+            Assert.True(CloudFixture.Until(() => got.Length == doc.Length));
             finish.Set();
-            Assert.True(until(() => currentJobs().Count == 0 && jobFilesGone(job)));
+            Assert.True(CloudFixture.Until(() => currentJobs().Count == 0 && jobFilesGone(job)));
             Assert.Equal(doc, got.ToArray());
             lock (events)
             {
@@ -357,15 +352,15 @@ namespace Tests
             startJobs();
             byte[] doc = document("down");
             string job = addJob("q-down", doc, ModeType.NOW);
-            Assert.True(until(() => currentJobs().Exists(j => j.printerName == "p-down" && j.state == spoolState.connecting)));
+            Assert.True(CloudFixture.Until(() => currentJobs().Exists(j => j.printerName == "p-down" && j.state == spoolState.connecting)));
 
             // The Spool gives up after its retries; the job is kept for the next try.
-            Assert.True(until(() => { lock (events) { return events.Exists(e => e.GetState == spoolJobState.PrinterErrorRetry); } }, 90000));
+            Assert.True(CloudFixture.Until(() => { lock (events) { return events.Exists(e => e.GetState == spoolJobState.PrinterErrorRetry); } }, 90000));
             Assert.True(File.Exists(job + ".ipps"));
 
             setPrinter("p-down", "DOWN1", "RAW", printer.RawPort, null);
-            Assert.True(until(() => received(doc)));
-            Assert.True(until(() => jobFilesGone(job)));
+            Assert.True(CloudFixture.Until(() => received(doc)));
+            Assert.True(CloudFixture.Until(() => jobFilesGone(job)));
         }
 
         [Fact]

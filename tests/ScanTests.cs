@@ -57,7 +57,7 @@ namespace Tests
             webSrv = new WebSrv(new JobManager(new Spool(), new CompCommServer()), new CompCommServer());
             webSrv.Start();
             // Up once the HTTPS listener answers and ScanManager has registered "scan"
-            Assert.True(until(() => send(HttpMethod.Options, "/scan/km/ready/").StatusCode == HttpStatusCode.OK));
+            Assert.True(CloudFixture.Until(() => send(HttpMethod.Options, "/scan/km/ready/").StatusCode == HttpStatusCode.OK));
             Assert.True(webSrv.IsUsingSelfSignedCertificate);
         }
 
@@ -69,11 +69,6 @@ namespace Tests
         }
 
         #region Helpers
-        private static bool until(Func<bool> condition, int ms = 30000)
-        {
-            return SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, ms);
-        }
-
         private string newSecret()
         {
             string secret = "sec-" + Guid.NewGuid().ToString("N");
@@ -114,7 +109,7 @@ namespace Tests
         private ScanJob finished(string secret, byte[] doc, string mimeType, long? pageCount)
         {
             ScanJob scan = null;
-            Assert.True(until(() => { lock (cloud.Sync) { return (scan = cloud.Scans.Find(s => s.Secret == secret && s.Finish != null)) != null; } }));
+            Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return (scan = cloud.Scans.Find(s => s.Secret == secret && s.Finish != null)) != null; } }));
             Assert.Equal(doc, scan.Data);
             Assert.Equal(doc.Length, (long)scan.Finish["fileSize"]);
             Assert.Equal(mimeType, (string)scan.Finish["mimeType"]);
@@ -244,7 +239,7 @@ namespace Tests
             Assert.Equal(HttpStatusCode.OK, send(HttpMethod.Post, "/scan/hp/job?scanSecret=" + secret, form).StatusCode);
 
             JObject report = null;
-            Assert.True(until(() => { lock (cloud.Sync) { return (report = cloud.ScanErrors.Find(e => (string)e["scanSecret"] == secret)) != null; } }));
+            Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return (report = cloud.ScanErrors.Find(e => (string)e["scanSecret"] == secret)) != null; } }));
             Assert.Equal(404, (int)report["statusCode"]);
             Assert.Equal((int)DefaultValues.ErrorCodes.GeneralServerError, (int)report["errorCode"]);
             lock (cloud.Sync)
@@ -275,7 +270,7 @@ namespace Tests
             }
 
             finished(secret, doc, "application/pdf", null);
-            Assert.True(until(() => !File.Exists(kept)));
+            Assert.True(CloudFixture.Until(() => !File.Exists(kept)));
         }
     }
 }

@@ -42,26 +42,11 @@ namespace Tests
         private CloudStandIn.CloudStandIn cloud { get { return fixture.Cloud; } }
         private CommProcess service;
 
-        /// <summary>The host part WSManager needs (042's is the Windows one).</summary>
-        private class TestWorkstation : IWSManagerPlatformSpecific
-        {
-            public void GetWorkstationInfo(out WSData.WSType wsType, out WSData.PowerState powerState)
-            {
-                wsType = WSData.WSType.ProofingStation;
-                powerState = WSData.PowerState.PluggedIn;
-            }
-        }
-
         public ServiceTests(CloudFixture fixture, SlapdFixture slapd)
         {
             this.fixture = fixture;
             this.slapd = slapd;
-            CloudFixture.PointAt(cloud);
-            DefaultValues.SetRootPath(fixture.RootPath);
-            DefaultValues.IppPrintPort = SlapdFixture.FreePort();
-            DefaultValues.WebServerSecurePort = SlapdFixture.FreePort();
-            DefaultValues.pipePort = SlapdFixture.FreePort();
-            WSManager.PlatformSpecificImplementation = new TestWorkstation();
+            fixture.PrepareService();
             printer.Start();
 
             lock (cloud.Sync)
@@ -69,13 +54,7 @@ namespace Tests
                 if (!cloud.Users.Exists(u => u.Id == "u-" + UserName))
                 {
                     cloud.Users.Add(new User() { Id = "u-" + UserName, Name = UserName, Email = UserName + "@example.com" });
-                    // The workstation's adapter has its gateway in the office network.
-                    Workstation ws = new Workstation() { Id = "ws-1", StateToken = "state-1" };
-                    ws.Data = JObject.Parse("{\"name\": \"" + Environment.MachineName + "\", \"networking\": {\"adapters\": [{\"mac\": \"AABBCCDDEEFF\", \"gateway\": {\"ip\": \"127.0.0.1\", \"mac\": \"001122334455\"}}]}}");
-                    cloud.Workstations.Add(ws);
-                    Network office = new Network() { Id = "nw-1", Name = "office" };
-                    office.Gateways.Add(new Gateway() { ip = "127.0.0.1", mac = "001122334455" });
-                    cloud.Networks.Add(office);
+                    fixture.AddOfficeWorkstation("ws-1", "nw-1");
                     Printer p = new Printer() { Id = "p-svc", Name = "p-svc", SignId = SignId, IpAddress = "127.0.0.1", Protocol = "RAW" };
                     p.Queues.Add(new CloudStandIn.Queue() { Id = "q-svc", Name = "Queue svc" });
                     cloud.Printers.Add(p);
@@ -99,11 +78,6 @@ namespace Tests
         }
 
         #region Helpers
-        private static bool until(Func<bool> condition, int ms = 30000)
-        {
-            return SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, ms);
-        }
-
         private void start()
         {
             service = new CommProcess();
@@ -123,14 +97,6 @@ namespace Tests
             ProxySession session = cloud.WaitForProxyLogin(TimeSpan.FromSeconds(60));
             Assert.NotNull(session);
             return session;
-        }
-
-        private static string serviceLog()
-        {
-            using (FileStream file = new FileStream(Path.Combine(DefaultValues.LogPath, "Service.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            {
-                return new StreamReader(file).ReadToEnd();
-            }
         }
 
         private static bool listening(int port)
@@ -193,8 +159,8 @@ namespace Tests
         public void ServiceStartsEveryManagerAndStopsCleanly()
         {
             start();
-            Assert.True(until(() => listening(DefaultValues.IppPrintPort) && listening(DefaultValues.WebServerSecurePort)));
-            string log = serviceLog();
+            Assert.True(CloudFixture.Until(() => listening(DefaultValues.IppPrintPort) && listening(DefaultValues.WebServerSecurePort)));
+            string log = CloudFixture.ServiceLog();
             foreach (string running in new[] { "CloudStatusManager: Started", "Spooler Started", "JobManager Started", "WebService: running", "ScanManager running",
                 "ProxyManager running", "Device Communication Manager running", "Configuration Manager running", "WSManager running", "CertManager running",
                 "UpgradeManager: Starting background worker", "Service started" })
@@ -207,7 +173,7 @@ namespace Tests
             Task stop = Task.Run(() => service.Stop(StopAction.StopNormal));
             Assert.True(stop.Wait(TimeSpan.FromSeconds(30)), "Stop hangs");
             service = null;
-            Assert.Contains("Service stopped", serviceLog());
+            Assert.Contains("Service stopped", CloudFixture.ServiceLog());
             Assert.False(listening(DefaultValues.IppPrintPort));
             Assert.False(listening(DefaultValues.WebServerSecurePort));
         }
@@ -221,7 +187,7 @@ namespace Tests
             }
             start();
             // This test's printer port (the printer stand-in's) shows that the list is this start's.
-            Assert.True(until(synced));
+            Assert.True(CloudFixture.Until(synced));
             Assert.Equal(cloud.WebSocketUrl, ConfigInfoUtils.getConfiguration().wsEndpoint);
             Assert.Equal("Queue svc", PrinterInfoUtils.GetQueueInfoByResId("q-svc").name);
             ReceivedRequest full = cloud.RequestsTo("/printers?os=", "GET").Last();
@@ -231,11 +197,11 @@ namespace Tests
             // The cloud asks for the printer list again: same ETag, 304, nothing changes. (The
             // task's result would follow TestPrinterSetup, whose first step, the printer
             // statistics, has Windows and macOS branches only: here no result comes back.)
-            Assert.True(until(() => PrinterInfoUtils.getCurrentPrinterEtag() != string.Empty));
+            Assert.True(CloudFixture.Until(() => PrinterInfoUtils.getCurrentPrinterEtag() != string.Empty));
             string printersFile = File.ReadAllText(Path.Combine(DefaultValues.ConfPath, "Printers.json"));
             int before = cloud.RequestsTo("/printers?os=", "GET").Count;
             Assert.Equal("ACK", cloud.WaitForProxyAnswer(cloud.SendProxyTask("PRINTER_LIST", new JObject())));
-            Assert.True(until(() => cloud.RequestsTo("/printers?os=", "GET").Count > before && cloud.RequestsTo("/printers?os=", "GET").Last().Status != 0));
+            Assert.True(CloudFixture.Until(() => cloud.RequestsTo("/printers?os=", "GET").Count > before && cloud.RequestsTo("/printers?os=", "GET").Last().Status != 0));
             ReceivedRequest again = cloud.RequestsTo("/printers?os=", "GET").Last();
             Assert.Equal(304, again.Status);
             Assert.False(string.IsNullOrEmpty(again.Headers["If-None-Match"]));
@@ -247,7 +213,7 @@ namespace Tests
             pushed["location"] = "Floor 2";
             JArray updates = new JArray(new JObject { ["operation"] = "UPDATE", ["resourceType"] = "V2_PRINTER", ["data"] = pushed });
             Assert.Equal("ACK", cloud.WaitForProxyAnswer(cloud.SendProxyData("D", "RESOURCE_UPDATE", updates.ToString(Formatting.None))));
-            Assert.True(until(() => PrinterInfoUtils.GetPrinterInfoBySignId(SignId).location == "Floor 2"));
+            Assert.True(CloudFixture.Until(() => PrinterInfoUtils.GetPrinterInfoBySignId(SignId).location == "Floor 2"));
             Assert.Contains("Floor 2", File.ReadAllText(Path.Combine(DefaultValues.ConfPath, "Printers.json")));
         }
 
@@ -256,11 +222,11 @@ namespace Tests
         {
             start();
             // Tested: read with the client token, its network and state token taken over.
-            Assert.True(until(() => cloud.RequestsTo("/workstations/ws-1?embed=adapters,networks,queues,wsStateToken,workstationPrintjobs", "GET").Exists(r => r.Status == 200)));
-            Assert.True(until(() => WSConfigInfo.nwGetUids().Contains("nw-1")));
+            Assert.True(CloudFixture.Until(() => cloud.RequestsTo("/workstations/ws-1?embed=adapters,networks,queues,wsStateToken,workstationPrintjobs", "GET").Exists(r => r.Status == 200)));
+            Assert.True(CloudFixture.Until(() => WSConfigInfo.nwGetUids().Contains("nw-1")));
             ProxySession session = loggedIn();
             Assert.Equal("ws-1", session.Urn);
-            Assert.True(until(() => { lock (cloud.Sync) { return session.StateTokens.Contains("state-1"); } }));
+            Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return session.StateTokens.Contains("state-ws-1"); } }));
 
             // The workstation's networks: the gateway of nw-1 is pinged. Pinger opens its ICMP
             // socket only on Windows and macOS, so here the ping ends as CONNECTION_NOT_ACTIVE.
@@ -280,11 +246,11 @@ namespace Tests
             }
             string pushed = cloudGet(WSConfigInfo.WSId + "?embed=adapters,networks,queues,wsStateToken").ToString(Formatting.None);
             Assert.Equal("ACK", cloud.WaitForProxyAnswer(cloud.SendProxyData("D", "WORKSTATION", pushed)));
-            Assert.True(until(() => { lock (cloud.Sync) { return session.Frames.Contains("NC|state-2"); } }));
+            Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return session.Frames.Contains("NC|state-2"); } }));
 
             // Comparing and updating the workstation needs this machine's snapshot (getWSSetup):
             // its SSID, gateway MAC and queue reads have Windows and macOS branches only.
-            Assert.True(until(() => serviceLog().Contains("at WSManagement.WSManager.getWirelessSSID()")));
+            Assert.True(CloudFixture.Until(() => CloudFixture.ServiceLog().Contains("at WSManagement.WSManager.getWirelessSSID()")));
             Assert.Empty(cloud.RequestsTo("/workstations/ws-1", "PATCH"));
         }
 
@@ -337,7 +303,7 @@ namespace Tests
                 }
             }
             start();
-            Assert.True(until(() => listening(DefaultValues.IppPrintPort) && synced()));
+            Assert.True(CloudFixture.Until(() => listening(DefaultValues.IppPrintPort) && synced()));
             loggedIn();
 
             using (HttpClient http = new HttpClient())
@@ -349,7 +315,7 @@ namespace Tests
                 Assert.Equal(HttpStatusCode.OK, signedIn.StatusCode);
                 Assert.EndsWith("/loginsuccess", signedIn.RequestMessage.RequestUri.AbsolutePath);
                 Assert.False(string.IsNullOrEmpty(PixAuthHandler.GetRT(PixAuthHandler.Auth.USER_TOKEN, ippUser)));
-                Assert.True(until(() => UserInfoUtil.getUserInfo(ippUser)?.Uri == cloud.UserUrl(user.Id)));
+                Assert.True(CloudFixture.Until(() => UserInfoUtil.getUserInfo(ippUser)?.Uri == cloud.UserUrl(user.Id)));
 
                 // The job comes in over IPP and is held (print later).
                 byte[] document = Encoding.ASCII.GetBytes("%!PS\n% service job " + Guid.NewGuid() + "\nshowpage\n");
@@ -365,7 +331,7 @@ namespace Tests
                 Assert.Equal(new byte[] { 0, 0 }, ipp.ToArray().Skip(2).Take(2).ToArray());
 
                 PrintJob job = null;
-                Assert.True(until(() => { lock (cloud.Sync) { return (job = cloud.PrintJobs.Find(j => j.UserId == user.Id && !j.Deleted)) != null; } }));
+                Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return (job = cloud.PrintJobs.Find(j => j.UserId == user.Id && !j.Deleted)) != null; } }));
                 Thread.Sleep(1000);
                 lock (printer.Jobs)
                 {
@@ -375,8 +341,8 @@ namespace Tests
                 // The cloud releases it at the queue.
                 JObject release = task("PRINTJOB_RELEASE", cloud.ReleaseJobJson(job.Id, "q-svc"));
                 Assert.Equal("OK", (string)release["errorCode"]);
-                Assert.True(until(() => { lock (printer.Jobs) { return printer.Jobs.Exists(j => j.Data.SequenceEqual(document)); } }));
-                Assert.True(until(() => { lock (cloud.Sync) { return job.Tracking.Exists(t => (string)t["printJobStatus"] == "PRINT_OK"); } }));
+                Assert.True(CloudFixture.Until(() => { lock (printer.Jobs) { return printer.Jobs.Exists(j => j.Data.SequenceEqual(document)); } }));
+                Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return job.Tracking.Exists(t => (string)t["printJobStatus"] == "PRINT_OK"); } }));
             }
         }
 

@@ -96,7 +96,7 @@ namespace Tests
             jm.Start();
             web = new WebSrv(jm, comp);
             web.Start();
-            Assert.True(until(() => send(HttpMethod.Get, "http://127.0.0.1:" + DefaultValues.IppPrintPort + "/") == HttpStatusCode.NotFound
+            Assert.True(CloudFixture.Until(() => send(HttpMethod.Get, "http://127.0.0.1:" + DefaultValues.IppPrintPort + "/") == HttpStatusCode.NotFound
                 && send(HttpMethod.Get, "https://127.0.0.1:" + DefaultValues.WebServerSecurePort + "/") == HttpStatusCode.NotFound));
         }
 
@@ -109,11 +109,6 @@ namespace Tests
         }
 
         #region Helpers
-        private static bool until(Func<bool> condition, int ms = 20000)
-        {
-            return SpinWait.SpinUntil(() => { try { return condition(); } catch (Exception) { return false; } }, ms);
-        }
-
         private static string printerUri(string signId, string resId)
         {
             return "ipp://127.0.0.1:" + DefaultValues.IppPrintPort + "/ipp/" + signId + "/" + resId;
@@ -187,7 +182,7 @@ namespace Tests
         private JobDataForUI heldJob(string jobName)
         {
             JobDataForUI job = null;
-            Assert.True(until(() => (job = jm.getJobsForUI(UserName).Find(j => j.jobinfo.jobName == jobName)) != null));
+            Assert.True(CloudFixture.Until(() => (job = jm.getJobsForUI(UserName).Find(j => j.jobinfo.jobName == jobName)) != null));
             return job;
         }
 
@@ -369,7 +364,7 @@ namespace Tests
             Assert.Equal(first.Thumbprint, served().Thumbprint);
             raiseCertEvent("0123456789abcdef0123456789abcdef01234567");
             X509Certificate2 next = null;
-            Assert.True(until(() => (next = served()) != null));
+            Assert.True(CloudFixture.Until(() => (next = served()) != null));
             Assert.NotEqual(first.Thumbprint, next.Thumbprint);
             Assert.Equal(HttpStatusCode.NotFound, send(HttpMethod.Get, "http://127.0.0.1:" + DefaultValues.IppPrintPort + "/"));
         }

@@ -297,7 +297,8 @@ namespace ConfigurationUtils
         }
 
         /// <summary>
-        /// The addresses of the printers in the given networks (network ids).
+        /// The addresses of the printers in the given networks (network ids), each IP with its
+        /// /24 range: discovery pings the ranges of these entries.
         /// </summary>
         public static List<NetworkAddress> getPrinterAddresses(List<string> nwUids)
         {
@@ -314,7 +315,11 @@ namespace ConfigurationUtils
                 }
                 if (nwUids.Exists(id => !String.IsNullOrEmpty(id) && printer.networkID.Contains(id)))
                 {
-                    NetworkAddress address = NetworkAddress.Parse(printer.ipAddress);
+                    NetworkAddress address = new NetworkAddress();
+                    foreach (System.Net.IPAddress ip in NetworkAddress.Parse(printer.ipAddress).getIPs())
+                    {
+                        address.addIPAndSubnet(new IPAndSubnet(ip, System.Net.IPAddress.Parse("255.255.255.0")));
+                    }
                     if (address.getIPs().Length > 0)
                     {
                         result.Add(address);
