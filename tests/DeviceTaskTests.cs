@@ -114,25 +114,25 @@ namespace Tests
         #endregion
 
         [Fact]
-        public void DeviceStatusTaskStopsAtThePingHere()
+        public void DeviceStatusTaskReadsAnIPv6PrinterOverSnmp()
         {
-            string before = snmpd.Log;
+            // A PORT printer's IPv4 address is pinged first, which this host cannot (the Pinger
+            // has ICMP sockets on Windows and macOS only); an IPv6 one is asked at once
             JObject status = task("DEVICE_STATUS", new JObject
             {
                 ["printer"] = printer(printerType.PORT),
                 ["method"] = "USAGE",
-                ["ipAddress"] = "127.0.0.1",
+                ["ipAddress"] = "::1",
                 ["snmpPort"] = snmpd.Port,
                 ["timeout"] = 2000,
                 ["retry"] = 2
             });
 
-            // A PORT printer is pinged before it is asked over SNMP; the Pinger has no ICMP socket
-            // on this host, so the printer counts as not found and snmpd is never asked (the SNMP
-            // reads after the ping are DeviceSnmpTests')
-            Assert.Equal("ERROR_DEVICE_NOT_FOUND", (string)status["errorCode"]);
-            Assert.Equal(JTokenType.Null, status["result"].Type);
-            Assert.Equal(before, snmpd.Log);
+            Assert.Equal("OK", (string)status["errorCode"]);
+            JObject data = (JObject)status["result"];
+            Assert.Equal("3", (string)data["PRINTER_STATUS"]);
+            Assert.Equal("80", (string)data["MARKER_BLACK"]);
+            Assert.Equal("12345", (string)data["TOTAL_SHEETS"]);
         }
 
         [Fact]

@@ -83,13 +83,15 @@ namespace Tests
             File.SetUnixFileMode(slow, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             StringBuilder conf = new StringBuilder();
-            conf.AppendLine("agentaddress udp:127.0.0.1:" + Port);
+            // Also on ::1: status reads of an IPv6 printer go out without the ping
+            conf.AppendLine("agentaddress udp:127.0.0.1:" + Port + ",udp6:[::1]:" + Port);
             conf.AppendLine("view printer included .1.3.6.1.2.1.1");
             conf.AppendLine("view printer included .1.3.6.1.2.1.25.3.2.1.3.1");
             conf.AppendLine("view printer included .1.3.6.1.2.1.25.3.5");
             conf.AppendLine("view printer included .1.3.6.1.2.1.43");
             conf.AppendLine("view printer included .1.3.6.1.4.1.424242");
             conf.AppendLine("rocommunity " + Community + " 127.0.0.1 -V printer");
+            conf.AppendLine("rocommunity6 " + Community + " ::1 -V printer");
             conf.AppendLine("createUser " + V3User + " SHA " + AuthPhrase + " AES " + PrivPhrase);
             conf.AppendLine("rouser " + V3User + " priv -V printer");
             conf.AppendLine("sysdescr SNMP Stand-in Laser 4000");
