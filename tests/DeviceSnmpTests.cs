@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using DeviceManagement;
 using Lextm.SharpSnmpLib;
 using Xunit;
@@ -11,9 +14,10 @@ namespace Tests
     /// <summary>
     /// The SNMP rules the device queries of 004 rest on, against snmpd standing in for a printer:
     /// status and usage reads over v1, v2c and v3 (SHA + AES), the MIB walk, refusal of a wrong
-    /// v3 pass phrase, and a timeout that loses only its own OID. getDeviceStatus_V2 (PORT
-    /// printers) and doDeviceMIBWalk ping the printer first, which this host cannot (the Pinger
-    /// has sockets on Windows and macOS only); the tests call what they run after the ping.
+    /// v3 pass phrase, one resend when out of the time window, and a timeout that loses only its
+    /// own OID. getDeviceStatus_V2 (PORT printers) and doDeviceMIBWalk ping the printer first,
+    /// which this host cannot (the Pinger has sockets on Windows and macOS only); the tests call
+    /// what they run after the ping.
     /// </summary>
     public class DeviceSnmpTests : IClassFixture<SnmpdFixture>
     {
@@ -134,6 +138,25 @@ namespace Tests
             Assert.Equal(new[] { "1.3.6.1.2.1.1.1.0", "1.3.6.1.2.1.25.3.5.1.1.1" }, data.Keys.OrderBy(k => k));
             Assert.Equal("3", data["1.3.6.1.2.1.25.3.5.1.1.1"].objString);
             Assert.True(watch.ElapsedMilliseconds >= timeout, "took " + watch.ElapsedMilliseconds + " ms");
+        }
+
+        [Fact]
+        public void V3RequestOutOfTheTimeWindowIsResentOnce()
+        {
+            // snmpd restarts while it runs the slow OID, so the request after it carries the
+            // engine boots of the discovery before; the agent reports notInTimeWindow and the
+            // request is resent once with the engine data of that report
+            string asked = Path.Combine(snmpd.Folder, "slow.sh.asked");
+            File.Delete(asked);
+            List<string> oids = new List<string> { SnmpdFixture.SlowOid, "1.3.6.1.2.1.25.3.5.1.1.1" };
+            Task<Dictionary<string, snmpData>> get = Task.Run(() => DeviceManager.Get(DeviceManager.getSNMP("snmp-v3"), snmpd.Address, oids, snmpd.Port, 4000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(asked), 10000));
+            snmpd.Restart();
+
+            Dictionary<string, snmpData> data = get.Result;
+            Assert.Equal("3", data["1.3.6.1.2.1.25.3.5.1.1.1"].objString);
+            // The restarted agent got the request twice: refused as out of its time window, then resent
+            Assert.Equal(2, snmpd.Log.Split("Connection from").Length - 1);
         }
     }
 }

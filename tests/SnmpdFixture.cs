@@ -65,7 +65,7 @@ namespace Tests
             { "1.3.6.1.2.1.43.12.1.1.4.1.4", ("octet_str", "\"yellow\"") },
         };
 
-        private readonly Process snmpd;
+        private Process snmpd;
 
         public string Folder { get; }
         public int Port { get; }
@@ -79,7 +79,7 @@ namespace Tests
             // The slow OID: snmpd runs pass programs synchronously, so it answers nothing else
             // meanwhile. GetNext gets no answer from it, so walks pass over it.
             string slow = Path.Combine(Folder, "slow.sh");
-            File.WriteAllText(slow, "#!/bin/sh\nif [ \"$1\" = \"-g\" ]; then\n  sleep " + SlowSeconds + "\n  if [ \"$2\" = \"." + SlowOid + "\" ]; then echo \"$2\"; echo integer; echo 7; fi\nfi\n");
+            File.WriteAllText(slow, "#!/bin/sh\nif [ \"$1\" = \"-g\" ]; then\n  : > \"$0.asked\"\n  sleep " + SlowSeconds + "\n  if [ \"$2\" = \"." + SlowOid + "\" ]; then echo \"$2\"; echo integer; echo 7; fi\nfi\n");
             File.SetUnixFileMode(slow, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             StringBuilder conf = new StringBuilder();
@@ -102,20 +102,31 @@ namespace Tests
                 conf.AppendLine("override ." + v.Key + " " + v.Value.type + " " + v.Value.value);
             }
             conf.AppendLine("pass .1.3.6.1.4.1.424242.9 " + slow);
-            string confFile = Path.Combine(Folder, "snmpd.conf");
-            File.WriteAllText(confFile, conf.ToString());
+            File.WriteAllText(Path.Combine(Folder, "snmpd.conf"), conf.ToString());
 
+            start();
+        }
+
+        /// <summary>
+        /// Starts snmpd and waits for it. Its persistent folder is also its configuration path
+        /// (instead of -C), so that it reads back its engine boots and counts them up.
+        /// </summary>
+        private void start()
+        {
             string log = Path.Combine(Folder, "snmpd.log");
+            // Each start writes the log anew
+            File.Delete(log);
             ProcessStartInfo psi = new ProcessStartInfo("snmpd")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            foreach (string arg in new[] { "-f", "-C", "-c", confFile, "-Lf", log, "-p", Path.Combine(Folder, "snmpd.pid"), "--persistentDir=" + Path.Combine(Folder, "data") })
+            foreach (string arg in new[] { "-f", "-c", Path.Combine(Folder, "snmpd.conf"), "-Lf", log, "-p", Path.Combine(Folder, "snmpd.pid"), "--persistentDir=" + Path.Combine(Folder, "data") })
             {
                 psi.ArgumentList.Add(arg);
             }
+            psi.Environment["SNMPCONFPATH"] = Path.Combine(Folder, "data");
             // No MIB files: the agent needs none, and loading them only fills the log.
             psi.Environment["MIBS"] = string.Empty;
             psi.Environment["MIBDIRS"] = Path.Combine(Folder, "no-mibs");
@@ -132,6 +143,33 @@ namespace Tests
                 }
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>
+        /// A restart of the agent: its engine boots go up, its engine id stays. A pass program
+        /// still running holds the port until it ends.
+        /// </summary>
+        public void Restart()
+        {
+            snmpd.Kill();
+            snmpd.WaitForExit(5000);
+            snmpd.Dispose();
+            SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                    {
+                        s.Bind(new IPEndPoint(IPAddress.Loopback, Port));
+                        return true;
+                    }
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            }, 10000);
+            start();
         }
 
         public IPAddress Address
