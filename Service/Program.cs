@@ -40,7 +40,9 @@ namespace TorrarioService
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void initializeWindows()
         {
+#if WINDOWS
             WinPlatformSupport.WinPlatformSupport.Initialize();
+#endif
         }
     }
 

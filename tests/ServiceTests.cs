@@ -5,11 +5,16 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AdsInformation;
+using CertManagement;
 using CloudStandIn;
+using CompCommunication;
 using ConfigurationUtils;
 using IPPSharp;
 using Newtonsoft.Json;
@@ -22,6 +27,7 @@ using TorrarioService;
 using WSConfigurationInfo;
 using WSManagement;
 using Xunit;
+using static UICommunication.UIComm;
 
 namespace Tests
 {
@@ -29,7 +35,8 @@ namespace Tests
     /// The service as its Main runs it (CommProcess.Start/Stop) against the cloud stand-in (HTTP
     /// and the proxy WebSocket), the printer stand-in and slapd: start and stop, configuration
     /// sync, workstation, cloud frames, an IPP job released by the cloud, and the frame routing.
-    /// The UI socket (030 CompCommServer) listens only on Windows and macOS, so no UI takes part.
+    /// The UI socket (030 CompCommServer) listens only on Windows and macOS: one test hands the
+    /// core a UI as that socket would.
     /// </summary>
     public class ServiceTests : IClassFixture<CloudFixture>, IClassFixture<SlapdFixture>, IDisposable
     {
@@ -357,6 +364,55 @@ namespace Tests
 
             JObject unknown = task("NO_SUCH_TASK", new JObject());
             Assert.Equal("INVALID_ARGUMENT", (string)unknown["errorCode"]);
+        }
+
+        [Fact]
+        public void UiGetsAskedForItsSharesAndItsDirectoryRecordIsKept()
+        {
+            start();
+            File.Delete(Path.Combine(DefaultValues.ConfPath, "Ads.json"));
+            // A UI as CompCommServer takes it in after its logon (the socket listens only on
+            // Windows and macOS): a TLS connection in the server's list, then its callbacks.
+            const int handle = 900;
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient ui = new TcpClient();
+            ui.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            ui.ReceiveTimeout = 10000;
+            SslStream serverSide = new SslStream(listener.AcceptTcpClient().GetStream(), false);
+            Task accepted = serverSide.AuthenticateAsServerAsync(CertManager.Create2048RsaCertificate(CompCommHeader.subject), false, false);
+            SslStream uiSide = new SslStream(ui.GetStream(), false, (sender, certificate, chain, errors) => true);
+            uiSide.AuthenticateAsClient("localhost");
+            accepted.Wait();
+            listener.Stop();
+            CompCommServer compServer = (CompCommServer)typeof(CommProcess).GetField("compServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            List<CompCommServer.Client> clients = (List<CompCommServer.Client>)typeof(CompCommServer).GetField("clients", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(compServer);
+            lock (clients)
+            {
+                clients.Add(new CompCommServer.Client() { handle = handle, username = UserName, stream = serverSide });
+            }
+            Func<string, object[], object> callback = (name, args) => typeof(CommProcess).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+            callback("clientConnection", new object[] { handle, UserName, true });
+            callback("dataReceived", new object[] { handle, (int)UItasks.ClientConnected, null });
+
+            // The core's frames to the UI: size, UserData, the command, its data.
+            List<UItasks> sent = new List<UItasks>();
+            while (!sent.Contains(UItasks.GetSharesReq))
+            {
+                byte[] header = new byte[12];
+                uiSide.ReadExactly(header);
+                uiSide.ReadExactly(new byte[BitConverter.ToInt32(header, 0) - 8]);
+                sent.Add((UItasks)BitConverter.ToInt32(header, 8));
+            }
+            callback("dataReceived", new object[] { handle, (int)UItasks.GetSharesRsp, Encoding.UTF8.GetBytes("[\"\\\\\\\\srv\\\\Queue A\"]") });
+            Assert.Contains("ConfigManager: user: " + UserName + ", share: \\\\srv\\Queue A", CloudFixture.ServiceLog());
+
+            // The directory record as the Windows UI sends it is where AdsInfoUtils reads it.
+            callback("dataReceived", new object[] { handle, (int)UItasks.SetAdsInformationInd, Encoding.UTF8.GetBytes("[{\"samAccountName\":\"" + UserName + "\",\"domain\":\"corp.example\"}]") });
+            Assert.True(File.Exists(Path.Combine(DefaultValues.ConfPath, "Ads.json")));
+            AdsInfo record = Assert.Single(AdsInfoUtils.getAds());
+            Assert.Equal(UserName, (string)record.values["samAccountName"]);
+            ui.Close();
         }
     }
 }

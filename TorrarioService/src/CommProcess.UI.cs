@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using AdsInformation;
 using CaptionInformation;
 using ConfigurationUtils;
 using DriverConfigurationInfo;
@@ -119,6 +121,13 @@ namespace TorrarioService
                 switch (task)
                 {
                     case UItasks.ClientConnected:
+                        // The UI named its user when it connected: its print shares, for the migration
+                        sendToUI(handle, UItasks.GetSharesReq, null);
+                        break;
+
+                    case UItasks.SetAdsInformationInd:
+                        File.WriteAllText(Path.Combine(DefaultValues.ConfPath, "Ads.json"), text);
+                        AdsInfoUtils.LoadAds();
                         break;
 
                     case UItasks.GetTopStats:
