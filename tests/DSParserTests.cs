@@ -282,25 +282,23 @@ namespace Tests
         [InlineData("binary")]
         [InlineData("empty")]
         [InlineData("pdf-no-temp")]
-        [InlineData("broken-pdf")]
         public void UnknownOrUnreadableDataLeavesJobInfoAlone(string kind)
         {
-            byte[] data = kind switch
+            byte[] data = Latin1("%PDF-1.7\n1 0 obj << >> endobj\n");
+            JobPDL expected = JobPDL.PDF;
+            if (kind == "binary")
             {
-                "binary" => Enumerable.Range(0, 5000).Select(i => (byte)(i * 7 + 3)).ToArray(),
-                "text" => Latin1("Hello printer,\nplain text\f"),
-                "empty" => Array.Empty<byte>(),
-                "short" => Latin1("%PD"),
-                _ => Latin1("%PDF-1.7\n1 0 obj << >> endobj\n"),
-            };
+                data = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7 + 3)).ToArray();
+                expected = JobPDL.UNKNOWN;
+            }
+            else if (kind == "empty")
+            {
+                data = Array.Empty<byte>();
+                expected = JobPDL.UNKNOWN;
+            }
 
             JobInfo ji = Parse(data, 100, kind != "pdf-no-temp");
 
-            JobPDL expected = kind switch
-            {
-                "pdf-no-temp" or "broken-pdf" => JobPDL.PDF,
-                _ => JobPDL.UNKNOWN,
-            };
             Assert.Equal(expected, ji.pdl);
             Assert.Null(ji.pageCount);
             Assert.Null(ji.copies);

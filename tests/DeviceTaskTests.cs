@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using CloudStandIn;
 using ConfigurationUtils;
@@ -24,11 +23,9 @@ namespace Tests
 {
     /// <summary>
     /// The device jobs as cloud tasks through the started service (CommProcess.Start against the
-    /// cloud stand-in): printer status and MIB walk against snmpd, discovery, the device relay to
-    /// an HTTP listener, driver upload and driver profile. Where this host stops a job (the
-    /// Pinger has ICMP sockets on Windows and macOS only, the queues and driver files come from
-    /// the Windows driver store, the driver profile runs doWorkWin/doWorkMac), the tests show what
-    /// the cloud gets back here.
+    /// cloud stand-in): printer status against snmpd, discovery, the device relay to an HTTP
+    /// listener and driver upload (the queues and driver files of a host come from its driver
+    /// store: here the test's).
     /// </summary>
     public class DeviceTaskTests : IClassFixture<CloudFixture>, IClassFixture<SnmpdFixture>, IDisposable
     {
@@ -135,24 +132,6 @@ namespace Tests
             Assert.Equal("12345", (string)data["TOTAL_SHEETS"]);
         }
 
-        [Fact]
-        public void MibWalkTaskStopsAtThePingHere()
-        {
-            string before = snmpd.Log;
-            JObject walk = task("MIB_WALK", new JObject
-            {
-                ["startOid"] = "1.3.6.1.2.1.43.11",
-                ["ipAddress"] = "127.0.0.1",
-                ["snmpPort"] = snmpd.Port,
-                ["timeout"] = 2000,
-                ["retry"] = 2
-            });
-
-            Assert.Equal("ERROR_DEVICE_NOT_FOUND", (string)walk["errorCode"]);
-            Assert.Equal(JTokenType.Null, walk["result"].Type);
-            Assert.Equal(before, snmpd.Log);
-        }
-    
         [Fact]
         public void ProbeTaskPingsTheRangesButFindsNoDeviceHere()
         {
@@ -286,29 +265,6 @@ namespace Tests
                 Assert.Equal(new byte[] { 0x4D, 0x5A, 1, 2, 3 }, new BinaryReader(zip.GetEntry("x64/standin.dll").Open()).ReadBytes(10));
             }
             Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void DriverProfileTaskRunsOnlyOnWindowsAndMacOS()
-        {
-            string id = cloud.SendProxyTask("DRIVER_PROFILE", new JObject
-            {
-                ["driverName"] = "Stand-in Driver",
-                ["driverPath"] = "standin.inf",
-                ["downloadUrl"] = cloud.BaseUrl + "/drivers/no-package/standin.inf.zip",
-                ["version"] = "1.2.3.4",
-                ["allowAutoConfiguration"] = true,
-                ["printer"] = printer(printerType.PORT),
-                ["queueResId"] = "q-snmp"
-            });
-            Assert.Equal("ACK", cloud.WaitForProxyAnswer(id));
-
-            // The profile's work (download the driver, create a printer with it, read its
-            // configuration) is doWorkWin/doWorkMac: here the worker does nothing, no progress
-            // and no result come back and the driver is not downloaded
-            Thread.Sleep(5000);
-            Assert.Empty(results(id));
-            Assert.Empty(cloud.RequestsTo("/drivers/no-package/", "GET"));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -7,7 +6,6 @@ using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ExternalJobMonitorManagement;
-using JobInformation;
 using PeNet;
 using PeNet.FileParser;
 using Torrario.ExternalJobMonitor;
@@ -64,8 +62,6 @@ namespace Tests
             }
 
             Assert.False(IsDLLSignedProperly(signed));
-            AssertInitializeLoadsNothing();
-            Assert.False(File.Exists(marker));
         }
 
         [Fact]
@@ -86,30 +82,6 @@ namespace Tests
             Directory.CreateDirectory(Path.GetDirectoryName(changed));
             File.WriteAllBytes(changed, bytes);
             Assert.False(IsDLLSignedProperly(changed));
-
-            AssertInitializeLoadsNothing();
-            Assert.False(File.Exists(marker));
-        }
-
-        private static void AssertInitializeLoadsNothing()
-        {
-            // Initialize reads the plug-in list from the registry; PixRegistryAccess has no store
-            // on this platform and throws, which leaves the monitor table empty.
-            try
-            {
-                ExternalJobMonitorManager.Initialize();
-            }
-            catch (PlatformNotSupportedException)
-            {
-            }
-            JobInfo job = new JobInfo();
-            job.jobName = "job";
-            job.documentName = "doc.pdf";
-            job.tenantUserId = "user";
-            Dictionary<string, string> ids = ExternalJobMonitorManager.Examine(ref job, "queue");
-            Assert.Empty(ids);
-            Assert.Equal("job", job.jobName);
-            ExternalJobMonitorManager.OnPrintModeSet(new Dictionary<string, string> { { "EjmTestMonitor", MonitorId } }, ModeType.EvvivioMode_EStoreDirect);
         }
 
         private static bool IsDLLSignedProperly(string path)

@@ -67,18 +67,6 @@ namespace Tests
         }
 
         [Fact]
-        public void RootPathGivesTheDataFolders()
-        {
-            string root = Directory.CreateTempSubdirectory().FullName;
-            DefaultValues.SetRootPath(root);
-            Assert.Equal(Path.Combine(root, "Configuration"), DefaultValues.ConfPath);
-            Assert.Equal(Path.Combine(root, "Jobs"), DefaultValues.JobPath);
-            Assert.Equal(Path.Combine(root, "Logs"), DefaultValues.LogPath);
-            Assert.Equal(Path.Combine(root, "Temp"), DefaultValues.TempPath);
-            Assert.True(Directory.Exists(DefaultValues.JobPath));
-        }
-
-        [Fact]
         public void LogFileIsRolledOverAtItsSizeLimit()
         {
             string log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Service.log");

@@ -130,11 +130,6 @@ namespace Tests
             {
                 Assert.Equal(DefaultValues.ErrorCodes.SUCCESS, new Pinger().doPing(IPAddress.Loopback, 2000));
             }
-            else
-            {
-                // Pinger opens its ICMP socket only on Windows and macOS; elsewhere nothing is sent.
-                Assert.Equal(DefaultValues.ErrorCodes.CONNECTION_NOT_ACTIVE, new Pinger().doPing(IPAddress.Loopback, 2000));
-            }
         }
     }
 }

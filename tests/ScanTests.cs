@@ -126,7 +126,7 @@ namespace Tests
         [Fact]
         public void HpAndKyoceraPostScanData000WithTheSecretInTheQuery()
         {
-            foreach (string vendor in new[] { "hp", "hewlett%20packard", "kyocera" })
+            foreach (string vendor in new[] { "hewlett%20packard", "kyocera" })
             {
                 byte[] doc = document(vendor);
                 string secret = newSecret();

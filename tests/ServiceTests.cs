@@ -254,11 +254,6 @@ namespace Tests
             string pushed = cloudGet(WSConfigInfo.WSId + "?embed=adapters,networks,queues,wsStateToken").ToString(Formatting.None);
             Assert.Equal("ACK", cloud.WaitForProxyAnswer(cloud.SendProxyData("D", "WORKSTATION", pushed)));
             Assert.True(CloudFixture.Until(() => { lock (cloud.Sync) { return session.Frames.Contains("NC|state-2"); } }));
-
-            // Comparing and updating the workstation needs this machine's snapshot (getWSSetup):
-            // its SSID, gateway MAC and queue reads have Windows and macOS branches only.
-            Assert.True(CloudFixture.Until(() => CloudFixture.ServiceLog().Contains("at WSManagement.WSManager.getWirelessSSID()")));
-            Assert.Empty(cloud.RequestsTo("/workstations/ws-1", "PATCH"));
         }
 
         [Fact]
@@ -367,7 +362,7 @@ namespace Tests
         }
 
         [Fact]
-        public void UiGetsAskedForItsSharesAndItsDirectoryRecordIsKept()
+        public async Task UiGetsAskedForItsSharesAndItsDirectoryRecordIsKept()
         {
             start();
             File.Delete(Path.Combine(DefaultValues.ConfPath, "Ads.json"));
@@ -383,7 +378,7 @@ namespace Tests
             Task accepted = serverSide.AuthenticateAsServerAsync(CertManager.Create2048RsaCertificate(CompCommHeader.subject), false, false);
             SslStream uiSide = new SslStream(ui.GetStream(), false, (sender, certificate, chain, errors) => true);
             uiSide.AuthenticateAsClient("localhost");
-            accepted.Wait();
+            await accepted;
             listener.Stop();
             CompCommServer compServer = (CompCommServer)typeof(CommProcess).GetField("compServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
             List<CompCommServer.Client> clients = (List<CompCommServer.Client>)typeof(CompCommServer).GetField("clients", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(compServer);

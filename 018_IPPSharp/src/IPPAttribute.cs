@@ -317,9 +317,9 @@ namespace IPPSharp
             {
                 return new byte[0];
             }
-            if (value is byte[] raw)
+            if (value is byte[])
             {
-                return raw;
+                return (byte[])value;
             }
             switch (type)
             {

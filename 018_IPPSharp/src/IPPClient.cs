@@ -28,7 +28,8 @@ namespace IPPSharp
         // Where discovery looks for the IPP endpoint, in order: IPPS on 443 (the port callers
         // assume), then IPPS and IPP on 631, each with the resource PWG 5100.14 asks printers to
         // offer first.
-        private static readonly (string scheme, int port)[] discoveryPorts = { ("https", 443), ("https", ippDefaultPort), ("http", ippDefaultPort) };
+        private static readonly string[] discoverySchemes = { "https", "https", "http" };
+        private static readonly int[] discoveryPorts = { 443, ippDefaultPort, ippDefaultPort };
         private static readonly string[] discoveryResources = { "/ipp/print", "/ipp", "/printer" };
         private static readonly TimeSpan discoveryTimeout = TimeSpan.FromSeconds(5);
         private static readonly TimeSpan printTimeout = TimeSpan.FromMinutes(30);
@@ -76,8 +77,10 @@ namespace IPPSharp
         /// </summary>
         public static string getPrinterAttributes(string vendor, IPAddress ip, ref ippSupported ippSupport, ref int ippPort)
         {
-            foreach ((string scheme, int port) in discoveryPorts)
+            for (int i = 0; i < discoveryPorts.Length; i++)
             {
+                string scheme = discoverySchemes[i];
+                int port = discoveryPorts[i];
                 foreach (string resource in discoveryResources)
                 {
                     string printerUri = new UriBuilder(scheme == "https" ? "ipps" : "ipp", ip.ToString(), port, resource).Uri.ToString();
@@ -324,35 +327,71 @@ namespace IPPSharp
         /// </summary>
         private static string mediaName(PaperSize? size)
         {
-            return size switch
+            switch (size)
             {
-                PaperSize.A0 or PaperSize.ISOA0 => "iso_a0_841x1189mm",
-                PaperSize.A1 or PaperSize.ISOA1 => "iso_a1_594x841mm",
-                PaperSize.A2 or PaperSize.ISOA2 => "iso_a2_420x594mm",
-                PaperSize.A3 or PaperSize.ISOA3 => "iso_a3_297x420mm",
-                PaperSize.A4 or PaperSize.ISOA4 => "iso_a4_210x297mm",
-                PaperSize.A5 or PaperSize.ISOA5 => "iso_a5_148x210mm",
-                PaperSize.A6 or PaperSize.ISOA6 => "iso_a6_105x148mm",
-                PaperSize.B4 or PaperSize.ISOB4 => "iso_b4_250x353mm",
-                PaperSize.B5 or PaperSize.ISOB5 => "iso_b5_176x250mm",
-                PaperSize.JISB4 => "jis_b4_257x364mm",
-                PaperSize.JISB5 => "jis_b5_182x257mm",
-                PaperSize.LETTER => "na_letter_8.5x11in",
-                PaperSize.LEGAL => "na_legal_8.5x14in",
-                PaperSize.EXECUTIVE or PaperSize.EXEC => "na_executive_7.25x10.5in",
-                PaperSize.STATEMENT => "na_invoice_5.5x8.5in",
-                PaperSize.TABLOID => "na_ledger_11x17in",
-                PaperSize.COM10 => "na_number-10_4.125x9.5in",
-                PaperSize.MONARCH => "na_monarch_3.875x7.5in",
-                PaperSize.DL => "iso_dl_110x220mm",
-                PaperSize.ANSIC => "na_c_17x22in",
-                PaperSize.ANSID => "na_d_22x34in",
-                PaperSize.ANSIE => "na_e_34x44in",
-                PaperSize.ARCHC => "na_arch-c_18x24in",
-                PaperSize.ARCHD => "na_arch-d_24x36in",
-                PaperSize.ARCHE => "na_arch-e_36x48in",
-                _ => null
-            };
+                case PaperSize.A0:
+                case PaperSize.ISOA0:
+                    return "iso_a0_841x1189mm";
+                case PaperSize.A1:
+                case PaperSize.ISOA1:
+                    return "iso_a1_594x841mm";
+                case PaperSize.A2:
+                case PaperSize.ISOA2:
+                    return "iso_a2_420x594mm";
+                case PaperSize.A3:
+                case PaperSize.ISOA3:
+                    return "iso_a3_297x420mm";
+                case PaperSize.A4:
+                case PaperSize.ISOA4:
+                    return "iso_a4_210x297mm";
+                case PaperSize.A5:
+                case PaperSize.ISOA5:
+                    return "iso_a5_148x210mm";
+                case PaperSize.A6:
+                case PaperSize.ISOA6:
+                    return "iso_a6_105x148mm";
+                case PaperSize.B4:
+                case PaperSize.ISOB4:
+                    return "iso_b4_250x353mm";
+                case PaperSize.B5:
+                case PaperSize.ISOB5:
+                    return "iso_b5_176x250mm";
+                case PaperSize.JISB4:
+                    return "jis_b4_257x364mm";
+                case PaperSize.JISB5:
+                    return "jis_b5_182x257mm";
+                case PaperSize.LETTER:
+                    return "na_letter_8.5x11in";
+                case PaperSize.LEGAL:
+                    return "na_legal_8.5x14in";
+                case PaperSize.EXECUTIVE:
+                case PaperSize.EXEC:
+                    return "na_executive_7.25x10.5in";
+                case PaperSize.STATEMENT:
+                    return "na_invoice_5.5x8.5in";
+                case PaperSize.TABLOID:
+                    return "na_ledger_11x17in";
+                case PaperSize.COM10:
+                    return "na_number-10_4.125x9.5in";
+                case PaperSize.MONARCH:
+                    return "na_monarch_3.875x7.5in";
+                case PaperSize.DL:
+                    return "iso_dl_110x220mm";
+                case PaperSize.ANSIC:
+                    return "na_c_17x22in";
+                case PaperSize.ANSID:
+                    return "na_d_22x34in";
+                case PaperSize.ANSIE:
+                    return "na_e_34x44in";
+                case PaperSize.ARCHC:
+                    return "na_arch-c_18x24in";
+                case PaperSize.ARCHD:
+                    return "na_arch-d_24x36in";
+                case PaperSize.ARCHE:
+                    return "na_arch-e_36x48in";
+                default:
+                    return null;
+            }
         }
 
         private static byte[] encodeRequest(IPPOperation operation, List<IPPGroup> groups)

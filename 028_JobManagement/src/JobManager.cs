@@ -206,7 +206,7 @@ namespace JobManagement
                 }
                 catch (Exception ex)
                 {
-                    Log.Error("JobManager: Exception in Run", ex);
+                    Log.Error("JobManager: Exception in Run: {0}", ex);
                 }
             } while (running);
 

@@ -255,7 +255,10 @@ namespace PixParser
                     Enter(Mode.File, language);
                     break;
                 default:
-                    facts.Pdl ??= language ?? JobPDL.UNKNOWN;
+                    if (facts.Pdl == null)
+                    {
+                        facts.Pdl = language ?? JobPDL.UNKNOWN;
+                    }
                     mode = Mode.Done;
                     break;
             }
@@ -265,9 +268,9 @@ namespace PixParser
         private void Enter(Mode next, JobPDL? pdl)
         {
             mode = next;
-            if (pdl != null)
+            if (pdl != null && facts.Pdl == null)
             {
-                facts.Pdl ??= pdl;
+                facts.Pdl = pdl;
             }
             switch (next)
             {
@@ -419,7 +422,10 @@ namespace PixParser
                         break;
                     case "NAME":
                     case "JOBNAME":
-                        facts.JobName ??= Text(value);
+                        if (facts.JobName == null)
+                        {
+                            facts.JobName = Text(value);
+                        }
                         break;
                 }
             }

@@ -160,28 +160,48 @@ namespace PixParser
                     facts.SetOrientation(n == 1 || n == 3);
                     break;
                 case 'A':
-                    PaperSize? paper = n switch
-                    {
-                        1 => PaperSize.EXECUTIVE,
-                        2 => PaperSize.LETTER,
-                        3 => PaperSize.LEGAL,
-                        6 => PaperSize.TABLOID,
-                        25 => PaperSize.A5,
-                        26 => PaperSize.A4,
-                        27 => PaperSize.A3,
-                        45 => PaperSize.JISB5,
-                        46 => PaperSize.JISB4,
-                        80 => PaperSize.MONARCH,
-                        81 => PaperSize.COM10,
-                        90 => PaperSize.DL,
-                        100 => PaperSize.B5,
-                        _ => null,
-                    };
+                    PaperSize? paper = PaperOf(n);
                     if (paper != null)
                     {
                         facts.Paper = paper;
                     }
                     break;
+            }
+        }
+
+        /// <summary>The paper of a page size command (ESC &amp;l#A); null for a size not listed.</summary>
+        private static PaperSize? PaperOf(long value)
+        {
+            switch (value)
+            {
+                case 1:
+                    return PaperSize.EXECUTIVE;
+                case 2:
+                    return PaperSize.LETTER;
+                case 3:
+                    return PaperSize.LEGAL;
+                case 6:
+                    return PaperSize.TABLOID;
+                case 25:
+                    return PaperSize.A5;
+                case 26:
+                    return PaperSize.A4;
+                case 27:
+                    return PaperSize.A3;
+                case 45:
+                    return PaperSize.JISB5;
+                case 46:
+                    return PaperSize.JISB4;
+                case 80:
+                    return PaperSize.MONARCH;
+                case 81:
+                    return PaperSize.COM10;
+                case 90:
+                    return PaperSize.DL;
+                case 100:
+                    return PaperSize.B5;
+                default:
+                    return null;
             }
         }
     }

@@ -213,23 +213,7 @@ namespace PixParser
                         facts.PaperByName(lastText);
                         break;
                     }
-                    PaperSize? paper = lastValue switch
-                    {
-                        0 => PaperSize.LETTER,
-                        1 => PaperSize.LEGAL,
-                        2 => PaperSize.A4,
-                        3 => PaperSize.EXECUTIVE,
-                        4 => PaperSize.TABLOID,
-                        5 => PaperSize.A3,
-                        6 => PaperSize.COM10,
-                        7 => PaperSize.MONARCH,
-                        9 => PaperSize.DL,
-                        10 => PaperSize.JISB4,
-                        11 => PaperSize.JISB5,
-                        16 => PaperSize.A5,
-                        17 => PaperSize.A6,
-                        _ => null,
-                    };
+                    PaperSize? paper = PaperOf(lastValue);
                     if (paper != null)
                     {
                         facts.Paper = paper;
@@ -248,6 +232,42 @@ namespace PixParser
                     facts.DuplexOn = true;
                     facts.Tumble = lastValue == 0;
                     break;
+            }
+        }
+
+        /// <summary>The paper of a MediaSize enumeration; null for a size not listed.</summary>
+        private static PaperSize? PaperOf(long value)
+        {
+            switch (value)
+            {
+                case 0:
+                    return PaperSize.LETTER;
+                case 1:
+                    return PaperSize.LEGAL;
+                case 2:
+                    return PaperSize.A4;
+                case 3:
+                    return PaperSize.EXECUTIVE;
+                case 4:
+                    return PaperSize.TABLOID;
+                case 5:
+                    return PaperSize.A3;
+                case 6:
+                    return PaperSize.COM10;
+                case 7:
+                    return PaperSize.MONARCH;
+                case 9:
+                    return PaperSize.DL;
+                case 10:
+                    return PaperSize.JISB4;
+                case 11:
+                    return PaperSize.JISB5;
+                case 16:
+                    return PaperSize.A5;
+                case 17:
+                    return PaperSize.A6;
+                default:
+                    return null;
             }
         }
     }

@@ -19,6 +19,17 @@ namespace PixParser
             public int Num;
         }
 
+        /// <summary>
+        /// A cross-reference entry: type 1 is an object at Offset in the file, type 2 the Index-th
+        /// object of the object stream numbered Offset.
+        /// </summary>
+        private class XrefEntry
+        {
+            public int Type;
+            public long Offset;
+            public int Index;
+        }
+
         private class PdfStream
         {
             public Dictionary<string, object> Dict;
@@ -26,7 +37,7 @@ namespace PixParser
         }
 
         private readonly Stream file;
-        private readonly Dictionary<int, (int Type, long Offset, int Index)> xref = new Dictionary<int, (int, long, int)>();
+        private readonly Dictionary<int, XrefEntry> xref = new Dictionary<int, XrefEntry>();
         private readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         private readonly Dictionary<int, MemoryStream> objectStreams = new Dictionary<int, MemoryStream>();
         private Dictionary<string, object> trailer;
@@ -42,21 +53,25 @@ namespace PixParser
             pdf.ReadXref();
             Dictionary<string, object> root = pdf.Dict(pdf.trailer, "Root");
             Dictionary<string, object> pages = pdf.Dict(root, "Pages");
-            if (pdf.Get(pages, "Count") is long count)
+            object count = pdf.Get(pages, "Count");
+            if (count is long)
             {
-                facts.AddPages((int)count);
+                facts.AddPages((int)(long)count);
             }
             Dictionary<string, object> preferences = pdf.Dict(root, "ViewerPreferences");
-            if (pdf.Get(preferences, "NumCopies") is long copies)
+            object copies = pdf.Get(preferences, "NumCopies");
+            if (copies is long)
             {
-                facts.SetCopies(copies);
+                facts.SetCopies((long)copies);
             }
-            if (pdf.Get(preferences, "Duplex") is string duplex)
+            string duplex = pdf.Get(preferences, "Duplex") as string;
+            if (duplex != null)
             {
                 facts.DuplexOn = duplex != "/Simplex";
                 facts.Tumble = duplex == "/DuplexFlipShortEdge";
             }
-            if (pdf.Get(pdf.Dict(pdf.trailer, "Info"), "Title") is byte[] title && title.Length > 0)
+            byte[] title = pdf.Get(pdf.Dict(pdf.trailer, "Info"), "Title") as byte[];
+            if (title != null && title.Length > 0)
             {
                 facts.Title = TextString(title);
             }
@@ -66,7 +81,12 @@ namespace PixParser
             for (int depth = 0; node != null && depth < 32; depth++)
             {
                 box = pdf.Get(node, "MediaBox") as List<object> ?? box;
-                if ("/Page".Equals(pdf.Get(node, "Type")) || !(pdf.Get(node, "Kids") is List<object> kids) || kids.Count == 0)
+                if ("/Page".Equals(pdf.Get(node, "Type")))
+                {
+                    break;
+                }
+                List<object> kids = pdf.Get(node, "Kids") as List<object>;
+                if (kids == null || kids.Count == 0)
                 {
                     break;
                 }
@@ -102,7 +122,11 @@ namespace PixParser
 
         private static double Real(object o)
         {
-            return o is long l ? l : o is double d ? d : 0;
+            if (o is long)
+            {
+                return (long)o;
+            }
+            return o is double ? (double)o : 0;
         }
 
         private void ReadXref()
@@ -119,13 +143,16 @@ namespace PixParser
             file.Position = tail + at + 9;
             object offset = ReadObject(file);
             HashSet<long> seen = new HashSet<long>();
-            while (offset is long position && seen.Add(position))
+            while (offset is long && seen.Add((long)offset))
             {
-                Dictionary<string, object> section = ReadXrefSection(position);
-                trailer ??= section;
-                if (section.TryGetValue("XRefStm", out object stm) && stm is long stmOffset && seen.Add(stmOffset))
+                Dictionary<string, object> section = ReadXrefSection((long)offset);
+                if (trailer == null)
                 {
-                    ReadXrefSection(stmOffset);
+                    trailer = section;
+                }
+                if (section.TryGetValue("XRefStm", out object stm) && stm is long && seen.Add((long)stm))
+                {
+                    ReadXrefSection((long)stm);
                 }
                 section.TryGetValue("Prev", out offset);
             }
@@ -152,7 +179,7 @@ namespace PixParser
                     {
                         long entry = long.Parse((string)Token(file), CultureInfo.InvariantCulture);
                         Token(file);
-                        xref.TryAdd(start + k, ("n".Equals(Token(file)) ? 1 : 0, entry, 0));
+                        xref.TryAdd(start + k, new XrefEntry { Type = "n".Equals(Token(file)) ? 1 : 0, Offset = entry });
                     }
                 }
             }
@@ -170,7 +197,7 @@ namespace PixParser
                     long type = (long)w[0] == 0 ? 1 : Field(data, ref pos, (long)w[0]);
                     long f2 = Field(data, ref pos, (long)w[1]);
                     long f3 = Field(data, ref pos, (long)w[2]);
-                    xref.TryAdd((int)(first + n), ((int)type, f2, (int)f3));
+                    xref.TryAdd((int)(first + n), new XrefEntry { Type = (int)type, Offset = f2, Index = (int)f3 });
                 }
             }
             return xs.Dict;
@@ -199,9 +226,9 @@ namespace PixParser
 
         private object Resolve(object o)
         {
-            for (int k = 0; k < 8 && o is Ref r; k++)
+            for (int k = 0; k < 8 && o is Ref; k++)
             {
-                o = Load(r.Num);
+                o = Load(((Ref)o).Num);
             }
             return o;
         }
@@ -213,7 +240,8 @@ namespace PixParser
                 return o;
             }
             objects[num] = null;
-            if (xref.TryGetValue(num, out var entry))
+            XrefEntry entry;
+            if (xref.TryGetValue(num, out entry))
             {
                 if (entry.Type == 1)
                 {
@@ -259,7 +287,8 @@ namespace PixParser
             Token(s);
             Token(s);
             object o = ReadObject(s);
-            if (o is Dictionary<string, object> d && "stream".Equals(Token(s)))
+            Dictionary<string, object> d = o as Dictionary<string, object>;
+            if (d != null && "stream".Equals(Token(s)))
             {
                 int c = s.ReadByte();
                 if (c == '\r')
@@ -285,7 +314,8 @@ namespace PixParser
             file.Position = ps.Start;
             file.ReadExactly(data);
             object filter = Get(ps.Dict, "Filter");
-            if (filter is List<object> filters)
+            List<object> filters = filter as List<object>;
+            if (filters != null)
             {
                 filter = filters.Count == 1 ? filters[0] : filters;
             }
@@ -304,16 +334,19 @@ namespace PixParser
             }
             data = inflated.ToArray();
             object parms = Get(ps.Dict, "DecodeParms");
-            if (parms is List<object> list)
+            List<object> list = parms as List<object>;
+            if (list != null)
             {
                 parms = list.Count > 0 ? Resolve(list[0]) : null;
             }
             Dictionary<string, object> p = parms as Dictionary<string, object>;
-            if (!(Get(p, "Predictor") is long predictor) || predictor < 10)
+            object predictor = Get(p, "Predictor");
+            if (!(predictor is long) || (long)predictor < 10)
             {
                 return data;
             }
-            int columns = Get(p, "Columns") is long c ? (int)c : 1;
+            object c = Get(p, "Columns");
+            int columns = c is long ? (int)(long)c : 1;
             byte[] output = new byte[data.Length / (columns + 1) * columns];
             for (int row = 0; row < output.Length / columns; row++)
             {
@@ -339,16 +372,19 @@ namespace PixParser
         private static object ReadObject(Stream s)
         {
             object t = Token(s);
-            if (!(t is string k))
+            string k = t as string;
+            if (k == null)
             {
                 return t;
             }
             if (k == "<<")
             {
                 Dictionary<string, object> d = new Dictionary<string, object>();
-                while (Token(s) is string key && key != ">>")
+                string key = Token(s) as string;
+                while (key != null && key != ">>")
                 {
                     d[key.TrimStart('/')] = ReadObject(s);
+                    key = Token(s) as string;
                 }
                 return d;
             }
@@ -371,7 +407,9 @@ namespace PixParser
             {
                 // "n g R" is a reference
                 long pos = s.Position;
-                if (Token(s) is string g && long.TryParse(g, NumberStyles.None, CultureInfo.InvariantCulture, out _) && "R".Equals(Token(s)))
+                string g = Token(s) as string;
+                long generation;
+                if (g != null && long.TryParse(g, NumberStyles.None, CultureInfo.InvariantCulture, out generation) && "R".Equals(Token(s)))
                 {
                     return new Ref { Num = (int)n };
                 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using NetCoreServer;
 
@@ -45,7 +46,7 @@ namespace WebServerServiceUtils
         }
 
         /// <summary>Header i as (name, value).</summary>
-        public (string, string) Header(int i)
+        public Tuple<string, string> Header(int i)
         {
             return request.Header(i);
         }

@@ -62,7 +62,7 @@ namespace HalClient.Net.Parser
                         List<EmbeddedResourceObject> embedded = new List<EmbeddedResourceObject>();
                         foreach (JObject item in rel.Value)
                         {
-                            EmbeddedResourceObject emb = new EmbeddedResourceObject(rel.Key);
+                            EmbeddedResourceObject emb = new EmbeddedResourceObject();
                             fill(emb, item);
                             embedded.Add(emb);
                         }

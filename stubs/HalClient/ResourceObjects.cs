@@ -36,15 +36,6 @@ namespace HalClient.Net.Parser
 
     public sealed class EmbeddedResourceObject : ResourceObjectBase
     {
-        public EmbeddedResourceObject(string rel)
-        {
-            Rel = rel;
-        }
-
-        /// <summary>
-        /// The "_embedded" relation this resource was found under.
-        /// </summary>
-        public string Rel { get; }
     }
 
     public class LinkObject

@@ -1,5 +1,6 @@
 // Small replacement of the NetCoreServer library (HTTP/HTTPS server), written from its callers in
 // this repository (009 WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.AspNetCore.Http.Features;
@@ -14,7 +15,7 @@ namespace NetCoreServer
     /// </summary>
     public class HttpRequest
     {
-        private readonly List<(string, string)> headers = new List<(string, string)>();
+        private readonly List<Tuple<string, string>> headers = new List<Tuple<string, string>>();
 
         public string Method { get; }
 
@@ -41,7 +42,7 @@ namespace NetCoreServer
             {
                 foreach (string value in header.Value)
                 {
-                    headers.Add((header.Key, value));
+                    headers.Add(Tuple.Create(header.Key, value));
                 }
             }
 
@@ -57,7 +58,7 @@ namespace NetCoreServer
         }
 
         /// <summary>Header line i as (name, value).</summary>
-        public (string, string) Header(int i)
+        public Tuple<string, string> Header(int i)
         {
             return headers[i];
         }

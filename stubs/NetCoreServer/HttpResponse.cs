@@ -12,7 +12,7 @@ namespace NetCoreServer
     /// </summary>
     public class HttpResponse
     {
-        internal List<(string, string)> HeaderList { get; } = new List<(string, string)>();
+        internal List<Tuple<string, string>> HeaderList { get; } = new List<Tuple<string, string>>();
         internal byte[] Body { get; private set; } = Array.Empty<byte>();
 
         public int Status { get; private set; }
@@ -29,7 +29,7 @@ namespace NetCoreServer
 
         public void SetHeader(string key, string value)
         {
-            HeaderList.Add((key, value));
+            HeaderList.Add(Tuple.Create(key, value));
         }
 
         public void SetBody(string body)

@@ -1,5 +1,6 @@
 // Small replacement of the NetCoreServer library (HTTP/HTTPS server), written from its callers in
 // this repository (009 WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
+using System;
 using Microsoft.AspNetCore.Http;
 using AspNetHttpContext = Microsoft.AspNetCore.Http.HttpContext;
 
@@ -29,9 +30,9 @@ namespace NetCoreServer
             Microsoft.AspNetCore.Http.HttpResponse target = httpContext.Response;
 
             target.StatusCode = response.Status;
-            foreach ((string name, string value) in response.HeaderList)
+            foreach (Tuple<string, string> header in response.HeaderList)
             {
-                target.Headers.Append(name, value);
+                target.Headers.Append(header.Item1, header.Item2);
             }
             target.ContentLength = response.Body.Length;
             target.Body.Write(response.Body, 0, response.Body.Length);

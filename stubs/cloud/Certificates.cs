@@ -24,7 +24,8 @@ namespace CloudStandIn
             if (RootCertificate == null)
             {
                 JToken domains = Tenant.Configuration["hostingDomains"];
-                string domain = domains is JArray list && list.Count > 0 ? (string)list[0] : "torrario.example";
+                JArray list = domains as JArray;
+                string domain = list != null && list.Count > 0 ? (string)list[0] : "torrario.example";
                 using (RSA key = RSA.Create(2048))
                 {
                     CertificateRequest request = new CertificateRequest("CN=Torrario Root Certificate, O=" + domain, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

@@ -114,12 +114,14 @@ namespace CloudStandIn
         /// <summary>A JSON Patch (array of {op, path, value}) or a merge (object) applied to the data.</summary>
         private static bool patch(JObject data, JToken body)
         {
-            if (body is JObject merge)
+            JObject merge = body as JObject;
+            if (merge != null)
             {
                 data.Merge(merge, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace, MergeNullValueHandling = MergeNullValueHandling.Merge });
                 return true;
             }
-            if (!(body is JArray ops))
+            JArray ops = body as JArray;
+            if (ops == null)
             {
                 return false;
             }
@@ -129,11 +131,13 @@ namespace CloudStandIn
                 JToken parent = data;
                 for (int i = 0; i < path.Length - 1 && parent != null; i++)
                 {
-                    parent = parent is JArray array ? array.ElementAtOrDefault(Int32.Parse(path[i])) : parent[path[i]];
+                    parent = parent is JArray ? ((JArray)parent).ElementAtOrDefault(Int32.Parse(path[i])) : parent[path[i]];
                 }
                 string last = path[path.Length - 1];
                 string kind = (string)op["op"];
-                if (parent is JObject obj)
+                JObject obj = parent as JObject;
+                JArray list = parent as JArray;
+                if (obj != null)
                 {
                     if (kind == "remove")
                     {
@@ -144,7 +148,7 @@ namespace CloudStandIn
                         obj[last] = op["value"]?.DeepClone();
                     }
                 }
-                else if (parent is JArray list)
+                else if (list != null)
                 {
                     if (kind == "remove")
                     {
