@@ -121,6 +121,10 @@ namespace DriverProfile
             try
             {
                 BLOB = getMacConfiguration(UnixPrint.Cups.makeCupsID(prt.signId, queueResId)); 
+                if (BLOB == null)
+                {
+                    cc = DefaultValues.ErrorCodes.DRIVER_PROFILE_FAILED;
+                }
             }
             catch (Exception ex)
             {
@@ -1245,6 +1249,11 @@ namespace DriverProfile
                 if (doWait)
                 {
                     _awaitUI.WaitOne();
+                    if (!this.result)
+                    {
+                        cc = DefaultValues.ErrorCodes.DRIVER_PROFILE_FAILED;
+                        return result;
+                    }
                 }
 
                 string localregPath;
