@@ -57,6 +57,7 @@ namespace DeviceCommManager.Brother
         private const int ExitCodeExeTimedOutKilled = 1;
         private const int ExitCodeExeTimedOutKillTimedOut = 2;
         private const int ExitCodeUnknownCommand = 3;
+        private const int ExitCodeExeFailedToStart = 4;
         private const string MdtErrorsMarker = "errors:";
 
         private const string SettingCommandFolderName = "SettingCommand";
@@ -514,6 +515,7 @@ namespace DeviceCommManager.Brother
             {
                 var msg = "Failed to start command=" + commandName;
                 Log.Error(msg);
+                responseDto.exitCode = ExitCodeExeFailedToStart;
                 responseDto.Error(msg + ", exception=" + e.Message, eventName);  // Include exception message as part of lower level msg
             }
 
