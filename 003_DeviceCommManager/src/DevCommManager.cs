@@ -735,18 +735,30 @@ namespace DeviceCommManager
                                     httpClient.DownloadFile(bodyUri, localDownloadfile);
                                 }
                             }
-                            catch (HttpRequestException ex)
+                            catch (Exception ex)
                             {
                                 Log.Error("DevCommManager(FujiFilm): Could not get file: {0}, ex: {1}", args.content,
                                     ex.Message);
+                                try { File.Delete(localDownloadfile); } catch { }
                                 sendCommResponseFujiFilm(data, 1234, 1234, String.Format("DevCommManager(FujiFilm): Could not get file: {0}, ex: {1}", args.content, ex.Message));
                                 return;
                             }
                             
-                            extractPath = Path.Combine(SecureTempManager.GetTempPath(), Path.GetRandomFileName());
-                            Directory.CreateDirectory(extractPath);
+                            try
+                            {
+                                extractPath = Path.Combine(SecureTempManager.GetTempPath(), Path.GetRandomFileName());
+                                Directory.CreateDirectory(extractPath);
 
-                            ZipFile.ExtractToDirectory(localDownloadfile, extractPath);
+                                ZipFile.ExtractToDirectory(localDownloadfile, extractPath);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Error("DevCommManager(FujiFilm): Could not extract file: {0}, ex: {1}", localDownloadfile, ex.Message);
+                                try { File.Delete(localDownloadfile); } catch { }
+                                try { if (extractPath != null) Directory.Delete(extractPath, true); } catch { }
+                                sendCommResponseFujiFilm(data, -1, -1, ex.Message);
+                                return;
+                            }
 
 
                             File.Delete(localDownloadfile); //delete zip temp file
@@ -1210,6 +1222,8 @@ namespace DeviceCommManager
                     return;
                 }
 
+                requests.Remove(data);
+
                 proxyRsp rp = new proxyRsp();
                 rp.txId = data.txId;
                 rp.isBinaryResponse = evt.rsp.isBinaryResponse;
@@ -1295,6 +1309,8 @@ namespace DeviceCommManager
         {
             try
             {
+                requests.Remove(data);
+
                 // Build a Result with error
                 proxyRsp rp = new proxyRsp();
                 rp.txId = data.txId;
