@@ -105,6 +105,7 @@ namespace DeviceManagement
 
         private Torrario.Utilities.PixThreadPool devMgrThreadPool;
         private static List<SNMPvars> SNMPList = new List<SNMPvars>();
+        private static readonly object SNMPListLock = new object();
 
         public DeviceManager()
         {
@@ -191,7 +192,7 @@ namespace DeviceManagement
             // The list is swapped only when at least one profile was parsed. A parse failure, or a
             // payload with no usable profiles, keeps the previous profiles rather than emptying
             // the list.
-            lock(SNMPList)
+            lock(SNMPListLock)
             {
                 if(newList.Count() > 0)
                     SNMPList = newList;
@@ -255,7 +256,7 @@ namespace DeviceManagement
         {
             SNMPvars SNMPvar = null;
 
-            lock (SNMPList)
+            lock (SNMPListLock)
             {
                 // For DELETE, data is the resource link, reduced to its id the same way StoreSNMP
                 // reduces the self link. The ids must be built the same way or the lookup never
@@ -316,7 +317,7 @@ namespace DeviceManagement
 
         public static DeviceManagementParam getSNMP(string uid)
         {
-            lock (SNMPList)
+            lock (SNMPListLock)
             {
                 if (uid != null)
                 {
@@ -334,7 +335,7 @@ namespace DeviceManagement
 
         public static void deleteSNMP(string uid)
         {
-            lock (SNMPList)
+            lock (SNMPListLock)
             {
                 var s = SNMPList.Find(s => s.uid == uid);
                 if (s != null)
@@ -889,7 +890,7 @@ namespace DeviceManagement
                 }
                 else if (param.version == VersionCode.V2)
                 {
-                    Messenger.BulkWalk(param.version, endPoint, new OctetString(param.community), new OctetString(param.contextName), startOid, walkVariables, timeout, retry, mode, null, null);
+                    Messenger.BulkWalk(param.version, endPoint, new OctetString(param.community), new OctetString(param.contextName), startOid, walkVariables, timeout, 1, mode, null, null);
                 }
                 else
                 {
@@ -905,7 +906,7 @@ namespace DeviceManagement
 
                     ReportMessage report = Messenger.GetNextDiscovery(SnmpType.GetBulkRequestPdu).GetResponse(timeout, endPoint);
 
-                    Messenger.BulkWalk(param.version, endPoint, new OctetString(param.user), new OctetString(param.contextName), startOid, walkVariables, timeout, retry, mode, priv, report);
+                    Messenger.BulkWalk(param.version, endPoint, new OctetString(param.user), new OctetString(param.contextName), startOid, walkVariables, timeout, 1, mode, priv, report);
                 }
 
                 // Variables are converted only after the walk finishes. An SnmpException during
