@@ -111,7 +111,7 @@ public static class ExternalJobMonitorManager
                     {
                         foreach (Type type in pluginAssembly.GetTypes())
                         {
-                            if (typeof(IExternalJobMonitor).IsAssignableFrom(type))
+                            if (typeof(IExternalJobMonitor).IsAssignableFrom(type) && !type.IsAbstract)
                             {
                                 Log.Debug("ExternalJobMonitorManager: Creating instance of class '{0}'", type.FullName ?? "Unknown");
                                 IExternalJobMonitor? instance = Activator.CreateInstance(type) as IExternalJobMonitor;
