@@ -162,6 +162,8 @@ public static class SecureTempManager
         {
             // ドライバキャッシュは除く
             if (isRootDir && dir.Name == "Torrario-drivercache") { continue; }
+            // リンクやジャンクションはリンク自体のみ削除し、リンク先には入らない
+            if ((dir.Attributes & FileAttributes.ReparsePoint) != 0) { dir.Delete(); continue; }
             RecursiveDelete(dir, false);
         }
 
