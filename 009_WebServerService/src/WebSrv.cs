@@ -1613,6 +1613,7 @@ namespace WebServerService
             catch (Exception e)
             {
                 SimpleLog.Log.Error("WebService: CopyStreamAndParse, Failed to copy print job, ex: {0}\n{1}", e.Message, e);
+                copied = 0;
             }
             return copied;
         }
