@@ -246,11 +246,11 @@ namespace WinPlatformSupport
 
 				foreach(var ele in bonjourCache)
 				{
-					// Only the short service name is removed here. A host that also holds the
-					// unescaped full name therefore keeps that entry and its addresses.
+					// The short service name and the unescaped full names that begin with it are
+					// removed here, so a host left with no names is dropped with its addresses.
 					if(ele.Value.names.Contains(args.Service.Name))
 					{
-						ele.Value.names.Remove(args.Service.Name);
+						ele.Value.names.RemoveAll(n => n.Equals(args.Service.Name) || n.StartsWith(args.Service.Name + ".", StringComparison.Ordinal));
 						if(ele.Value.names.Count>0)
 						{
 							newCache.Add(ele.Key, ele.Value);
