@@ -482,7 +482,7 @@ namespace ZalnoNix
                     Log.Debug("Probe: setServerPrinters, uploading {0} printers", count);
                     // Upload in batches of 10. count falls by one per printer taken, so 23
                     // printers are sent as 10, 10 and 3. On the first failure the method returns
-                    // false, and printers already removed from res.prts are not put back.
+                    // false, and the printers of the failed batch are put back into res.prts.
                     do
                     {
                         for (int i = 0; i < 10 && count > 0; i++, count--)
@@ -497,6 +497,7 @@ namespace ZalnoNix
                         if(r.StatusCode != System.Net.HttpStatusCode.OK)
                         {
                             Log.Error("Probe: setServerPrinters, Status: {0}, count: {1}", r.StatusCode, count);
+                            res.prts.InsertRange(0, f);
                             return false;
                         }
                         f.Clear();
@@ -506,6 +507,7 @@ namespace ZalnoNix
                 catch (Exception e)
                 {
                     Log.Error("Probe: setServerPrinters, Exception {0}, count: {1}", e.Message, count);
+                    res.prts.InsertRange(0, f);
                     return false;
                 }
             }
@@ -827,7 +829,12 @@ namespace ZalnoNix
             }
 
             // Now make printer list. 
-            foreach (snmpReply r1 in res1)
+            List<snmpReply> replies;
+            lock (res1)
+            {
+                replies = new List<snmpReply>(res1);
+            }
+            foreach (snmpReply r1 in replies)
             {
                 snmpPrt p = new snmpPrt();
 
@@ -1116,10 +1123,10 @@ namespace ZalnoNix
                 }
 
                 prt.model = p.model;
-                // p.name is assumed to be non-null here. If it is empty, the model is used
+                // A missing p.name counts as empty. If it is empty, the model is used
                 // instead, and if that is also empty, a name is built from the IP and, when known,
                 // the vendor.
-                prt.printerName = p.name.Trim();
+                prt.printerName = p.name != null ? p.name.Trim() : string.Empty;
                 if (string.IsNullOrEmpty(prt.printerName))
                 {
                     prt.printerName = p.model.Trim();
