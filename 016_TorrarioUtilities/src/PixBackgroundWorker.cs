@@ -245,11 +245,11 @@ namespace Torrario.Utilities
             OnOperationCompleted(completionArgs);
 
             // Clean up
-            if (autoDispose == true)
+            if (autoDispose == true && !isRunning)
             {
-                // With autoDispose set, the worker clears all its event handlers after the first
-                // run, so a later RunWorkerAsync still runs but no DoWork, progress or completion
-                // handler is attached.
+                // With autoDispose set, the worker clears all its event handlers after a run whose
+                // completion handler did not start another, so a later RunWorkerAsync still runs
+                // but no DoWork, progress or completion handler is attached.
                 Dispose();
             }
         }
@@ -339,6 +339,7 @@ namespace Torrario.Utilities
         private Queue<Tuple<WaitCallback, object>> workItems = new Queue<Tuple<WaitCallback, object>>();
         private bool shutdownRequest = false;
         private AutoResetEvent workItemAdded = new AutoResetEvent(false);
+        private ManualResetEvent shutdownSignal = new ManualResetEvent(false);
 
         // Used to check dispose state
         private bool disposedValue;
@@ -444,12 +445,13 @@ namespace Torrario.Utilities
         {
             // Signal worker threads to stop
             shutdownRequest = true;
+            shutdownSignal.Set();
 
             // Remove unmanaged resources
             if (workItemAdded != null)
             {
-                // Disposing the event wakes no thread cleanly; blocked workers see an exception
-                // from WaitOne, which the outer catch absorbs, and the thread exits.
+                // Blocked workers are woken by the shutdown signal set above; a worker that reaches
+                // the wait after this point sees an exception, which the outer catch absorbs.
                 workItemAdded.Dispose();
                 workItemAdded = null;
             }
@@ -472,9 +474,8 @@ namespace Torrario.Utilities
 
                 Thread.CurrentThread.Name = $"{Name}-{threadIndex}";
 
-                // The flag is only read at the top of each pass, so a thread blocked in WaitOne
-                // does not see a shutdown until the event is signalled or disposed; disposing the
-                // event makes WaitOne throw, and the outer catch then ends the thread.
+                // The flag is only read at the top of each pass, so a thread blocked in the wait
+                // does not see a shutdown until the shutdown signal wakes it; the loop then ends.
                 while (!shutdownRequest)
                 {
                     Tuple<WaitCallback, object> workItem = null;
@@ -490,7 +491,7 @@ namespace Torrario.Utilities
                     if (workItemCount <= 0)
                     {
                         // No items in the queue - wait for a new item to be signaled
-                        workItemAdded.WaitOne();
+                        WaitHandle.WaitAny(new WaitHandle[] { workItemAdded, shutdownSignal });
                     }
                     
                     // Synchronize access while reading the next item to process
