@@ -795,6 +795,11 @@ public class IPPReqParser {
 
          foreach (IPPAttribute s in reqA.subAttr) {
             string aName = (string) s.DecodeValue (s.Type, s.Value);
+            if (aName.Equals ("all")) {
+               foreach (IPPAttribute attr in prtAttr)
+                  prtGroup.Attributes.Add (attr);
+               continue;
+            }
             IPPAttribute? prtA = prtAttr.Find (a => a.Name.Equals (aName));
 
             if (prtA!=null)
