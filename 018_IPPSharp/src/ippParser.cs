@@ -135,6 +135,7 @@ namespace IPPSharp
             }
             catch (Exception e)
             {
+                attr = null;
                 Log.Error("IPPParser, exception; {0}", e.Message);
             }
             return attr;
@@ -195,7 +196,7 @@ namespace IPPSharp
 
             // The parse result is ignored; an unknown type name leaves the default enum value and
             // ends in the default branch or whichever case that value matches.
-            Enum.TryParse(det.aType, out attr.Type);
+            Enum.TryParse(det.aType, true, out attr.Type);
 
             try //to parse value and encode to byte[]
             {
@@ -214,12 +215,12 @@ namespace IPPSharp
                             string lang = txt.Substring(0, txt.IndexOf(":"));
                             string str = txt.Substring(txt.IndexOf(":") + 1);
                             // Each part is prefixed with a two-byte big-endian length. The length
-                            // counts characters, so it matches the byte count only for ASCII text.
-                            byte[]? a = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)lang.Length));
+                            // counts the UTF-8 bytes of the part.
+                            byte[]? a = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)System.Text.Encoding.UTF8.GetByteCount(lang)));
                             _m.Write(a, 0, a.Length);
                             a = System.Text.Encoding.UTF8.GetBytes(lang);
                             _m.Write(a, 0, a.Length);
-                            a = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)str.Length));
+                            a = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)System.Text.Encoding.UTF8.GetByteCount(str)));
                             _m.Write(a, 0, a.Length);
                             a = System.Text.Encoding.UTF8.GetBytes(str);
                             _m.Write(a, 0, a.Length);
