@@ -437,7 +437,7 @@ namespace UploadDrivers
         /// <summary>
         /// Builds a fresh temp tree and fingerprint for every CUPS queue that is not a Torrario
         /// queue. Queues repeating an os, driverpath and version already listed, or whose hash is
-        /// empty, are skipped, and their temp directories are not deleted here.
+        /// empty, are skipped, and their temp directories are deleted here.
         /// </summary>
         private static uploadDrivers getDrivers()
         {
@@ -455,9 +455,9 @@ namespace UploadDrivers
                         Directory.Delete(tmpDir, true);
                         continue;
                     }
-                    // Assumes os, driverpath and version are non-null on every stored key. version
-                    // stays null when the PPD has no *FileVersion.
-                    if (!driversToUpload.driverkeys.Exists(new Predicate<driverKey>(d => (d.os.Equals(info.os) && d.driverpath.Equals(info.driverpath) && d.version.Equals(info.version)))))
+                    // Assumes os and driverpath are non-null on every stored key. version stays
+                    // null when the PPD has no *FileVersion.
+                    if (!driversToUpload.driverkeys.Exists(new Predicate<driverKey>(d => (d.os.Equals(info.os) && d.driverpath.Equals(info.driverpath) && string.Equals(d.version, info.version)))))
                     {
                         info.sha256Hash = getHashMac(tmpDir);
                         if (!string.IsNullOrEmpty(info.sha256Hash))
@@ -466,6 +466,7 @@ namespace UploadDrivers
                             Log.Info($"UploadDriverNew: PQ: {printer.name}, Check for {info.driverpath}, {info.version}, {info.sha256Hash}");
                         }
                     }
+                    if (!driversToUpload.driverkeys.Contains(info)) DeleteDriverTemp(tmpDir);
                 } catch (Exception e) {
                     // One failing printer is logged and the rest are still checked.
                     Log.Error("UploadDriversMac: Exception, {0}", e);
@@ -489,6 +490,7 @@ namespace UploadDrivers
                     Log.Error(String.Format("UploadDriverMac: Upload drivers found, response, cc: {0}",r.StatusCode));
                 }
             }
+            foreach (driverKey d in driversToUpload.driverkeys) DeleteDriverTemp(d.tmpDir);
             if (r != null) {
                 return r.StatusCode;
             }
@@ -507,8 +509,9 @@ namespace UploadDrivers
             Log.Info($"UploadDriverMac: sendDriver {dk.driverpath}, {dk.version}, {dk.sha256Hash}");
 
             driverKey info;
-            info = driversToUpload.driverkeys.Find(new Predicate<driverKey>(d => d.driverpath.Contains(dk.driverpath) && d.version.Equals(dk.version) && d.os.Equals(dk.os)));
+            info = driversToUpload.driverkeys.Find(new Predicate<driverKey>(d => d.driverpath.Contains(dk.driverpath) && string.Equals(d.version, dk.version) && d.os.Equals(dk.os)));
             if (info == null) {
+                foreach (driverKey d in driversToUpload.driverkeys) DeleteDriverTemp(d.tmpDir);
                 return DefaultValues.ErrorCodes.NO_DRIVER_FOUND;
             }
 
@@ -518,6 +521,7 @@ namespace UploadDrivers
             } else {
                 Log.Info("UploadDriversMac: Done");
             }
+            foreach (driverKey d in driversToUpload.driverkeys) DeleteDriverTemp(d.tmpDir);
             return r;
         }
 
@@ -613,15 +617,15 @@ namespace UploadDrivers
                     r = ServerComm.srvUploadFileAWSorGoogle(url, headers, f, f.Length, "PUT");
                     HttpStatusCode cc = r.StatusCode;
                     
-                    // Only a missing JSON body together with a status outside 200, 201, 202 and
-                    // 204 is reported to the server. done is still set to true, so the finish call
-                    // below still happens.
-                    if ((r.JSON == null) && (cc != HttpStatusCode.OK) && (cc != HttpStatusCode.NoContent) && (cc != HttpStatusCode.Accepted) && (cc != HttpStatusCode.Created)) {
+                    // A status outside 200, 201, 202 and 204 is reported to the server and done
+                    // stays false, so the finish call is skipped.
+                    if ((cc != HttpStatusCode.OK) && (cc != HttpStatusCode.NoContent) && (cc != HttpStatusCode.Accepted) && (cc != HttpStatusCode.Created)) {
                         Log.Error("uploadDriversMac: Upload of driver failed. cc: {0}", cc);
                         var er = new ServerComm.ErrorContent("UploadDriver Service", r.StatusCode, ErrorCodes.UPLOAD_DRIVER_FAILED, String.Format("Not able to upload driver: {0}", inf.driverpath));
                         er.send();
+                    } else {
+                        done = true;
                     }
-                    done = true;
                 }
             } catch (System.Exception e) {
                 Log.Error("uploadDriversMac: Upload of driver failed. ex: {0}",e.Message);
@@ -650,7 +654,9 @@ namespace UploadDrivers
             }
 
             Log.Info($"UploadDriverMacNew: Uploading driver, Zip: {shaResult.name}");
-            if (!uploadDriverZip(inf, shaResult, url, headers)) {
+            bool zipSent = uploadDriverZip(inf, shaResult, url, headers);
+            try { File.Delete(shaResult.name); } catch (Exception exc) { Log.Error("UploadDriversMac: Failed to delete zip {0}: {1}", shaResult.name, exc.Message); }
+            if (!zipSent) {
                 return false;
             }
 
