@@ -246,7 +246,10 @@ namespace UploadDrivers
                         new ErrorContent("UploadDriver Service", uploadresult.StatusCode, ErrorCodes.DriverUploadFailed,
                             String.Format("Not able to upload driver: {0}", inf.driverpath)).send();
                     }
-                    retval = true;
+                    else
+                    {
+                        retval = true;
+                    }
                 }
             }
             catch (System.Exception ex)
