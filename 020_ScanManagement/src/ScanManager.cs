@@ -102,11 +102,16 @@ namespace ScanManagement
             {
                 try
                 {
-                    // A null event or an event without job data is skipped. Timeout events are
-                    // built without job data.
+                    // A null event is skipped, a Timeout event runs the job scan, and any other
+                    // event without job data is skipped. Timeout events are built without job data.
                     ScanEvent e = EvtQ.DeqEvent();
                     if (e is null)
                         continue;
+                    if (e.ID == ScanEvent.ScanEventID.Timeout)
+                    {
+                        SMTestScanItems();
+                        continue;
+                    }
                     if (e.sd is null)
                     {
                         Log.Info("ScanManager[{0}]: Event {1}, SD missing", EvtQ.EventCount(), e.ID);
