@@ -293,13 +293,19 @@ namespace PixStreamCrypt
                         (_cryptoStream as CryptoStream).FlushFinalBlock();
                     }
                 }
-                catch { }
-
-                if (_isCryptoStreamOwned)
+                catch (Exception e)
                 {
-                    _cryptoStream.Dispose();
+                    Log.Error("Dispose: Error: " + e.Message);
+                    throw;
                 }
-                _cryptoStream = null;
+                finally
+                {
+                    if (_isCryptoStreamOwned)
+                    {
+                        _cryptoStream.Dispose();
+                    }
+                    _cryptoStream = null;
+                }
             }
         }
 
