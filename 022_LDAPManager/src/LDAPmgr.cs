@@ -130,6 +130,10 @@ namespace LDAPManager {
                 Log.Info("LDAPManager: Connecting to: {0}:{1}, secure: {2}",server,port,ldaps);
                 lc.SecureSocketLayer = ldaps ? true : false; 
                 lc.Connect(server, port);
+                if ( string.IsNullOrEmpty(password) ) {
+                    result["$error_user$"] = "Password is required";
+                    return result;
+                }
                 lc.Bind(userName, password);
 
                 // The empty base DN with base scope reads the RootDSE.
