@@ -1017,6 +1017,8 @@ namespace Spooler
 
                   connected = true;
                 }
+                else
+                  isError = true;
                 break;
               case printProtocol.IPP:
               case printProtocol.IPPEncrypted:
@@ -1347,6 +1349,8 @@ namespace Spooler
           case printProtocol.Unknown:
           case printProtocol.WSD:
           default:
+          job.State = spoolJobState.PrinterError;
+          evt = new SpoolerEvent(SpoolerEvent.SpoolerEventID.printJobDone, job);
           break;
         }
       }
