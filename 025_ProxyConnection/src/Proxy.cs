@@ -775,11 +775,12 @@ namespace ProxyConnection
                     return;
                 }
 
-                // A repeated ID returns before the response is changed to ACK, so a resent message
-                // is not dispatched twice.
+                // A repeated ID is acknowledged again and returns before dispatch, so a resent
+                // message is not dispatched twice.
                 if (proxyEvents.Exists( p => p.eventID.Equals(eventId) ))
                 {
                     Log.Debug("Proxy: proxyData, Event already seen, ID {0}, count: {1}", eventId, proxyEvents.Count());
+                    response = "ACK|";
                     return;
                 }
                 proxyEventState pes = new proxyEventState(eventId);
