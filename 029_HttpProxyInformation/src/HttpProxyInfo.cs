@@ -95,6 +95,11 @@ namespace HttpProxyInformation
                 SimpleLog.Log.Debug("HttpProxyInfoUtils: Failed to serialize, encrypt and store the proxy config. Exception:", e);
                 DefaultValues.setEncryptedHttpProxyConfig(string.Empty);
             }
+
+            lock (useProxyInfo)
+            {
+                HttpProxyInfoUtils.proxyInfo = null;
+            }
         }
 
 
@@ -113,7 +118,7 @@ namespace HttpProxyInformation
                     else
                     {
                         var jsonProxyInfo = PixSimpleCrypt.SimpleCrypt.SimpleDecryptWithPassword(encryptedConfig, DefaultValues.TenantID);
-                        proxyInfo = JsonConvert.DeserializeObject<HttpProxyInfo>(jsonProxyInfo);
+                        proxyInfo = JsonConvert.DeserializeObject<HttpProxyInfo>(jsonProxyInfo) ?? new HttpProxyInfo();
                     }
                 }
                 catch (Exception e)
