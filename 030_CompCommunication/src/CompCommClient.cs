@@ -218,9 +218,9 @@ namespace CompCommunication
             }
 
             byte[] data = Encoding.UTF8.GetBytes(DefaultValues.CurrentSessName);
-            SendInternalMessage((int)CompCommHeader.CompCommCommand.UserName, data);
+            if (!SendInternalMessage((int)CompCommHeader.CompCommCommand.UserName, data)) return false;
             data = Encoding.UTF8.GetBytes(sessionData);
-            SendInternalMessage((int)CompCommHeader.CompCommCommand.UserSession, data);
+            if (!SendInternalMessage((int)CompCommHeader.CompCommCommand.UserSession, data)) return false;
 
             string sid = string.Empty;
             if (OperatingSystem.IsWindows())
@@ -235,7 +235,7 @@ namespace CompCommunication
                 }
             }
             data = Encoding.UTF8.GetBytes(sid);
-            SendInternalMessage((int)CompCommHeader.CompCommCommand.UserSID, data);
+            if (!SendInternalMessage((int)CompCommHeader.CompCommCommand.UserSID, data)) return false;
 
             serverName = server;
             serverPort = port;
