@@ -64,6 +64,7 @@ namespace CompCommunication
         private TcpListener tcpListener;
         List<Client> clients;
         public static bool running {get; set;}
+        private volatile bool instanceRunning;
 
         public CompCommServer()
         {
@@ -91,6 +92,7 @@ namespace CompCommunication
             Log.Info("Starting Component Server [{0}]", port);
             listenPort = port;
             running = true;
+            instanceRunning = true;
             CertManagement.CertManager.CertEventH += CertEvent;
             cert = CertManager.GetServerCertificate();
             if (cert == null)
@@ -120,6 +122,7 @@ namespace CompCommunication
         {
             Log.Info("Stopping CompCommServer[{0}]", listenPort);
             running = false;
+            instanceRunning = false;
             try
             {
                 if (tcpListener != null)
@@ -309,7 +312,7 @@ namespace CompCommunication
 
                 tcpListener.Start();
 
-                while (running)
+                while (instanceRunning)
                 {
                     TcpClient tcpClient = null;
                     SslStream stream = null;
@@ -320,7 +323,7 @@ namespace CompCommunication
                         try
                         {
                             tcpClient = tcpListener.AcceptTcpClient();
-                            if (!running)
+                            if (!instanceRunning)
                             {
                                 Log.Debug("CompCommServer[{0}]: Detected stop request", port);
                                 tcpClient.Close();
@@ -339,7 +342,7 @@ namespace CompCommunication
                             {
                                 Log.Error("Inner exception: {0}", se.InnerException.Message);
                             }
-                            if (!running)
+                            if (!instanceRunning)
                             {
                                 Log.Debug("CompCommServer[{0}]: Detected stop request", port);
                             }
@@ -659,15 +662,22 @@ namespace CompCommunication
                     {
                         if ((clientHandle == ALLClients) || (clientHandle == client.handle))
                         {
-                            client.stream.Write(BitConverter.GetBytes(size), 0, 4);
-                            client.stream.Write(BitConverter.GetBytes((int)CompCommHeader.CompCommCommand.UserData), 0, 4);
-                            client.stream.Write(BitConverter.GetBytes(cmd), 0, 4);
-                            if (data != null)
+                            try
                             {
-                                client.stream.Write(data, 0, data.Length);
+                                client.stream.Write(BitConverter.GetBytes(size), 0, 4);
+                                client.stream.Write(BitConverter.GetBytes((int)CompCommHeader.CompCommCommand.UserData), 0, 4);
+                                client.stream.Write(BitConverter.GetBytes(cmd), 0, 4);
+                                if (data != null)
+                                {
+                                    client.stream.Write(data, 0, data.Length);
+                                }
+                                client.stream.Flush();
+                                result = true;
                             }
-                            client.stream.Flush();
-                            result = true;
+                            catch (Exception e)
+                            {
+                                Log.Debug("CompCommServer[{0}:{1}]: Send Expection: {2}", listenPort, client.handle, e.Message);
+                            }
                             if(clientHandle == client.handle)
                             {
                                 break;
