@@ -829,6 +829,7 @@ namespace UpgradeManager {
                             Log.Error("STDOUT: " + proc.StandardOutput.ReadToEnd());
                             Log.Error("STDERR: " + proc.StandardError.ReadToEnd());
                             Log.Error("Failed to upgrade service and UI!");
+                            running = false;
                             return;
                         }
 
@@ -862,6 +863,7 @@ namespace UpgradeManager {
                     if (proc.ExitCode != 0)
                     {
                         Log.Error("Failed to upgrade service and UI!");
+                        running = false;
                         return;
                     }
 
@@ -896,6 +898,7 @@ namespace UpgradeManager {
                         if (proc.ExitCode != 0)
                         {
                             Log.Error("UpgradeManager: Failed to upgrade service and UI!");
+                            running = false;
                             return;
                         }
                     }
