@@ -290,22 +290,21 @@ namespace WSConfigurationInfo
                     // If SET we want to create it, if not exist GET we do not want to create it
                     //
                     rk = getWsRegistry(!get);
-                    // With no key, the cache stays null, and the getter's .Value then throws
-                    // InvalidOperationException.
+                    // With no key, the setting is treated as not enabled.
                     if (rk == null)
                     {
-                        _wsCertRenewal = null;
+                        _wsCertRenewal = false;
                     }
                     else
                     {
                         if (get)
                         {
-                            // Unboxing to int throws if the value is missing (null) or not a
-                            // DWORD. No catch is present here, so the exception reaches the
-                            // WSCertRenewal getter.
-                            int isSet = (int)rk.GetValue("WSCertRenewal");
+                            // A missing value means false. Unboxing to int throws if the value
+                            // is not a DWORD. No catch is present here, so the exception reaches
+                            // the WSCertRenewal getter.
+                            var isSet = rk.GetValue("WSCertRenewal");
 
-                            _wsCertRenewal = isSet == 1;
+                            _wsCertRenewal = isSet != null && (int)isSet == 1;
                         }
                         else
                         {
@@ -832,8 +831,9 @@ namespace WSConfigurationInfo
                 var filePath = Path.Combine(DefaultValues.ConfPath, "Networks.json");
                 if (File.Exists(filePath))
                 {
-                    // Uses the networks already in memory without loading from the file first. If
-                    // none have been loaded yet, the file is rewritten as an empty object.
+                    // Loads the networks from the file if none are in memory yet, then rewrites
+                    // them with the new DC.
+                    getSetWSNetwork(true);
                     foreach (var network in WSNetworks)
                     {
                         //
