@@ -71,10 +71,10 @@ namespace PrinterInstaller
                         PrinterDetails pQ = new PrinterDetails(queues[0], false);
                         
                         bool isShare = false;
-                        // A queue without the network attribute is treated as a share, so
+                        // A queue with the network attribute is treated as a share, so
                         // doConversion deletes it with the share form of the command and skips the
                         // profile restore.
-                        if ((wQ.attr & PrinterDetails.Attributes.network) == 0)
+                        if ((wQ.attr & PrinterDetails.Attributes.network) != 0)
                         {
                             Log.Debug("Migrate: Printer is a share !!!");
                             isShare = true;
