@@ -129,8 +129,8 @@ namespace WinPlatformSupport
                 {
                     // Only local device ports count here: anything containing "USB0" or "DOT4_0",
                     // or a serial port like "COM3:" (starts with COM and ends with a colon).
-                    if (printer.portName.Contains("USB0") || printer.portName.Contains("DOT4_0") ||
-                        (printer.portName.StartsWith("COM") && printer.portName.EndsWith(":")))
+                    if (printer.portName != null && (printer.portName.Contains("USB0") || printer.portName.Contains("DOT4_0") ||
+                        (printer.portName.StartsWith("COM") && printer.portName.EndsWith(":"))))
                     {
                         // "USB0" "DOT4_0" "COM3:"
                         string fakeHostPort = string.Format(@"\\localhost\{0}", printer.name);
@@ -310,7 +310,7 @@ namespace WinPlatformSupport
         {
             NetworkUtils.NetworkAddress network = null;
 
-            if (print.portName.StartsWith("http://") || print.portName.StartsWith("https://"))
+            if (print.portName != null && (print.portName.StartsWith("http://") || print.portName.StartsWith("https://")))
             {
                 // We get here if the port name starts with http(s)://
                 // This means that it's a local IPP printer, our own pjlm printers for instance. 
@@ -1489,6 +1489,7 @@ namespace WinPlatformSupport
             catch (Exception ex)
             {
                 SimpleLog.Log.Error("Install Printer, make IPP port failed, ex: {0}", ex.Message);
+                return false;
             }
             finally
             {
@@ -1500,8 +1501,7 @@ namespace WinPlatformSupport
 
             }
 
-            // Returns true even after a logged exception. Only a key that cannot be opened or
-            // created gives false.
+            // A logged exception, or a key that cannot be opened or created, gives false.
             return true;
         }
 
@@ -1542,6 +1542,7 @@ namespace WinPlatformSupport
             catch (Exception ex)
             {
                 SimpleLog.Log.Error("doConvertPort: Ex: {0}", ex.Message);
+                return false;
             }
             finally
             {
@@ -1549,7 +1550,7 @@ namespace WinPlatformSupport
                     txPrinter.Close();
             }
 
-            // Returns true even after a logged exception.
+            // Returns true only when every value was written.
             return true;
         }
 
