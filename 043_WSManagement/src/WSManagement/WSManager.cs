@@ -1640,8 +1640,10 @@ namespace WSManagement
                         if (rsp1.StatusCode == System.Net.HttpStatusCode.OK)
                         {
                             handleWSResponse(rsp1, JSON, type);
+                            break;
                         }
                     }
+                    EvtQ.EnqEvent(new WSEvent(WSEvent.WSEventID.UpdateWSNotOK));
                     break;
                 case System.Net.HttpStatusCode.ServiceUnavailable:          // Backoff
                     SimpleLog.Log.Debug("WSManager: Service unavailable, backoff = {0}", rsp.backoffMs);
@@ -1836,6 +1838,12 @@ namespace WSManagement
                     // Check returned WS - is it alright?
                     {
                         WSData data = WSData.getWSProperties(rsp.JSON);
+                        if (data == null)
+                        {
+                            SimpleLog.Log.Error("WSManager: testWS, Error parsing WS resource from Server: {0}", rsp.JSON);
+                            EvtQ.EnqEvent(new WSEvent(WSEvent.WSEventID.TestNotOK));
+                            break;
+                        }
                         if (jm != null)
                         {
                             jm.setLocalPrintJobs(data.printJobIds);
