@@ -322,7 +322,14 @@ namespace NetworkUtils
                     if (OperatingSystem.IsWindows())
                     {
                         // On Windows use regular DNS
-                        ips = Dns.GetHostAddresses(hostName);
+                        try
+                        {
+                            ips = Dns.GetHostAddresses(hostName);
+                        }
+                        catch (SocketException)
+                        {
+                            ips = new IPAddress[0];
+                        }
                         if (ips == null || ips.Count() == 0)
                         {
                             // Retries once with ".local" toggled. Replace removes every ".local",
