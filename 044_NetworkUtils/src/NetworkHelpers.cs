@@ -33,11 +33,14 @@ namespace NetworkUtils
                 // Get local IPs
                 IPAddress[] localAddresses = Dns.GetHostAddresses(Dns.GetHostName());
 
+                // A mapped IPv4 address is compared in its plain IPv4 form
+                if (hostIP.IsIPv4MappedToIPv6)
+                    hostIP = hostIP.MapToIPv4();
+
                 // Compare with the localhosts and return if matching
                 foreach (IPAddress address in localAddresses)
                 {
-                    // Exact equality, so a mapped IPv4 address will not match a local plain IPv4
-                    // address here.
+                    // Exact equality against the local addresses.
                     if (hostIP.Equals(address))
                     {
                         return true;
@@ -117,11 +120,11 @@ namespace NetworkUtils
                         p.StartInfo.RedirectStandardOutput = true;
                         p.Start();
 
-                        // Waits before reading; output large enough to fill the pipe can stall
-                        // lsof at this point.
+                        // Reads all output before waiting, so a full pipe cannot stall lsof.
+                        string output = p.StandardOutput.ReadToEnd();
                         p.WaitForExit();
                         
-                        string[] clist = p.StandardOutput.ReadToEnd().Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] clist = output.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                         bool first = true;
                         foreach (var entry in clist)
                         {
