@@ -502,7 +502,6 @@ namespace PixRegistryAccess
                     throw new System.Security.SecurityException("No access to the given key", ex);
                 }
                 catch (NotImplementedException) { throw; }
-                catch { }
             }
             else
             {
@@ -675,7 +674,8 @@ namespace PixRegistryAccess
                 }
                 else
                 {
-                    return new RegistryKey(this.WrappedRegKey.OpenSubKey(subkey));
+                    Microsoft.Win32.RegistryKey? WrappedSubKeyNullable = this.WrappedRegKey.OpenSubKey(subkey);
+                    return WrappedSubKeyNullable == null ? null : new RegistryKey(WrappedSubKeyNullable);
                 }
             }
             else if (OperatingSystem.IsMacOS())
@@ -690,7 +690,7 @@ namespace PixRegistryAccess
                     }
                     else
                     {
-                        throw new KeyNotFoundException();
+                        return null;
                     }
                 }
             }
@@ -718,7 +718,8 @@ namespace PixRegistryAccess
                 }
                 else
                 {
-                    return new RegistryKey(this.WrappedRegKey.OpenSubKey(subkey, writable));
+                    Microsoft.Win32.RegistryKey? WrappedSubKeyNullable = this.WrappedRegKey.OpenSubKey(subkey, writable);
+                    return WrappedSubKeyNullable == null ? null : new RegistryKey(WrappedSubKeyNullable);
                 }
             }
             else if (OperatingSystem.IsMacOS())
@@ -733,7 +734,7 @@ namespace PixRegistryAccess
                     }
                     else
                     {
-                        throw new KeyNotFoundException();
+                        return null;
                     }
                 }
             }
