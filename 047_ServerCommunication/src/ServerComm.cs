@@ -925,7 +925,12 @@ namespace ServerCommunication
 
                     byte[] buffer = new byte[bytesToCopy];
                     int readCount = 0;
-                    if ((readCount = streamToUpload.Read(buffer, 0, (int)bytesToCopy)) != bytesToCopy)
+                    int lastRead;
+                    while (readCount < bytesToCopy && (lastRead = streamToUpload.Read(buffer, readCount, (int)bytesToCopy - readCount)) > 0)
+                    {
+                        readCount += lastRead;
+                    }
+                    if (readCount != bytesToCopy)
                     {
                         SimpleLog.Log.Error("srvUploadFileAzure: Problem at reading the stream to upload: readCount = {0}, bytesToCopy = {1}", readCount, bytesToCopy);
                     }
