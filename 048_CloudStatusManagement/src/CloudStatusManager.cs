@@ -230,13 +230,18 @@ namespace CloudStatusManagement
             lock (this)
             {
                 var remainingTimeout = clientTimeoutMillis - (int)stopWatch.ElapsedMilliseconds;
-                // A signal left over from an earlier update can satisfy WaitOne at once without a
-                // fresh download.
-                if ((remainingTimeout > 0)
-                    && (!CloudStatusIsCurrent())
-                    && (!StatusUpdatedEventHandle.WaitOne(remainingTimeout)))
+                // A signal left over from an earlier update is consumed and the wait repeats while
+                // the status is still stale.
+                while ((remainingTimeout > 0)
+                    && (!CloudStatusIsCurrent()))
                 {
-                    Log.Error("CloudStatusManager: WaitStatusIsCurrent, Continue in spite of timed out StatusUpdatedEventHandle.WaitOne(). Returned Offline status will be stale.");
+                    if (!StatusUpdatedEventHandle.WaitOne(remainingTimeout))
+                    {
+                        Log.Error("CloudStatusManager: WaitStatusIsCurrent, Continue in spite of timed out StatusUpdatedEventHandle.WaitOne(). Returned Offline status will be stale.");
+                        break;
+                    }
+
+                    remainingTimeout = clientTimeoutMillis - (int)stopWatch.ElapsedMilliseconds;
                 }
             }
         }
