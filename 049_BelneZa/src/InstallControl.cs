@@ -300,6 +300,7 @@ namespace BelneZa
             var queue = (PrinterDetails)dgQueues.Rows[e.RowIndex].Cells[listIndex.Index].Value;
             // Installed printers cannot be ticked. Queues in any other status can.
             if (queue == null || queue.status == PrinterStatus.Installed) return; // Not installableprinter
+            if (btn == buttonType.installDone) return; // Status view rows are not selectable
 
             queue.selected = !queue.selected;
             Image chkStatus = queue.selected ? Properties.Resources.checkbox_on_18_18 : Properties.Resources.checkbox_off_18_18;
