@@ -197,7 +197,10 @@ namespace TeldaTra
                     {
                         Log.Debug("restore: New port {0}", prt.ip);
                         portName = prt.ip + "_pix";
-                        doMakePort(portName, prt.ip);
+                        if (!doMakePort(portName, prt.ip))
+                        {
+                            continue;
+                        }
                     }
                     doUpdatePrt(portName, prt);
                 }
