@@ -74,6 +74,10 @@ namespace Tests
             Assert.Equal(DefaultValues.ErrorCodes.EC_BadUserNamePassword, wrong.Code);
             Assert.True(wrong.Result.ContainsKey("$error_user$"));
 
+            // No password: refused, not taken as an anonymous bind.
+            Outcome empty = Lookup("LDAP", slapd.Port, SlapdFixture.UserDn, string.Empty);
+            Assert.Equal(DefaultValues.ErrorCodes.EC_BadUserNamePassword, empty.Code);
+
             // Nothing listens: the server is down, a lookup failure.
             Outcome down = Lookup("LDAP", SlapdFixture.FreePort(), SlapdFixture.UserDn, SlapdFixture.Password);
             Assert.Equal(DefaultValues.ErrorCodes.EC_LdapSearchNoResults, down.Code);

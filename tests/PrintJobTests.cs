@@ -219,6 +219,13 @@ namespace Tests
             Assert.True(CloudFixture.Until(() => cloud.PrintJobs.Count(j => j.Tracking.Exists(t => (string)t["printJobStatus"] == "PRINT_OK")) >= 3));
             Assert.True(CloudFixture.Until(() => jobs.All(jobFilesGone)));
             Assert.Empty(jm.getJobsForUI(UserName));
+
+            // A printer with no protocol the Spool sends over: the job fails and the printer's
+            // queue ends, its lock released.
+            setPrinter("p-wsd", "WSD1", "WSD", printer.RawPort, null);
+            addJob("q-wsd", document("wsd"), ModeType.NOW);
+            Assert.True(CloudFixture.Until(() => { lock (events) { return events.Exists(e => e.GetState == spoolJobState.PrinterError); } }));
+            Assert.True(CloudFixture.Until(() => cloud.RequestsTo("/printers/p-wsd/lock/release", "POST").Count > 0));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -279,6 +280,20 @@ namespace Tests
             Assert.Equal(HttpStatusCode.NotFound, postChunked(printerUri("WEB1", "q-sales").Replace("ipp:", "http:"), ippRequest(IPPOperation.PrintJob, 8, UserName), doc).StatusCode);
             Assert.Single(jm.getJobsForUI(UserName));
             Assert.Equal(files, Directory.GetFiles(DefaultValues.JobPath).Length);
+
+            // A gzip document whose decompression fails after its first blocks (a damaged checksum
+            // at its end) is not kept as a job.
+            byte[] large = Encoding.ASCII.GetBytes("%!PS\n" + string.Concat(Enumerable.Range(0, 8000).Select(i => "% " + Guid.NewGuid() + "\n")) + "showpage\n");
+            MemoryStream zipped = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(zipped, CompressionLevel.Optimal, true))
+            {
+                gzip.Write(large, 0, large.Length);
+            }
+            byte[] damaged = zipped.ToArray();
+            damaged[damaged.Length - 8] ^= 0xFF;
+            postChunked(printerUri("WEB1", "q-web").Replace("ipp:", "http:"), ippRequest(IPPOperation.PrintJob, 9, UserName, null,
+                new IPPAttribute(IPPAttributeType.NameWithoutLanguage, "job-name", "gzip report"), new IPPAttribute(IPPAttributeType.Keyword, "compression", "gzip")), damaged);
+            Assert.False(CloudFixture.Until(() => jm.getJobsForUI(UserName).Exists(j => j.jobinfo.jobName == "gzip report"), 5000));
         }
 
         [Fact]
@@ -296,6 +311,8 @@ namespace Tests
                     " EXPECT requested-attributes IN-GROUP unsupported-attributes-tag WITH-VALUE bogus-attribute\n") +
                 ippTest("Get-Printer-Attributes", string.Empty,
                     " STATUS successful-ok\n EXPECT printer-uuid OF-TYPE uri\n EXPECT printer-make-and-model OF-TYPE text\n EXPECT document-format-supported WITH-VALUE application/pdf\n") +
+                ippTest("Get-Printer-Attributes", " ATTR keyword requested-attributes all\n",
+                    " STATUS successful-ok\n EXPECT printer-state OF-TYPE enum WITH-VALUE 3\n EXPECT !requested-attributes\n") +
                 ippTest("Validate-Job", user, " STATUS successful-ok\n") +
                 ippTest("Create-Job", user + " ATTR name job-name \"PDF report\"\n GROUP job-attributes-tag\n ATTR integer copies 4\n",
                     " STATUS successful-ok\n EXPECT job-id OF-TYPE integer\n EXPECT job-state OF-TYPE enum WITH-VALUE 3\n") +
