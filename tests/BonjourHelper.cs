@@ -142,7 +142,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// The client's Bonjour part (012's BonjourZeroConf from the Windows library, over the
+        /// The client's Bonjour part (WinPlatformSupport's BonjourZeroConf from the Windows library, over the
         /// Mono.Zeroconf stand-in): browse and resolve the peer's printer, register a queue, and
         /// withdraw it once the peer has heard it.
         /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 012's BonjourZeroConf (the Windows library, over the Mono.Zeroconf stand-in) on a link of
+    /// WinPlatformSupport's BonjourZeroConf (the Windows library, over the Mono.Zeroconf stand-in) on a link of
     /// its own: a network namespace this test makes (unshare -n, as root) with only lo, up, with
     /// multicast and a multicast route, so that mDNS stays on the machine. Two programs run in it
     /// (BonjourHelper): a peer on Makaretu's own responder that publishes a printer as _ipp._tcp

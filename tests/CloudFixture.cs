@@ -127,7 +127,7 @@ namespace Tests
             typeof(WSConfigInfo).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
         }
 
-        /// <summary>The host part WSManager needs (042's is the Windows one).</summary>
+        /// <summary>The host part WSManager needs (WinPlatformSupport's is the Windows one).</summary>
         private class TestWorkstation : IWSManagerPlatformSpecific
         {
             public void GetWorkstationInfo(out WSData.WSType wsType, out WSData.PowerState powerState)

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The SNMP rules the device queries of 004 rest on, against snmpd standing in for a printer:
+    /// The SNMP rules the device queries of DeviceManagement rest on, against snmpd standing in for a printer:
     /// status and usage reads over v1, v2c and v3 (SHA + AES), the MIB walk, refusal of a wrong
     /// v3 pass phrase, one resend when out of the time window, and a timeout that loses only its
     /// own OID. getDeviceStatus_V2 (PORT printers) and doDeviceMIBWalk ping the printer first,

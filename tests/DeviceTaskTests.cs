@@ -37,7 +37,7 @@ namespace Tests
         private CommProcess service;
 
         /// <summary>
-        /// The queues and the driver store of a host (042's PrinterInfoUtilsWin on Windows): one
+        /// The queues and the driver store of a host (WinPlatformSupport's PrinterInfoUtilsWin on Windows): one
         /// queue whose driver is a folder this test makes.
         /// </summary>
         private class TestDriverStore : IPrinterInfoUtilsImpl
@@ -241,7 +241,7 @@ namespace Tests
                 ["uploadHeaders"] = wanted["uploadHeaders"]
             };
 
-            // This host has no driver store (042's PrinterInfoUtilsWin is the Windows one): the
+            // This host has no driver store (WinPlatformSupport's PrinterInfoUtilsWin is the Windows one): the
             // queue list throws and the frame is refused
             Assert.Equal("NACK", cloud.WaitForProxyAnswer(cloud.SendProxyTask("DRIVER_UPLOAD", payload)));
             Assert.Empty(cloud.RequestsTo("/storage/drivers/", "PUT"));

@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The plug-in signer check of 006: a plug-in DLL is only used when it carries a valid
+    /// The plug-in signer check of ExternalJobMonitorManagement: a plug-in DLL is only used when it carries a valid
     /// Authenticode signature by the pinned signer. The plug-in list comes only from the registry
     /// (DefaultValues.RegEJMPath), which this machine lacks, so the check is driven through the
     /// per-file routine Initialize calls (the private IsDLLSignedProperly, by reflection).

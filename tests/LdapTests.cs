@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The LDAP user lookup of 022 (LDAPmgr.LoginGetInfo) against slapd: bind as the user,
+    /// The LDAP user lookup of LDAPManager (LDAPmgr.LoginGetInfo) against slapd: bind as the user,
     /// read the RootDSE's defaultNamingContext, find the user by sAMAccountName and return the
     /// requested attributes; failures come back as "$error_user$" or "$error$".
     /// </summary>

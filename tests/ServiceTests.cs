@@ -35,7 +35,7 @@ namespace Tests
     /// The service as its Main runs it (CommProcess.Start/Stop) against the cloud stand-in (HTTP
     /// and the proxy WebSocket), the printer stand-in and slapd: start and stop, configuration
     /// sync, workstation, cloud frames, an IPP job released by the cloud, and the frame routing.
-    /// The UI socket (030 CompCommServer) listens only on Windows and macOS: one test hands the
+    /// The UI socket (CompCommServer) listens only on Windows and macOS: one test hands the
     /// core a UI as that socket would.
     /// </summary>
     public class ServiceTests : IClassFixture<CloudFixture>, IClassFixture<SlapdFixture>, IDisposable

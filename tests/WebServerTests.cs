@@ -30,9 +30,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The local web server (009 WebSrv) as the service builds it, with a JobManager and the cloud
+    /// The local web server (WebSrv) as the service builds it, with a JobManager and the cloud
     /// stand-in: the IPP print endpoint driven by Debian's ipptool and HttpClient, the OAuth
-    /// callback and the listeners. Then the IPP answers of 018 IPPReqParser that IppTests does not
+    /// callback and the listeners. Then the IPP answers of IPPReqParser that IppTests does not
     /// cover.
     /// </summary>
     public class WebServerTests : IClassFixture<CloudFixture>, IDisposable

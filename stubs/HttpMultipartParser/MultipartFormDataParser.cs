@@ -1,5 +1,5 @@
 // Small replacement of the HttpMultipartParser library, written from its callers in this
-// repository (009 WebSrv scan callbacks); only what they call is here. The parts are read with
+// repository (WebSrv scan callbacks); only what they call is here. The parts are read with
 // Microsoft.AspNetCore.WebUtilities' MultipartReader from the shared framework.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Small replacement of Novell.Directory.Ldap, written from its callers in this repository
-// (022_LDAPManager) over System.DirectoryServices.Protocols; only what they call is here.
+// (LDAPManager) over System.DirectoryServices.Protocols; only what they call is here.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 // Small replacement of the NetCoreServer library (HTTP/HTTPS server), written from its callers in
-// this repository (009 WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
+// this repository (WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
 using System;
 using System.Collections.Generic;
 using System.Text;

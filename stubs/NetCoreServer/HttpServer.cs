@@ -1,5 +1,5 @@
 // Small replacement of the NetCoreServer library (HTTP/HTTPS server), written from its callers in
-// this repository (009 WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
+// this repository (WebSrv and the WebServerServiceUtils wrappers); only what they call is here.
 // It is a thin layer over Kestrel from the shared framework (Microsoft.AspNetCore.App): Kestrel
 // does keep-alive, chunked request bodies, "Expect: 100-continue" (the 100 goes out when the body
 // is first read) and TLS.

@@ -1,5 +1,5 @@
 // Small replacement of the PeNet library, written from its callers in this repository
-// (006 ExternalJobMonitorManager); only what they call is here.
+// (ExternalJobMonitorManager); only what they call is here.
 using System;
 using System.Formats.Asn1;
 using System.Linq;

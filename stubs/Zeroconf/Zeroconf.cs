@@ -1,5 +1,5 @@
 // Small replacement of Mono.Zeroconf (Bonjour provider), written from its callers in
-// 012_WinPlatformSupport/src/BonjourZeroConf.cs, over Makaretu.Dns.Multicast.
+// WinPlatformSupport/src/BonjourZeroConf.cs, over Makaretu.Dns.Multicast.
 using System;
 using System.Collections.Generic;
 using System.Linq;

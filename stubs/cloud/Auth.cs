@@ -1,5 +1,5 @@
 // The cloud stand-in for tests and local runs: OAuth. Authorization codes, access and refresh
-// tokens are issued per request and checked on later requests (008 AuthenticationComm).
+// tokens are issued per request and checked on later requests (AuthenticationComm).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
-// The cloud stand-in for tests and local runs: the workstation server certificate (034
-// CertManager). The stand-in signs a certificate for the workstation with its own root and sends
+// The cloud stand-in for tests and local runs: the workstation server certificate
+// (CertManager). The stand-in signs a certificate for the workstation with its own root and sends
 // it as PKCS#12 under the client's encryptionKey, with the root embedded as parentCertificate.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // The cloud stand-in for tests and local runs: tenant configuration, users, SNMP profiles,
-// captions and error reports (015 findUser, 041 ConfigSync, 047 ErrorContent).
+// captions and error reports (findUser, ConfigSync, ErrorContent).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The cloud stand-in for tests and local runs: driver uploads (019 UploadDrivers). The client
+// The cloud stand-in for tests and local runs: driver uploads (UploadDrivers). The client
 // reports its driver keys; the stand-in asks for the drivers it does not have, each with an
 // upload slot and a finish link, and keeps the finished ones as DriverPackages.
 using System;

@@ -1,6 +1,6 @@
-// The cloud stand-in for tests and local runs: printers and their queues (041 ConfigSync,
-// 013 Probe, 043 WSManager), printer locks (024 Spool), driver configurations and driver
-// downloads (002 DriverProfiler).
+// The cloud stand-in for tests and local runs: printers and their queues (ConfigSync,
+// Probe, WSManager), printer locks (Spool), driver configurations and driver
+// downloads (DriverProfiler).
 using System;
 using System.Collections.Generic;
 using System.Linq;

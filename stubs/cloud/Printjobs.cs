@@ -1,4 +1,4 @@
-// The cloud stand-in for tests and local runs: print jobs (028 JobManager). A workstation
+// The cloud stand-in for tests and local runs: print jobs (JobManager). A workstation
 // registers every job it keeps (with the user's token) and reports its tracking; a release at a
 // printer is the releaseJob the cloud sends the workstation (ReleaseJobJson).
 using System;

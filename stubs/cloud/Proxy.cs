@@ -1,4 +1,4 @@
-// The cloud stand-in for tests and local runs: the WebSocket of 025 Proxy (config.wsEndpoint).
+// The cloud stand-in for tests and local runs: the WebSocket of Proxy (config.wsEndpoint).
 // It takes the client's login, heartbeats, state tokens, ACK/NACK and results, and sends the
 // frames a test gives it.
 using System;

@@ -1,4 +1,4 @@
-// The cloud stand-in for tests and local runs: scan jobs (020 ScanManager). A scan secret the
+// The cloud stand-in for tests and local runs: scan jobs (ScanManager). A scan secret the
 // cloud gave a scanner is traded for an upload slot in the stand-in's storage (Azure block blob
 // or a single PUT as AWS/Google), then finished with the file size.
 using System;

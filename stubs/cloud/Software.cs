@@ -1,5 +1,5 @@
-// The cloud stand-in for tests and local runs: client software (035 UpgradeMgr; a zip built on
-// the fly for the version a test sets) and the cloud status files (048 CloudStatusReader).
+// The cloud stand-in for tests and local runs: client software (UpgradeMgr; a zip built on
+// the fly for the version a test sets) and the cloud status files (CloudStatusReader).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// The cloud stand-in for tests and local runs: workstations and networks (043 WSManager). A
+// The cloud stand-in for tests and local runs: workstations and networks (WSManager). A
 // workstation is in the networks one of whose gateways is the gateway of one of its adapters.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Small replacement of the Lextm.SharpSnmpLib library, written from its callers in this repository
-// (004 DeviceManager, DeviceQuery); only what they call is here.
+// (DeviceManager, DeviceQuery); only what they call is here.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;

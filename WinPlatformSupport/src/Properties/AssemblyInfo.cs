@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// TeldaTra (050) initialises PrinterInfoUtilsWin and UserNotificationWin itself, as it did when
+// TeldaTra initialises PrinterInfoUtilsWin and UserNotificationWin itself, as it did when
 // its own copies of them were built into it.
 [assembly: InternalsVisibleTo("TeldaTra")]
