@@ -181,11 +181,11 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (handle == sh.handle)
+                    if (handle == client.handle)
                     {
-                        return sh.username;
+                        return client.username;
                     }
                 }
             }
@@ -195,11 +195,11 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (key == sh.key)
+                    if (key == client.key)
                     {
-                        return sh.handle;
+                        return client.handle;
                     }
                 }
             }
@@ -209,11 +209,11 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (handle == sh.handle)
+                    if (handle == client.handle)
                     {
-                        sh.key = key;
+                        client.key = key;
                     }
                 }
             }
@@ -223,9 +223,9 @@ namespace CompCommunication
             List<string> users = new List<string>();
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    users.Add(sh.username);
+                    users.Add(client.username);
                 }
             }
             return users;
@@ -235,11 +235,11 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (session == sh.userSession)
+                    if (session == client.userSession)
                     {
-                        return sh.username;
+                        return client.username;
                     }
                 }
             }
@@ -250,11 +250,11 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (sh.username.Equals(userName, StringComparison.OrdinalIgnoreCase))
+                    if (client.username.Equals(userName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return sh.handle;
+                        return client.handle;
                     }
                 }
             }
@@ -267,11 +267,11 @@ namespace CompCommunication
 
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    if (sh.username.Equals(userName, StringComparison.OrdinalIgnoreCase))
+                    if (client.username.Equals(userName, StringComparison.OrdinalIgnoreCase))
                     {
-                        result.Add(sh.handle);
+                        result.Add(client.handle);
                     }
                 }
             }
@@ -282,9 +282,9 @@ namespace CompCommunication
         {
             lock (clients)
             {
-                foreach (Client sh in clients)
+                foreach (Client client in clients)
                 {
-                    return sh.handle;
+                    return client.handle;
                 }
             }
             return -1;

@@ -64,19 +64,19 @@ namespace DriverProfile
 
         public static void startPrinterProfile(string driverName, string driverPath, string downloadUrl, string version, bool allowAutoConfiguration, byte[] initConfig, PrinterInfo prt, string queueResId, string _taskId, Func<string, DriverConfigurationProgress, bool> _progress, Func<string, DefaultValues.ErrorCodes, string, bool> _result)
         {
-            DriverProfiler xxx = new DriverProfiler();
+            DriverProfiler profiler = new DriverProfiler();
 
-            xxx.thisProfileID = ++profileID;
+            profiler.thisProfileID = ++profileID;
             lock (profiles)
             {
-                profiles.Add(xxx);
+                profiles.Add(profiler);
             }
 
             var testDrv = new DriverInfoDP(driverName, downloadUrl, driverPath, version, allowAutoConfiguration);
 
-            xxx.taskResult = _result;
-            xxx.taskProgress = _progress;
-            xxx.taskID = _taskId;
+            profiler.taskResult = _result;
+            profiler.taskProgress = _progress;
+            profiler.taskID = _taskId;
 
             var worker = new PixBackgroundWorker(driverProfilerThreadPool);
             
@@ -85,12 +85,12 @@ namespace DriverProfile
             {
                 if (OperatingSystem.IsWindows())
                 {
-                    xxx.doWorkWin(prt, queueResId, testDrv, initConfig);
+                    profiler.doWorkWin(prt, queueResId, testDrv, initConfig);
                 }
 
                 if (OperatingSystem.IsMacOS())
                 {
-                    xxx.doWorkMac(prt, queueResId, testDrv, initConfig);
+                    profiler.doWorkMac(prt, queueResId, testDrv, initConfig);
                 }
             };
             worker.RunWorkerAsync();
@@ -167,8 +167,8 @@ namespace DriverProfile
         [SupportedOSPlatform("macos")]
         public static string getMacPrinterConfiguration(string name)
         {
-            DriverProfiler xxx = new DriverProfiler();
-            return xxx.getMacConfiguration(name);
+            DriverProfiler profiler = new DriverProfiler();
+            return profiler.getMacConfiguration(name);
         }
 
         [SupportedOSPlatform("macos")]
@@ -1310,8 +1310,8 @@ namespace DriverProfile
             string result = null;;
             try
             {
-                DriverProfiler xxx = new DriverProfiler();
-                result = xxx.getMacConfiguration(UnixPrint.Cups.makeCupsID(queue.printer.signId, queue.resId));  
+                DriverProfiler profiler = new DriverProfiler();
+                result = profiler.getMacConfiguration(UnixPrint.Cups.makeCupsID(queue.printer.signId, queue.resId));  
             }
             catch (Exception ex)
             {

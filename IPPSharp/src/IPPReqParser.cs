@@ -237,7 +237,7 @@ public class IPPReqParser {
       string requestingusername = string.Empty;
       string compression = "none";
       string docFormat = "application/octet-stream";
-      bool ippattrfideli = false;
+      bool ippAttributeFidelity = false;
 
       foreach (IPPAttribute a in request.Groups.Find (g => g.Type.Equals (IPPGroupType.OperationAttributes))
                   .Attributes) {
@@ -275,10 +275,10 @@ public class IPPReqParser {
                }
             case "ipp-attribute-fidelity": {
                   if (a.Length>0) {
-                     ippattrfideli = a.Value[0]!=0x00;
+                     ippAttributeFidelity = a.Value[0]!=0x00;
                   }
                   else {
-                     ippattrfideli = false;
+                     ippAttributeFidelity = false;
                   }
 
                   break;
@@ -287,7 +287,7 @@ public class IPPReqParser {
       }
 
       lock (prt.printerAttributes) {
-         if (ippattrfideli) {
+         if (ippAttributeFidelity) {
             // ipp-attribute-fidelity is true, validate docFormat and compression with printer attr
             IPPAttribute? accFormats = prt.printerAttributes.Find (a => a.Name.Equals ("document-format-supported"));
 
@@ -764,11 +764,11 @@ public class IPPReqParser {
 
       prt.updateJob (srvRsp.jobId, IPPJobState.Processing);
       // Jobname, copies is needed to send to printer.
-      IPPJob tst = prt.getJob (srvRsp.jobId);
-      if (tst!=null) {
-         srvRsp.jobName = tst.jobName;
-         if (tst.copies>1 && tst.copies<999)
-            srvRsp.copies = tst.copies;
+      IPPJob queuedJob = prt.getJob (srvRsp.jobId);
+      if (queuedJob!=null) {
+         srvRsp.jobName = queuedJob.jobName;
+         if (queuedJob.copies>1 && queuedJob.copies<999)
+            srvRsp.copies = queuedJob.copies;
       }
 
       ippResponse.Groups.Add (jobAttrG);

@@ -21,8 +21,8 @@ namespace NetworkUtils
         /// </summary>
         public static int compareVersions(string a, string b)
         {
-            List<int> aa = new List<int>();
-            List<int> bb = new List<int>();
+            List<int> aParts = new List<int>();
+            List<int> bParts = new List<int>();
             if (a == null || b == null)
             {
                 throw new ArgumentException(String.Format("CompareVersion: Error parsing version numbers. a: {0}, b: {1}", a, b));
@@ -30,9 +30,9 @@ namespace NetworkUtils
             try
             {
                 foreach( string s in a.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
-                    aa.Add(int.Parse(s));
+                    aParts.Add(int.Parse(s));
                 foreach (string s in b.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
-                    bb.Add(int.Parse(s));
+                    bParts.Add(int.Parse(s));
             }
             catch (Exception ex)
             {
@@ -41,25 +41,25 @@ namespace NetworkUtils
                 SimpleLog.Log.Error("CompareVersion: Error parsing version numbers. a: {0}, b: {1}, ex: {2}", a, b, ex.Message);
             }
 
-            if (aa.Count == 0 && bb.Count == 0)
+            if (aParts.Count == 0 && bParts.Count == 0)
                 return 0;
 
-            if (aa.Count == 0)
+            if (aParts.Count == 0)
                 return 1;
             
-            if (bb.Count == 0)
+            if (bParts.Count == 0)
                 return -1;
 
 
-            Int32 x = Math.Min(aa.Count, bb.Count);
+            Int32 x = Math.Min(aParts.Count, bParts.Count);
             for (Int32 i = 0; i < x; i++)
 
             {
-                if (aa[i] < bb[i])
+                if (aParts[i] < bParts[i])
                 {
                     return 1;
                 }
-                else if (aa[i] > bb[i])
+                else if (aParts[i] > bParts[i])
                 {
                     return -1;
                 }

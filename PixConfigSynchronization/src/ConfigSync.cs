@@ -375,7 +375,7 @@ namespace PixConfigSynchronization
         /// <returns></returns>
         static public bool getNewCaptions()
         {
-            bool useLocalCaptions = false;
+            bool gotRemoteCaptions = false;
             string etag = CaptionInformation.CaptionInfoUtils.getCurrentCaptionEtag();
             // A fixed Etag stands in when none is stored, so the request is always sent with a
             // conditional header.
@@ -392,10 +392,10 @@ namespace PixConfigSynchronization
                     CaptionInfoUtils.setCurrentCaptionEtag(rsp.ETag);
 
                 // Since we got a new file there is no need to load the default on below
-                useLocalCaptions = true;
+                gotRemoteCaptions = true;
             }
             Log.Info("ConfigManager: Loaded remote captionInfo file. Result: {0}, Etag: {1}", rsp.StatusCode, rsp.ETag);
-            return useLocalCaptions;
+            return gotRemoteCaptions;
         }
 
         static bool handleSetupRsp(string JSON)
@@ -492,7 +492,7 @@ namespace PixConfigSynchronization
         static private bool LoadCaptions()
         {
             //try to load remote captions every 24th time
-            bool load_remote = false;
+            bool usedLocalCaptions = false;
             bool status = true;
 
             // first try to load local captions
@@ -509,9 +509,9 @@ namespace PixConfigSynchronization
                 }
                 else
                 {
-                    load_remote = true;
+                    usedLocalCaptions = true;
                 }
-                Log.Info("ConfigManager: Loaded captioninfo({0}). Result: {1}", load_remote ? "Local" : "Remote", status ? "OK" : "Failed");
+                Log.Info("ConfigManager: Loaded captioninfo({0}). Result: {1}", usedLocalCaptions ? "Local" : "Remote", status ? "OK" : "Failed");
                 // On failure the counter goes to 0, so the very next GetSetup tries the server
                 // again.
                 CaptionsCount = !status ? CaptionsAlways : CaptionsNormal;   // If load was not successfull, load them again next time

@@ -959,12 +959,12 @@ namespace PixRegistryAccess
             {
                 throw new InvalidOperationException("Wrapped Win32 RegistryKey is not available");
             }
-            System.Security.Principal.NTAccount? AdministratorsNTAccount = (new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null)).Translate(typeof(System.Security.Principal.NTAccount)) as System.Security.Principal.NTAccount;
+            System.Security.Principal.NTAccount? EveryoneNTAccount = (new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null)).Translate(typeof(System.Security.Principal.NTAccount)) as System.Security.Principal.NTAccount;
 
             System.Security.AccessControl.RegistrySecurity? RegistrySecurity = null;
             System.Security.AccessControl.RegistryAccessRule? RegistryAccessRule = null;
             RegistrySecurity = WrappedRegKey.GetAccessControl(System.Security.AccessControl.AccessControlSections.All);
-            RegistryAccessRule = new System.Security.AccessControl.RegistryAccessRule(AdministratorsNTAccount.ToString(), System.Security.AccessControl.RegistryRights.FullControl,
+            RegistryAccessRule = new System.Security.AccessControl.RegistryAccessRule(EveryoneNTAccount.ToString(), System.Security.AccessControl.RegistryRights.FullControl,
             System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None,
             System.Security.AccessControl.AccessControlType.Allow);
             RegistrySecurity.AddAccessRule(RegistryAccessRule);

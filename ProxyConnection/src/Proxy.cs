@@ -134,11 +134,11 @@ namespace ProxyConnection
 
         private enum  eState {S0 = 0, S1, S2, S3, S4, S5 }
 
-        private class st {
+        private class StateTransition {
             public eState nextState;
             public eAction action;
 
-            public st(eState _st, eAction _act)
+            public StateTransition(eState _st, eAction _act)
             {
                 nextState = _st;
                 action = _act;
@@ -151,23 +151,23 @@ namespace ProxyConnection
         /// without a matching row makes the lookup throw IndexOutOfRangeException, which the run
         /// loop catches and logs, so the event is dropped.
         /// </summary>
-        private static st[,] stateEvent = new st[,]
+        private static StateTransition[,] stateEvent = new StateTransition[,]
         {
         //                    S0                              S1                               S2                               S3                               S4                               S5
-        /*Connect*/      {new st(eState.S1, eAction.A1), new st(eState.S1, eAction.__), new st(eState.S2, eAction.__), new st(eState.S3, eAction.__), new st(eState.S5, eAction.A1), new st(eState.S5, eAction.__)},
-        /*ConnectedOK*/  {new st(eState.S0, eAction.__), new st(eState.S2, eAction.A2), new st(eState.S2, eAction.__), new st(eState.S3, eAction.__), new st(eState.S4, eAction.__), new st(eState.S3, eAction.A6)},
-        /*loginOK*/      {new st(eState.S0, eAction.__), new st(eState.S2, eAction.__), new st(eState.S3, eAction.A3), new st(eState.S3, eAction.__), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*loginNotOK*/   {new st(eState.S0, eAction.__), new st(eState.S1, eAction.__), new st(eState.S0, eAction.A10), new st(eState.S3, eAction.__), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*Disconnect*/   {new st(eState.S0, eAction.__), new st(eState.S0, eAction.A11), new st(eState.S0, eAction.A11), new st(eState.S0, eAction.A11), new st(eState.S4, eAction.__), new st(eState.S0, eAction.A11)},
-        /*Data*/         {new st(eState.S0, eAction.__), new st(eState.S1, eAction.__), new st(eState.S2, eAction.A4), new st(eState.S3, eAction.A4), new st(eState.S4, eAction.A4), new st(eState.S5, eAction.A4)},
-        /*Error*/        {new st(eState.S0, eAction.__), new st(eState.S0, eAction.A13), new st(eState.S0, eAction.A13), new st(eState.S0, eAction.A13), new st(eState.S4, eAction.__), new st(eState.S0, eAction.A13)},
-        /*Timeout*/      {new st(eState.S1, eAction.A1), new st(eState.S0, eAction.A13), new st(eState.S0, eAction.A13), new st(eState.S3, eAction.__), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*HBTimeout*/    {new st(eState.S0, eAction.__), new st(eState.S1, eAction.__), new st(eState.S2, eAction.__), new st(eState.S3, eAction.A5), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*Reconnect*/    {new st(eState.S0, eAction.A7), new st(eState.S0, eAction.A7), new st(eState.S0, eAction.A7), new st(eState.S0, eAction.A7), new st(eState.S0, eAction.A7), new st(eState.S0, eAction.A7)},
-        /*sendData*/     {new st(eState.S0, eAction.__), new st(eState.S1, eAction.__), new st(eState.S2, eAction.__), new st(eState.S3, eAction.A14), new st(eState.S4, eAction.A14), new st(eState.S5, eAction.A14)},
-        /*duplicateWS*/  {new st(eState.S0, eAction.A9), new st(eState.S1, eAction.A9), new st(eState.S2, eAction.A9), new st(eState.S3, eAction.A9), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*migrate*/      {new st(eState.S0, eAction.__), new st(eState.S1, eAction.__), new st(eState.S2, eAction.__), new st(eState.S4, eAction.A8), new st(eState.S4, eAction.__), new st(eState.S5, eAction.__)},
-        /*wsStateToken*/ {new st(eState.S0, eAction.A15), new st(eState.S1, eAction.A15), new st(eState.S2, eAction.A15), new st(eState.S3, eAction.A16), new st(eState.S4, eAction.A15), new st(eState.S5, eAction.A15)} };
+        /*Connect*/      {new StateTransition(eState.S1, eAction.A1), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S3, eAction.__), new StateTransition(eState.S5, eAction.A1), new StateTransition(eState.S5, eAction.__)},
+        /*ConnectedOK*/  {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S2, eAction.A2), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S3, eAction.__), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S3, eAction.A6)},
+        /*loginOK*/      {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S3, eAction.A3), new StateTransition(eState.S3, eAction.__), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*loginNotOK*/   {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S0, eAction.A10), new StateTransition(eState.S3, eAction.__), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*Disconnect*/   {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S0, eAction.A11), new StateTransition(eState.S0, eAction.A11), new StateTransition(eState.S0, eAction.A11), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S0, eAction.A11)},
+        /*Data*/         {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S2, eAction.A4), new StateTransition(eState.S3, eAction.A4), new StateTransition(eState.S4, eAction.A4), new StateTransition(eState.S5, eAction.A4)},
+        /*Error*/        {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S0, eAction.A13), new StateTransition(eState.S0, eAction.A13), new StateTransition(eState.S0, eAction.A13), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S0, eAction.A13)},
+        /*Timeout*/      {new StateTransition(eState.S1, eAction.A1), new StateTransition(eState.S0, eAction.A13), new StateTransition(eState.S0, eAction.A13), new StateTransition(eState.S3, eAction.__), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*HBTimeout*/    {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S3, eAction.A5), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*Reconnect*/    {new StateTransition(eState.S0, eAction.A7), new StateTransition(eState.S0, eAction.A7), new StateTransition(eState.S0, eAction.A7), new StateTransition(eState.S0, eAction.A7), new StateTransition(eState.S0, eAction.A7), new StateTransition(eState.S0, eAction.A7)},
+        /*sendData*/     {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S3, eAction.A14), new StateTransition(eState.S4, eAction.A14), new StateTransition(eState.S5, eAction.A14)},
+        /*duplicateWS*/  {new StateTransition(eState.S0, eAction.A9), new StateTransition(eState.S1, eAction.A9), new StateTransition(eState.S2, eAction.A9), new StateTransition(eState.S3, eAction.A9), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*migrate*/      {new StateTransition(eState.S0, eAction.__), new StateTransition(eState.S1, eAction.__), new StateTransition(eState.S2, eAction.__), new StateTransition(eState.S4, eAction.A8), new StateTransition(eState.S4, eAction.__), new StateTransition(eState.S5, eAction.__)},
+        /*wsStateToken*/ {new StateTransition(eState.S0, eAction.A15), new StateTransition(eState.S1, eAction.A15), new StateTransition(eState.S2, eAction.A15), new StateTransition(eState.S3, eAction.A16), new StateTransition(eState.S4, eAction.A15), new StateTransition(eState.S5, eAction.A15)} };
 
         // Initial State is Connect
         private eState currentState = eState.S0;

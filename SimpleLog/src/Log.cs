@@ -134,7 +134,7 @@ namespace SimpleLog
         {
             if (instance.LogFilePath == logfile)
                 return;
-            Func<bool> aprun = new Func<bool>(() =>
+            Func<bool> applyFileListener = new Func<bool>(() =>
             {
                 lock (instance.fileLock)
                 {
@@ -167,13 +167,13 @@ namespace SimpleLog
                     return false;
                 }
             });
-            if (!aprun()) // if runner fails, we need to do something else
+            if (!applyFileListener()) // if runner fails, we need to do something else
             {
                 if (buffer)
                 {
                     Error("Failed to obtain file lock on log-file, writing to memory buffer until a lock can be obtained.");
                     instance.LogMemoryBuffer = new StringBuilder();
-                    instance.ApplyLogFileListener = aprun;
+                    instance.ApplyLogFileListener = applyFileListener;
                 }
                 else
                     Error(new Exception("Failed to obtain file lock on log-file, aborting configuration."));

@@ -42,17 +42,17 @@ namespace Spooler
     private const int lockTimeout = 10;
     private const int maxLockWait = 30;
     
-    public enum s { S0, S1, S2, S3, S4, }
+    public enum QueueState { S0, S1, S2, S3, S4, }
     /// <summary>
     /// __ is 99 so that it matches no case in the dispatch switch in SpoolerRun.
     /// </summary>
-    public enum a { A1, A2, A3, A4, A5, A6, A7, A8, A9, A10, A11, A12, A13, A14, __ = 99, }
+    public enum SpoolAction { A1, A2, A3, A4, A5, A6, A7, A8, A9, A10, A11, A12, A13, A14, __ = 99, }
     
-    public class st
+    public class StateTransition
     {
-      public s nextState;
-      public a action;
-      public st(s _st, a _act) { nextState = _st; action = _act; }
+      public QueueState nextState;
+      public SpoolAction action;
+      public StateTransition(QueueState _st, SpoolAction _act) { nextState = _st; action = _act; }
     }
 
     /// <summary>
@@ -124,16 +124,16 @@ namespace Spooler
             }
           }
 
-          s  prevSt = queue.currState;
+          QueueState prevSt = queue.currState;
           // The table lookup chooses both the handler and the next state. currState is written
           // before the handler runs, so a handler that re-enqueues an event is judged against the
           // new state.
-          st _st = stateEvent[(int)evt.ID, (int)queue.currState];
-          a  act = _st.action;          
-          queue.currState = _st.nextState;
+          StateTransition transition = stateEvent[(int)evt.ID, (int)queue.currState];
+          SpoolAction act = transition.action;          
+          queue.currState = transition.nextState;
 
           // Idle queues get a timeout every 10 s, so timeouts in S0 are not logged.
-          if ((prevSt != s.S0) || (evt.ID != SpoolerEvent.SpoolerEventID.timeout))
+          if ((prevSt != QueueState.S0) || (evt.ID != SpoolerEvent.SpoolerEventID.timeout))
           {
             Log.Info("Spooler[{0}]: Ev, St, act, next = [{1}, {2}, {3} => {4}], prt: {5}", 
               EvtQ.EventCount(),
@@ -143,59 +143,59 @@ namespace Spooler
 
           switch (act)
           {
-            case a.A1:
+            case SpoolAction.A1:
               NewPrintJob(queue, evt);
               break;
 
-            case a.A2:
+            case SpoolAction.A2:
               LockAqcuiredAndClaimed(queue, evt);
               break;
 
-            case a.A3:
+            case SpoolAction.A3:
               LockAqcuiredButNotClaimed(queue, evt);
               break;
 
-            case a.A4:
+            case SpoolAction.A4:
               LockReleased(queue, evt);
               break;
 
-            case a.A5:
+            case SpoolAction.A5:
               updatePrtLocks(queue, evt);
               break;
 
-            case a.A6:
+            case SpoolAction.A6:
               noLockStartPrint(queue, evt);
               break;
 
-            case a.A7:
+            case SpoolAction.A7:
               lockLost(queue, evt);
               break;
 
-            case a.A8:
+            case SpoolAction.A8:
               printJobDone(queue, evt);
               break;
 
-            case a.A9:
+            case SpoolAction.A9:
               printDoneReleaseLock(queue, evt);
               break;
 
-            case a.A10:
+            case SpoolAction.A10:
               NewPrintJobAdd(queue, evt);
               break;
 
-            case a.A11:
+            case SpoolAction.A11:
               testLock(queue, evt);
               break;
 
-            case a.A12:
+            case SpoolAction.A12:
               updatePrtLocksNotClaimed(queue, evt);
               break;
 
-            case a.A13:
+            case SpoolAction.A13:
               printerError(queue, evt);
               break;
 
-            case a.A14:
+            case SpoolAction.A14:
               printerErrorReleaseLock(queue, evt);
               break;
           } // switch act
@@ -742,7 +742,7 @@ namespace Spooler
       public List<spoolJob> jobfiles { get; set; }
       public printerLock prtLock { get; set; }
       public int waitForLockCount { get; set; }
-      public s currState { get; set; }
+      public QueueState currState { get; set; }
 
       public JobQueue(string _printerSignID, PrinterInfo _printerInfo)
       {
@@ -751,7 +751,7 @@ namespace Spooler
         jobfiles = new List<spoolJob>();
         prtLock = null;
         waitForLockCount = 0;
-        currState = s.S0;
+        currState = QueueState.S0;
       }
     }
 
@@ -850,22 +850,22 @@ namespace Spooler
     /// order exactly: newPrintJob, lockClaimed, lockNotClaimed, lockReleased, timeout,
     /// waitForLockTM, lockLost, testLock, printJobDone, printJobError, printDone, morePrintJobs.
     /// Columns are S0 to S4. Adding an event or a state means adding a row or a column here. A cell
-    /// holding a.__ still moves the state but runs no handler.
+    /// holding SpoolAction.__ still moves the state but runs no handler.
     /// </summary>
-    private static st[,] stateEvent = new st[,]
+    private static StateTransition[,] stateEvent = new StateTransition[,]
     {
-      { new st(s.S1, a.A1), new st(s.S1, a.A10), new st(s.S2, a.A10), new st(s.S3, a.A10), new st(s.S4, a.A10)  },
-      { new st(s.S0, a.__), new st(s.S3, a.A2),  new st(s.S2, a.__), new st(s.S3, a.__), new st(s.S4, a.__)      },
-      { new st(s.S0, a.__), new st(s.S2, a.A3),  new st(s.S2, a.__), new st(s.S3, a.__), new st(s.S4, a.__)      },
-      { new st(s.S0, a.__), new st(s.S3, a.A4),  new st(s.S3, a.A4), new st(s.S3, a.__), new st(s.S3, a.__)      },
-      { new st(s.S0, a.__), new st(s.S1, a.A11), new st(s.S2, a.A12), new st(s.S3, a.A5), new st(s.S4, a.__)       },
-      { new st(s.S0, a.__), new st(s.S4, a.A6), new st(s.S4, a.A6), new st(s.S3, a.__), new st(s.S4, a.__)      },
-      { new st(s.S0, a.__), new st(s.S1, a.__), new st(s.S2, a.__), new st(s.S4, a.__), new st(s.S2, a.A7)      },
-      { new st(s.S0, a.__), new st(s.S1, a.A11), new st(s.S2, a.A11), new st(s.S3, a.__), new st(s.S4, a.__)    },
-      { new st(s.S0, a.__), new st(s.S1, a.__), new st(s.S2, a.__), new st(s.S3, a.A8), new st(s.S4, a.A8)    },
-      { new st(s.S0, a.__), new st(s.S1, a.__), new st(s.S2, a.__), new st(s.S4, a.A14), new st(s.S4, a.A13) },
-      { new st(s.S0, a.__), new st(s.S1, a.__), new st(s.S2, a.__), new st(s.S0, a.A9), new st(s.S0, a.A9)      },      
-      { new st(s.S1, a.A11), new st(s.S1, a.__), new st(s.S2, a.__), new st(s.S3, a.__), new st(s.S4, a.__)     },
+      { new StateTransition(QueueState.S1, SpoolAction.A1), new StateTransition(QueueState.S1, SpoolAction.A10), new StateTransition(QueueState.S2, SpoolAction.A10), new StateTransition(QueueState.S3, SpoolAction.A10), new StateTransition(QueueState.S4, SpoolAction.A10)  },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.A2),  new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__)      },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.A3),  new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__)      },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.A4),  new StateTransition(QueueState.S3, SpoolAction.A4), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.__)      },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.A11), new StateTransition(QueueState.S2, SpoolAction.A12), new StateTransition(QueueState.S3, SpoolAction.A5), new StateTransition(QueueState.S4, SpoolAction.__)       },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.A6), new StateTransition(QueueState.S4, SpoolAction.A6), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__)      },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.A7)      },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.A11), new StateTransition(QueueState.S2, SpoolAction.A11), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__)    },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.A8), new StateTransition(QueueState.S4, SpoolAction.A8)    },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.A14), new StateTransition(QueueState.S4, SpoolAction.A13) },
+      { new StateTransition(QueueState.S0, SpoolAction.__), new StateTransition(QueueState.S1, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S0, SpoolAction.A9), new StateTransition(QueueState.S0, SpoolAction.A9)      },      
+      { new StateTransition(QueueState.S1, SpoolAction.A11), new StateTransition(QueueState.S1, SpoolAction.__), new StateTransition(QueueState.S2, SpoolAction.__), new StateTransition(QueueState.S3, SpoolAction.__), new StateTransition(QueueState.S4, SpoolAction.__)     },
     };
 
     public long sendJobData(Stream fileStream, Stream netStream, bool isEncrypted, bool fastKey)

@@ -37,8 +37,8 @@ namespace StateController
         public static void setState(string sender, stateValue state)
         {
             bool needUpdate = false;
-            stateValue la = stateValue.stateOK, ns = stateValue.stateOK;
-            int lc = 0, nc = 0;
+            stateValue lastWorst = stateValue.stateOK, newWorst = stateValue.stateOK;
+            int lastValues = 0, newValues = 0;
 
             lock (states)
             {
@@ -70,10 +70,10 @@ namespace StateController
                 if (newState != lastState || states_or != lastStateValues)
                 {
                     needUpdate = true;
-                    ns = newState;
-                    la = lastState;
-                    nc = states_or;
-                    lc = lastStateValues;
+                    newWorst = newState;
+                    lastWorst = lastState;
+                    newValues = states_or;
+                    lastValues = lastStateValues;
                     // Saved inside the lock so that concurrent callers compare against a
                     // consistent previous value.
                     lastState = newState;
@@ -84,7 +84,7 @@ namespace StateController
             // holding the lock.
             if (needUpdate && setStateFunc != null)
             {
-                setStateFunc((int)la, (int)ns, lc, nc);
+                setStateFunc((int)lastWorst, (int)newWorst, lastValues, newValues);
             }
         }
         public static void sendCurrentState()

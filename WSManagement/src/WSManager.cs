@@ -97,9 +97,9 @@ namespace WSManagement
             public ErrorCodes result;
         }
 
-        private class st
+        private class StateTransition
         {
-            public st(State _st, Action _act)
+            public StateTransition(State _st, Action _act)
             {
                 nextState = _st;
                 action = _act;
@@ -137,7 +137,7 @@ namespace WSManagement
         private List<NetworkUtils.AdapterParams> adapters = new List<NetworkUtils.AdapterParams>();
 
         State currentState;
-        WSData _dataX = new WSData();
+        WSData currentWSData = new WSData();
         /// <summary>
         /// Events are queued through EventComparer, so a new TestWS or UpdateWS can be merged with
         /// one already waiting instead of piling up.
@@ -150,7 +150,7 @@ namespace WSManagement
             try
             {
                 networkCache = new WSProperties.NetworkCache();
-                _dataX = getWSSetup();
+                currentWSData = getWSSetup();
             }
             catch (Exception e)
             {
@@ -408,7 +408,7 @@ namespace WSManagement
                                 break;
                             case Action.A17: // returns ErrorCodes CheckNetwork(string Id)
                                 if (evt.taskCB != null)
-                                    evt.taskCB(evt.taskId, checkNetwork(_dataX), ErrorCodes.OK);
+                                    evt.taskCB(evt.taskId, checkNetwork(currentWSData), ErrorCodes.OK);
                                 break;
                             case Action.A18: // returns ErrorCodes CheckNetwork(WS not found)
                                 if (evt.taskCB != null)
@@ -503,7 +503,7 @@ namespace WSManagement
             WSData.WSType type;
             WSData.PowerState powerState;
             // Throws NullReferenceException if PlatformSpecificImplementation was not assigned; in
-            // the constructor that is caught and logged, leaving _dataX as an empty WSData.
+            // the constructor that is caught and logged, leaving currentWSData as an empty WSData.
             PlatformSpecificImplementation.GetWorkstationInfo(out type, out powerState);
             data.type = type;
             data.powerState = powerState;
@@ -1233,12 +1233,12 @@ namespace WSManagement
                     wsetup = WSData.getWSProperties(rsp.JSON);
                     if (wsetup != null)
                     {
-                        _dataX = wsetup;
-                        testAndCreateNetworkAndPrinters(_dataX);
+                        currentWSData = wsetup;
+                        testAndCreateNetworkAndPrinters(currentWSData);
                         EvtQ.EnqEvent(new WSEvent(WSEvent.WSEventID.CreateOrTestOK));
                         updateOthers();
-                        if (!string.IsNullOrEmpty(_dataX.wsStateToken))
-                            proxyNetworkToken(_dataX.wsStateToken);
+                        if (!string.IsNullOrEmpty(currentWSData.wsStateToken))
+                            proxyNetworkToken(currentWSData.wsStateToken);
                         return;
                     }
                     else
@@ -1260,7 +1260,7 @@ namespace WSManagement
         }
 
         /// <summary>
-        /// Compares a fresh snapshot with _dataX and stops at the first difference. A difference
+        /// Compares a fresh snapshot with currentWSData and stops at the first difference. A difference
         /// queues UpdateWS at once; when the snapshot matches, the state is set and the hyst timer
         /// is left stopped; an early return without an update restarts it.
         /// </summary>
@@ -1275,42 +1275,42 @@ namespace WSManagement
             WSData data = getWSSetup(); // Active
             try
             {
-                if (_dataX.operatingSystem != data.operatingSystem)
+                if (currentWSData.operatingSystem != data.operatingSystem)
                 {
                     doUpdate = true;
-                    SimpleLog.Log.Debug("WSManager: Test for updates, new OS detected, {0} -> {1}", _dataX.operatingSystem, data.operatingSystem);
+                    SimpleLog.Log.Debug("WSManager: Test for updates, new OS detected, {0} -> {1}", currentWSData.operatingSystem, data.operatingSystem);
                     return;
                 }
-                if (_dataX.clientVersion != data.clientVersion)
+                if (currentWSData.clientVersion != data.clientVersion)
                 {
                     doUpdate = true;
-                    SimpleLog.Log.Debug("WSManager: Test for updates, new client version, {0} -> {1}", _dataX.clientVersion, data.clientVersion);
+                    SimpleLog.Log.Debug("WSManager: Test for updates, new client version, {0} -> {1}", currentWSData.clientVersion, data.clientVersion);
                     return;
                 }
-                if (_dataX.powerState != data.powerState)
+                if (currentWSData.powerState != data.powerState)
                 {
                     doUpdate = true;
-                    SimpleLog.Log.Debug("WSManager: Test for updates, new power State, {0} -> {1}", _dataX.powerState, data.powerState);
+                    SimpleLog.Log.Debug("WSManager: Test for updates, new power State, {0} -> {1}", currentWSData.powerState, data.powerState);
                     return;
                 }
                 // Queue sets are compared by count and then by id plus managed flag, so a moved
                 // queue between managed and unmanaged counts as a change.
-                if (_dataX.queues.Count() != data.queues.Count())
+                if (currentWSData.queues.Count() != data.queues.Count())
                 {
                     doUpdate = true;
-                    SimpleLog.Log.Debug("WSManager: Test for updates, queue count changed, {0} -> {1}", _dataX.queues.Count(), data.queues.Count());
+                    SimpleLog.Log.Debug("WSManager: Test for updates, queue count changed, {0} -> {1}", currentWSData.queues.Count(), data.queues.Count());
                     return;
                 }
                 foreach (wsQueues queue in data.queues)
                 {
-                    if (!_dataX.queues.Exists(q => q.queueId == queue.queueId && q.managed == queue.managed))
+                    if (!currentWSData.queues.Exists(q => q.queueId == queue.queueId && q.managed == queue.managed))
                     {
                         doUpdate = true;
                         SimpleLog.Log.Debug("WSManager: Test for updates, different queues, {0}", queue.queueId);
                         return;
                     }
                     wsDriverInfo driver = queue.driverInfo;
-                    wsQueues oldQueue = _dataX.queues.Find(q => q.queueId == queue.queueId && q.managed == queue.managed);
+                    wsQueues oldQueue = currentWSData.queues.Find(q => q.queueId == queue.queueId && q.managed == queue.managed);
                     if (oldQueue != null)
                     {
                         if (oldQueue.driverInfo != null)
@@ -1331,28 +1331,28 @@ namespace WSManagement
                     }
                 }
 
-                if (_dataX.userIds.Count() != data.userIds.Count())
+                if (currentWSData.userIds.Count() != data.userIds.Count())
                 {
                     doUpdate = true;
-                    SimpleLog.Log.Debug("WSManager: Test for updates, user count changed, {0} -> {1}", _dataX.userIds.Count(), data.userIds.Count());
+                    SimpleLog.Log.Debug("WSManager: Test for updates, user count changed, {0} -> {1}", currentWSData.userIds.Count(), data.userIds.Count());
                     return;
                 }
                 foreach (string user in data.userIds)
                 {
-                    if (!_dataX.userIds.Exists(u => u == user))
+                    if (!currentWSData.userIds.Exists(u => u == user))
                     {
                         doUpdate = true;
                         SimpleLog.Log.Debug("WSManager: Test for updates, different users, {0}", user);
                         return;
                     }
                 }
-                if (_dataX.ipAddresses.Count() != data.ipAddresses.Count())
+                if (currentWSData.ipAddresses.Count() != data.ipAddresses.Count())
                 {
-                    SimpleLog.Log.Debug("WSManager: Test for updates, IP count changed, {0} -> {1}", _dataX.ipAddresses.Count(), data.ipAddresses.Count());
+                    SimpleLog.Log.Debug("WSManager: Test for updates, IP count changed, {0} -> {1}", currentWSData.ipAddresses.Count(), data.ipAddresses.Count());
                     doUpdate = true;
                     return;
                 }
-                foreach (string address in _dataX.ipAddresses)
+                foreach (string address in currentWSData.ipAddresses)
                 {
                     if (!data.ipAddresses.Contains(address))
                     {
@@ -1365,19 +1365,19 @@ namespace WSManagement
                 int cntVirtual = 0;
                 // Virtual adapters in the stored data are left out of the count, since the fresh
                 // scan is compared without them.
-                if ((cntVirtual = _dataX.networking.adapters.Count(a => a.virtualAdapter)) > 0)
+                if ((cntVirtual = currentWSData.networking.adapters.Count(a => a.virtualAdapter)) > 0)
                 {
                     SimpleLog.Log.Debug("WSManager: Test for updates, virtual adapter count, {0}", cntVirtual);
                 }
-                if (_dataX.networking.adapters.Count() - cntVirtual != data.networking.adapters.Count())
+                if (currentWSData.networking.adapters.Count() - cntVirtual != data.networking.adapters.Count())
                 {
-                    SimpleLog.Log.Debug("WSManager: Test for updates, new adapter count, {0} -> {1}", _dataX.networking.adapters.Count() - cntVirtual, data.networking.adapters.Count());
+                    SimpleLog.Log.Debug("WSManager: Test for updates, new adapter count, {0} -> {1}", currentWSData.networking.adapters.Count() - cntVirtual, data.networking.adapters.Count());
                     // If it's 0 = it will be removed soon by timeout
                     if (data.networking.adapters.Count() > 0)
                         doUpdate = true;
                     return;
                 }
-                foreach (networkInterface adapt in _dataX.networking.adapters)
+                foreach (networkInterface adapt in currentWSData.networking.adapters)
                 {
                     if (adapt.virtualAdapter) continue; // Ignore 'tun' adapters
 
@@ -1398,12 +1398,12 @@ namespace WSManagement
                     }
                 }
                 // Test for adapter changes
-                if (data.noActiveAdapters != _dataX.noActiveAdapters)
+                if (data.noActiveAdapters != currentWSData.noActiveAdapters)
                 {
-                    SimpleLog.Log.Debug("WSManager: Test for updates, Active adapters changed {0} -> {1}", _dataX.noActiveAdapters, data.noActiveAdapters);
+                    SimpleLog.Log.Debug("WSManager: Test for updates, Active adapters changed {0} -> {1}", currentWSData.noActiveAdapters, data.noActiveAdapters);
                     // Next time - dont resend
                     cfg.testPrinters();
-                    _dataX.noActiveAdapters = data.noActiveAdapters;
+                    currentWSData.noActiveAdapters = data.noActiveAdapters;
                 }
                 SimpleLog.Log.Debug("WSManager: Test for updates, no changes");
                 restartHyst = false;
@@ -1613,7 +1613,7 @@ namespace WSManagement
                     {
                         // Only a response that was handled is cached, keyed to the current data,
                         // so the offline fallback can replay it later.
-                        networkCache.CacheWSResponse(_dataX, rsp.JSON);
+                        networkCache.CacheWSResponse(currentWSData, rsp.JSON);
                         EvtQ.EnqEvent(new WSEvent(WSEvent.WSEventID.UpdateWSOK));
                     }
                     else
@@ -1700,7 +1700,7 @@ namespace WSManagement
 
         /// <summary>
         /// Applies a workstation resource. Returns false on parse failure. Cached data always
-        /// replaces _dataX; server data only when its version is newer.
+        /// replaces currentWSData; server data only when its version is newer.
         /// </summary>
         bool handleWSResource(string JSON, bool isCached)
         {
@@ -1712,13 +1712,13 @@ namespace WSManagement
                 if (data != null)
                 {
                     // Always use the latest information + Cached work stations are always old (should(!) work)
-                    if (data.version > _dataX.version || isCached)
-                        _dataX = data;
+                    if (data.version > currentWSData.version || isCached)
+                        currentWSData = data;
 
                     List<string> NwUidsNew = WSConfigInfo.nwGetUids();
                     if (WSConfigInfo.nwHomeOffice() != null || NwUidsNew.Count() == 0)
                     {
-                        testAndCreateNetworkAndPrinters(_dataX);
+                        testAndCreateNetworkAndPrinters(currentWSData);
                     }
 
                     bool hasNetwork = testNetworks(NwUidsOld, NwUidsNew);
@@ -1756,7 +1756,7 @@ namespace WSManagement
             {
                 SimpleLog.Log.Info("WSManager: Tenant changed, check for homeOffice");
                 // Always run update - to see that homeoffice is correct
-                testAndCreateNetworkAndPrinters(_dataX);
+                testAndCreateNetworkAndPrinters(currentWSData);
             }
             catch (Exception e)
             {
@@ -1770,7 +1770,7 @@ namespace WSManagement
             ServerComm.srvResponse rsp = null;
             string JSON = string.Empty;
 
-            // A fresh snapshot is sent, not _dataX; the hyst timer is stopped because the response
+            // A fresh snapshot is sent, not currentWSData; the hyst timer is stopped because the response
             // decides what runs next.
             WSData data = getWSSetup();
             hystTimer.Stop();
@@ -1848,8 +1848,8 @@ namespace WSManagement
                         {
                             jm.setLocalPrintJobs(data.printJobIds);
                         }
-                        _dataX = data;
-                        testAndCreateNetworkAndPrinters(_dataX);
+                        currentWSData = data;
+                        testAndCreateNetworkAndPrinters(currentWSData);
                         if (!string.IsNullOrEmpty(data.wsStateToken))
                             proxyNetworkToken(data.wsStateToken);
                         EvtQ.EnqEvent(new WSEvent(WSEvent.WSEventID.CreateOrTestOK));
@@ -2113,30 +2113,30 @@ namespace WSManagement
         /// State S0..S5; each cell gives the next state and the action run on entry. Action.__
         /// means no work, only the state change.
         /// </summary>
-        static st[,] stateEvent = new st[,]
+        static StateTransition[,] stateEvent = new StateTransition[,]
         { // S0                     S1                  S2                  S3              S4                      S5
-            { new st(State.S1, Action.A1),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S2, Action.A2),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A11),new st(State.S5, Action.A11)},
-            { new st(State.S0, Action.__),   new st(State.S3, Action.A3), new st(State.S3, Action.A3), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.A4), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.A5), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S4, Action.A6), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.A5), new st(State.S4, Action.__), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S5, Action.A7), new st(State.S5, Action.A7) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S4, Action.A21)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.__), new st(State.S5, Action.A8) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S1, Action.A9), new st(State.S1, Action.A9), new st(State.S1, Action.A9), new st(State.S1, Action.A9) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A12), new st(State.S5, Action.A12)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A13), new st(State.S5, Action.A13)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A14), new st(State.S5, Action.A14)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A16), new st(State.S5, Action.A16)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.A1), new st(State.S2, Action.A2), new st(State.S3, Action.A3), new st(State.S4, Action.A10), new st(State.S5, Action.A7) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A20), new st(State.S5, Action.A20)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.A1), new st(State.S2, Action.A2), new st(State.S3, Action.__), new st(State.S1, Action.A1), new st(State.S1, Action.A1) },
-            { new st(State.S0, Action.A18),  new st(State.S1, Action.A18),new st(State.S2, Action.A17),new st(State.S3, Action.A17),new st(State.S4, Action.A17),new st(State.S5, Action.A17)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A19), new st(State.S5, Action.A19)},
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A22), new st(State.S5, Action.__) },
-            { new st(State.S0, Action.__),   new st(State.S1, Action.__), new st(State.S2, Action.__), new st(State.S3, Action.__), new st(State.S4, Action.A2), new st(State.S5, Action.A2) }
+            { new StateTransition(State.S1, Action.A1),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S2, Action.A2),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A11),new StateTransition(State.S5, Action.A11)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S3, Action.A3), new StateTransition(State.S3, Action.A3), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.A4), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.A5), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S4, Action.A6), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.A5), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S5, Action.A7), new StateTransition(State.S5, Action.A7) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S4, Action.A21)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.__), new StateTransition(State.S5, Action.A8) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S1, Action.A9), new StateTransition(State.S1, Action.A9), new StateTransition(State.S1, Action.A9), new StateTransition(State.S1, Action.A9) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A12), new StateTransition(State.S5, Action.A12)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A13), new StateTransition(State.S5, Action.A13)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A14), new StateTransition(State.S5, Action.A14)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A16), new StateTransition(State.S5, Action.A16)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.A1), new StateTransition(State.S2, Action.A2), new StateTransition(State.S3, Action.A3), new StateTransition(State.S4, Action.A10), new StateTransition(State.S5, Action.A7) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A20), new StateTransition(State.S5, Action.A20)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.A1), new StateTransition(State.S2, Action.A2), new StateTransition(State.S3, Action.__), new StateTransition(State.S1, Action.A1), new StateTransition(State.S1, Action.A1) },
+            { new StateTransition(State.S0, Action.A18),  new StateTransition(State.S1, Action.A18),new StateTransition(State.S2, Action.A17),new StateTransition(State.S3, Action.A17),new StateTransition(State.S4, Action.A17),new StateTransition(State.S5, Action.A17)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A19), new StateTransition(State.S5, Action.A19)},
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A22), new StateTransition(State.S5, Action.__) },
+            { new StateTransition(State.S0, Action.__),   new StateTransition(State.S1, Action.__), new StateTransition(State.S2, Action.__), new StateTransition(State.S3, Action.__), new StateTransition(State.S4, Action.A2), new StateTransition(State.S5, Action.A2) }
         };
     }
 }

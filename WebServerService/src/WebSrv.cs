@@ -457,11 +457,11 @@ namespace WebServerService
                         response = CreateXeroxHttpResponse(srd);
                         if (srd.sendToScanManager == true)
                         {
-                            scanResultData ulsrd = null;
-                            if (scanResultXerox.TryGetValue(srd.scanSecret, out ulsrd))
+                            scanResultData pendingScanResult = null;
+                            if (scanResultXerox.TryGetValue(srd.scanSecret, out pendingScanResult))
                             {
-                                srd.copyImageReleatedParameters(ulsrd);
-                                scanResultXerox.Remove(srd.scanSecret, out ulsrd);
+                                srd.copyImageReleatedParameters(pendingScanResult);
+                                scanResultXerox.Remove(srd.scanSecret, out pendingScanResult);
                                 SimpleLog.Log.Info("Xerox VersaLink srdXerox of scanResultXerox is {0}.", srd);
                             }
                             else
@@ -475,11 +475,11 @@ namespace WebServerService
                         response = CreateXeroxHttpResponse(srd);
                         if (srd.sendToScanManager == true)
                         {
-                            scanResultData ualrsrd = null;
-                            if (scanResultXerox.TryGetValue(srd.scanSecret, out ualrsrd))
+                            scanResultData pendingScanResult = null;
+                            if (scanResultXerox.TryGetValue(srd.scanSecret, out pendingScanResult))
                             {
-                                srd.copyImageReleatedParameters(ualrsrd);
-                                scanResultXerox.Remove(srd.scanSecret, out ualrsrd);
+                                srd.copyImageReleatedParameters(pendingScanResult);
+                                scanResultXerox.Remove(srd.scanSecret, out pendingScanResult);
                                 SimpleLog.Log.Info("Xerox AltaLink srdXerox of scanResultXerox is {0}.", srd);
                             }
                             else

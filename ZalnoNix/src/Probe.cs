@@ -475,7 +475,7 @@ namespace ZalnoNix
             if (res.prts != null && res.prts.Count() > 0)
             {
                 int count = res.prts.Count();
-                List<probePrinter> f = new List<probePrinter>();
+                List<probePrinter> batch = new List<probePrinter>();
 
                 try
                 {
@@ -487,27 +487,27 @@ namespace ZalnoNix
                     {
                         for (int i = 0; i < 10 && count > 0; i++, count--)
                         {
-                            f.Add(res.prts[0]);
+                            batch.Add(res.prts[0]);
                             res.prts.RemoveAt(0);
                         }
 
-                        string json = JsonConvert.SerializeObject(f);
+                        string json = JsonConvert.SerializeObject(batch);
                         ServerComm.srvResponse r = ServerComm.srvComm(DefaultValues.PrinterURL + "?list&activateAllQueues=true&failOnDuplicate=true",
                             false, false, string.Empty, json, true, "POST", null, ServerComm.patchContent.JSON);
                         if(r.StatusCode != System.Net.HttpStatusCode.OK)
                         {
                             Log.Error("Probe: setServerPrinters, Status: {0}, count: {1}", r.StatusCode, count);
-                            res.prts.InsertRange(0, f);
+                            res.prts.InsertRange(0, batch);
                             return false;
                         }
-                        f.Clear();
+                        batch.Clear();
 
                     } while (count > 0);
                 }
                 catch (Exception e)
                 {
                     Log.Error("Probe: setServerPrinters, Exception {0}, count: {1}", e.Message, count);
-                    res.prts.InsertRange(0, f);
+                    res.prts.InsertRange(0, batch);
                     return false;
                 }
             }
@@ -657,8 +657,8 @@ namespace ZalnoNix
             }
 
             // Add Torrario server IPs/printers and scan them.. (Torrario routers found localy post home office)
-            List<NetworkAddress> xy = PrinterInfoUtils.getPrinterAddresses(WSConfigInfo.nwGetUids());
-            foreach (NetworkAddress prt in xy)
+            List<NetworkAddress> knownAddresses = PrinterInfoUtils.getPrinterAddresses(WSConfigInfo.nwGetUids());
+            foreach (NetworkAddress prt in knownAddresses)
             {
                 foreach (IPAndSubnet n in prt.getIPsAndSubnets())
                 {
@@ -695,23 +695,23 @@ namespace ZalnoNix
         private List<snmpPrt> doSNMP(List<PingerReply> IPs)
         {
             Stopwatch stopWatch = new Stopwatch();
-            List<snmpReply> res1 = new List<snmpReply>();
+            List<snmpReply> snmpReplies = new List<snmpReply>();
             List<snmpPrt> res = new List<snmpPrt>();
 
             stopWatch = Stopwatch.StartNew();
 
             instances = 0;
-            int odd = 1;
+            int progressStep = 1;
             int cnt = 0;
             int maxItems = IPs.Count();
             // The progress step is chosen so that about 20 updates are sent. For example, 100 IPs
-            // gives odd = 5, so an update is sent every fifth device. Up to 20 IPs keep odd = 1,
+            // gives progressStep = 5, so an update is sent every fifth device. Up to 20 IPs keep progressStep = 1,
             // so an update is sent for every device.
             if (maxItems > 20)
             {
                 // New progress resolution with reference to the maxItems / 20. 
                 // Needed for bigger printing environments. Progress will count up with number of printers found
-                odd = maxItems / 20;
+                progressStep = maxItems / 20;
 
             }
 
@@ -723,7 +723,7 @@ namespace ZalnoNix
                 PingerReply pr = IPs[i];
 
                 // Count every X devices (which is 1 if the printers are below 20) so gui is updated.
-                if (taskProgress != null && i % odd == 0)
+                if (taskProgress != null && i % progressStep == 0)
                 {
                     taskProgress.Invoke(taskID, "IDENTIFY_DEVICES", i + 1, maxItems);
                     cnt = i + 1;
@@ -762,12 +762,12 @@ namespace ZalnoNix
                     // Try to find all data from the printer.
                     // MAC, StatusMonitor, Credit Card, Display...
                     res = dq.doDeviceQuery("DISCOVER");
-                    // Workers run in parallel on the thread pool, so every append to res1 must
+                    // Workers run in parallel on the thread pool, so every append to snmpReplies must
                     // take this lock.
-                    lock(res1)
+                    lock(snmpReplies)
                     {
                         snmpReply r = new snmpReply(pr, res);
-                        res1.Add(r);
+                        snmpReplies.Add(r);
                     }
                 };
                 _bw.RunWorkerCompleted += (sender, e) =>
@@ -797,14 +797,14 @@ namespace ZalnoNix
             DateTime time = DateTime.Now;
             TimeSpan to = new TimeSpan(0, 2, 0);
             // Wait at most two minutes for the remaining workers to finish. Replies that arrive
-            // after this limit are not in res1 when the printer list below is built.
+            // after this limit are not in snmpReplies when the printer list below is built.
             while (instances > 0 && (DateTime.Now - time) < to)
             {
                 Thread.Sleep(100);
             }
 
             // cnt records the last reported position. If the final index was not a multiple of
-            // odd, one closing 100% update is sent here.
+            // progressStep, one closing 100% update is sent here.
             if (taskProgress != null && cnt < maxItems)
             {
                 taskProgress.Invoke(taskID, "IDENTIFY_DEVICES", maxItems, maxItems);
@@ -812,8 +812,8 @@ namespace ZalnoNix
 
             // Map the local adapter IPs to the resource ids of known networks.
             Dictionary<IPAddress, string> idMap = new Dictionary<IPAddress, string>();
-            List<AdapterParams> xx = NetworkInterfaces.getAdapters(false);
-            foreach (AdapterParams adapter in xx)
+            List<AdapterParams> localAdapters = NetworkInterfaces.getAdapters(false);
+            foreach (AdapterParams adapter in localAdapters)
             {
                 // First() throws if an adapter has no IPv4 address. Only the first IPv4 address of
                 // each adapter becomes a key, so replies received on a secondary address get an
@@ -830,9 +830,9 @@ namespace ZalnoNix
 
             // Now make printer list. 
             List<snmpReply> replies;
-            lock (res1)
+            lock (snmpReplies)
             {
-                replies = new List<snmpReply>(res1);
+                replies = new List<snmpReply>(snmpReplies);
             }
             foreach (snmpReply r1 in replies)
             {
