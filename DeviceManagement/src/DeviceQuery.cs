@@ -2186,7 +2186,7 @@ namespace DeviceManagement
         private string doGetModel()
         {
             string uiHostModuleV1Oid = "1.3.6.1.2.1.25.3.2.1.3.1";
-            string uiHostModuleV1Oid_Alt = string.Empty; // used for SRC_1189
+            string uiHostModuleV1Oid_Alt = string.Empty;
             string deviceDescriptionOidV1 = "1.3.6.1.2.1.25.3.2.1.3.0";
             string deviceDescriptionOidV1_Alt = string.Empty;
             string ricDev3Model = "1.3.6.1.4.1.18334.1.1.1.1.6.2.1.0";
@@ -2264,7 +2264,7 @@ namespace DeviceManagement
 
                     break;
             }
-            // Handle case 59493
+            // Only the part before the first ';' is the model
             if(!string.IsNullOrEmpty(result) && result.Contains(';'))
             {
                 result=result.Split(';')[0];

@@ -723,8 +723,7 @@ namespace UpgradeManager {
                 try
                 {
                     // Always check for SumatraPDF
-                    // 7-4-2022 OSTYPE
-                    // 13-9-2022 Add option to disable build in upgrade of PDF components
+                    // get3party false disables the built-in upgrade of the PDF components
                     if (OperatingSystem.IsWindows())
                     {
                         if (get3party)
@@ -741,7 +740,6 @@ namespace UpgradeManager {
 
                     string ourVersionString = Win32Utils.getClientVersion();
 
-                    // 27-3-2023 OSTYPE
                     if (OperatingSystem.IsMacOS())
                     {
                         // MAC
@@ -799,7 +797,6 @@ namespace UpgradeManager {
          
                 Process currentProc = Process.GetCurrentProcess();
                 // Mac exception start here, must be able to handle dmg and ziped pkg file
-                // 27-3-2023 OSTYPE
                 if (OperatingSystem.IsMacOS())
                 {
                     // MAC
@@ -874,7 +871,6 @@ namespace UpgradeManager {
                     currentProc.Dispose();
                 }
 
-                // 27-3-2023 OSTYPE
                 if (OperatingSystem.IsWindows())
                 {
                     try
@@ -989,7 +985,7 @@ namespace UpgradeManager {
         /// </summary>
         private void doCleanUp()
         {
-            // 27-3-2023, only windows so far
+            // Only Windows so far
             if (!OperatingSystem.IsWindows())
             {
                 return;
