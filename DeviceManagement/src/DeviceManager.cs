@@ -639,7 +639,7 @@ namespace DeviceManagement
                 foreach (IPAddress addr in na.getIPs())
                 {
                     status = ping.doPing(addr, 2000);
-                    if (status != 0)
+                    if (status != DefaultValues.ErrorCodes.NO_ERROR)
                     {
                         eventArgs.Result = null;
                         continue;

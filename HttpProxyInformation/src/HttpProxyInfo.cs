@@ -174,7 +174,7 @@ namespace HttpProxyInformation
                 {
                     if (!string.IsNullOrEmpty(proxyInfo.ProxyServerUrl))
                     {
-                        httpHandler.Proxy = (IWebProxy)CreateWebProxyByProxyInfo(proxyInfo);
+                        httpHandler.Proxy = CreateWebProxyByProxyInfo(proxyInfo);
                         httpHandler.UseProxy = true;
                     }
                 }
@@ -200,7 +200,7 @@ namespace HttpProxyInformation
                 {
                     if (!string.IsNullOrEmpty(proxyInfo.ProxyServerUrl))
                     {
-                        options.Proxy = (IWebProxy)CreateWebProxyByProxyInfo(proxyInfo);
+                        options.Proxy = CreateWebProxyByProxyInfo(proxyInfo);
                     }
                 }
                 catch (Exception e)

@@ -169,7 +169,7 @@ namespace IPPSharp
                 // The stored bytes lack a closing tag; appending end-of-attributes (0x03) lets the
                 // extractor stop.
                 Array.Resize(ref buf, buf.Length + 1);
-                buf[buf.Length - 1] = 0x03; // call close extract attr
+                buf[buf.Length - 1] = (byte)IPPGroupType.EndOfAttributes; // call close extract attr
                 using (MemoryStream stream = new MemoryStream(buf))
                 {
                     IPPExtractAttributes extr = new IPPExtractAttributes(stream);

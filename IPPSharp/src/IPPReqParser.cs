@@ -398,7 +398,7 @@ public class IPPReqParser {
             // Switch for only requested attributes
             switch (AttrName) {
                case "job-id":
-                  jobAtt = new (IPPAttributeType.Integer, AttrName, (object) prtJob.jobId);
+                  jobAtt = new (IPPAttributeType.Integer, AttrName, prtJob.jobId);
                   break;
                case "job-name":
                   jobAtt = new (IPPAttributeType.OctetString, AttrName, prtJob.jobName);
@@ -626,10 +626,10 @@ public class IPPReqParser {
       srvRsp.jobId = nextJobId++;
       jobUri = String.Format (prt.incomingPrinterjobURItemplate, srvRsp.jobId);
 
-      jobAttrG.Attributes.Add (new (IPPAttributeType.Integer, "job-id", (object) srvRsp.jobId));
+      jobAttrG.Attributes.Add (new (IPPAttributeType.Integer, "job-id", srvRsp.jobId));
       jobAttrG.Attributes.Add (new (IPPAttributeType.URI, "job-uri", jobUri));
-      jobAttrG.Attributes.Add (new (IPPAttributeType.Enum, "job-state", (object) IPPJobState.Processing));
-      jobAttrG.Attributes.Add (new (IPPAttributeType.Keyword, "job-state-reasons", (object) "none"));
+      jobAttrG.Attributes.Add (new (IPPAttributeType.Enum, "job-state", IPPJobState.Processing));
+      jobAttrG.Attributes.Add (new (IPPAttributeType.Keyword, "job-state-reasons", "none"));
 
       prt.addJob (srvRsp.jobId, jobUri, srvRsp.jobName, requestingusername, srvRsp.copies, IPPJobState.Processing);
 
@@ -700,10 +700,10 @@ public class IPPReqParser {
       srvRsp.jobId = nextJobId++;
       jobUri = String.Format (prt.incomingPrinterjobURItemplate, srvRsp.jobId);
 
-      jobAttrG.Attributes.Add (new (IPPAttributeType.Integer, "job-id", (object) srvRsp.jobId));
+      jobAttrG.Attributes.Add (new (IPPAttributeType.Integer, "job-id", srvRsp.jobId));
       jobAttrG.Attributes.Add (new (IPPAttributeType.URI, "job-uri", jobUri));
       jobAttrG.Attributes.Add (new (IPPAttributeType.Enum, "job-state", (IPPJobState.Pending)));
-      jobAttrG.Attributes.Add (new (IPPAttributeType.Keyword, "job-state-reasons", (object) "job-data-insufficient"));
+      jobAttrG.Attributes.Add (new (IPPAttributeType.Keyword, "job-state-reasons", "job-data-insufficient"));
 
       prt.addJob (srvRsp.jobId, jobUri, srvRsp.jobName, requestingusername, copies, IPPJobState.Pending);
 
@@ -757,7 +757,7 @@ public class IPPReqParser {
 
       jobUri = string.Format (prt.incomingPrinterjobURItemplate, srvRsp.jobId);
 
-      jobAttrG.Attributes.Add (new IPPAttribute (IPPAttributeType.Integer, "job-id", (object) srvRsp.jobId));
+      jobAttrG.Attributes.Add (new IPPAttribute (IPPAttributeType.Integer, "job-id", srvRsp.jobId));
       jobAttrG.Attributes.Add (new IPPAttribute (IPPAttributeType.URI, "job-uri", jobUri));
       jobAttrG.Attributes.Add (new IPPAttribute (IPPAttributeType.Enum, "job-state", IPPJobState.Processing));
       jobAttrG.Attributes.Add (new IPPAttribute (IPPAttributeType.Keyword, "job-state-reasons", "none"));

@@ -236,7 +236,7 @@ namespace IPPSharp
                         pval = System.Text.Encoding.ASCII.GetBytes(args2);
                         break;
                     case IPPAttributeType.Boolean:
-                        pval = BitConverter.GetBytes((bool)Boolean.Parse(args2));
+                        pval = BitConverter.GetBytes(Boolean.Parse(args2));
                         break;
                     case IPPAttributeType.Integer:
                     case IPPAttributeType.Enum:

@@ -233,7 +233,7 @@ namespace InstallerUtils
             pingItem p = null;
             switch (msg.Type)                                 // Which ICMP messages need to be handled?
             {
-                case 0:                                       // Type 0: Echo (Ping) reply
+                case (int)IcmpMessage.ICMPType.EchoReply: // Type 0: Echo (Ping) reply
                     p = pingers.Find(ping => ping.remoteIP.Equals(remoteEP.Address));
                     // The identifier check drops echo replies that belong to other ping senders on
                     // the same host.
@@ -248,7 +248,7 @@ namespace InstallerUtils
                     }
                     break;
 
-                case 3:                                       // Type 3: Destination Unreachable
+                case (int)IcmpMessage.ICMPType.DestinationUnreachable: // Type 3: Destination Unreachable
                     int idx = 0;
                     // A type 3 message carries the IP header of the original echo in its data, and
                     // its destination names the host we pinged.

@@ -664,7 +664,7 @@ namespace NetworkUtils
             }
             string value = null;
 
-            Dictionary<String, object> dict = (Dictionary <String, object>)Plist.readPlist(path);
+            Dictionary<String, object> dict = Plist.readPlist(path);
             if (dict.ContainsKey(element))
             {
                 // Throws if the entry is not a string.

@@ -411,7 +411,7 @@ namespace PixConfigSynchronization
                     tnWSEvent(new object());
                 // After the tenant-change notices, the code is set to NoError so the new tenant's
                 // config counts as loaded.
-                rc = 0;
+                rc = DefaultValues.ErrorCodes.NoError;
             }
 
             if (rc != DefaultValues.ErrorCodes.NoError)
@@ -521,7 +521,7 @@ namespace PixConfigSynchronization
 
         static DefaultValues.ErrorCodes handleResponse(ServerComm.srvResponse rsp, bool homeOfficePrinters)
         {
-            DefaultValues.ErrorCodes status = 0;
+            DefaultValues.ErrorCodes status = DefaultValues.ErrorCodes.NoError;
             switch (rsp.StatusCode)
             {
                 // A 304 means the cached list matching the sent Etag is still current, so it is
@@ -553,7 +553,7 @@ namespace PixConfigSynchronization
                         status = PrinterInfoUtils.SavePrinters(rsp.JSON, homeOfficePrinters);
                         // TenantChanged is not an error here; the caller resets it to success
                         // after telling the UI to recheck the printer list.
-                        if (status != 0 && status != DefaultValues.ErrorCodes.TenantChanged)
+                        if (status != DefaultValues.ErrorCodes.NoError && status != DefaultValues.ErrorCodes.TenantChanged)
                         {
                             Log.Error("ConfigManager: Server data Error: {0}", rsp.JSON);
                             new ServerComm.ErrorContent("ConfigSync Service", HttpStatusCode.InternalServerError, status, "Not able to parse printer content").send();
@@ -627,7 +627,7 @@ namespace PixConfigSynchronization
                     string netIds = JsonConvert.SerializeObject(WSConfigInfo.nwGetUids());
                     if (msgToUI != null)
                         msgToUI(UIComm.UItasks.ReCheck_printerlist, null, netIds);
-                    printerStatus = homeOfficeStatus = 0;
+                    printerStatus = homeOfficeStatus = DefaultValues.ErrorCodes.NoError;
                 }
 
                 status = (printerStatus == DefaultValues.ErrorCodes.NoError && homeOfficeStatus == DefaultValues.ErrorCodes.NoError);

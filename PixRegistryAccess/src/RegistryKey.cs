@@ -319,7 +319,7 @@ namespace PixRegistryAccess
                     lock (StorageFileLock)
                     {
                         var FileContents = File.ReadAllText(System.IO.Path.Combine(StoragePathRoot, this.Path.Replace('\\', System.IO.Path.DirectorySeparatorChar), (name ?? "_Default_") + ".json"));
-                        RegistryValueDesc RegistryValueObject = (RegistryValueDesc)Newtonsoft.Json.JsonConvert.DeserializeObject<RegistryValueDesc>(FileContents);
+                        RegistryValueDesc RegistryValueObject = Newtonsoft.Json.JsonConvert.DeserializeObject<RegistryValueDesc>(FileContents);
                         switch (RegistryValueObject.Kind)
                         {
                             case RegistryValueKind.String:

@@ -671,7 +671,7 @@ namespace WebServerService
                 {
                     using (PixEncryptorStream encryptor = new PixEncryptorStream(fileStream, res.encryptionKey, encType))
                     {
-                        res.originalContentLength = (long)encryptor.EncryptStream(fp.Data, 1048576);
+                        res.originalContentLength = encryptor.EncryptStream(fp.Data, 1048576);
                     }
                 }
                 res.status = HttpStatusCode.OK;
@@ -1055,7 +1055,7 @@ namespace WebServerService
                 {
                     using (PixEncryptorStream encryptor = new PixEncryptorStream(fileStream, res.encryptionKey, encType))
                     {
-                        res.originalContentLength = (long)encryptor.EncryptStream(request.BodyStream, 1048576);
+                        res.originalContentLength = encryptor.EncryptStream(request.BodyStream, 1048576);
                     }
                 }
                 SimpleLog.Log.Debug("WebService(KM): Original content length: {0}", res.originalContentLength);
@@ -1201,7 +1201,7 @@ namespace WebServerService
 
             ConfigInfo config = ConfigurationUtils.ConfigInfoUtils.getConfiguration();
 
-            // getForceOfflineNoWait to online mode if set. We read this setting again because the print file will awaiting the true settings. - for further details see: TASK 2974
+            // getForceOfflineNoWait to online mode if set. We read this setting again because the print file will awaiting the true settings.
             bool offlineMode = PixDefault.DefaultValues.GetForceOfflineNoWait();
             SimpleLog.Log.Info($"offlineMode={offlineMode}");
 
@@ -1418,7 +1418,7 @@ namespace WebServerService
             /* if not reprint job modify the job type (h -> o, s) */
             if (!reprintJob)
             {
-                /* TASK 9475: Printer Called Out Externally
+                /* Printer Called Out Externally
                  * Required which means that all jobs must be shown as "To Be Released" regardless if the client is installed or not.
                  * Because no client will be installed and all jobs must be displayed as "To be released", we set the Job Mode to "O".
                  */
@@ -1441,7 +1441,7 @@ namespace WebServerService
                 {
                     if (compId != -1 || !string.IsNullOrEmpty(ui.Uri))
                     {
-                        /* TASK 8757: user has alternate queues that are apllicable */
+                        /* user has alternate queues that are apllicable */
                         jobinfo.queueId = resId;
                         jobinfo.mode = _JobManager.getPrintMode(jobinfo, ui, queue, compId, signId, false, ref getPrintModeAsked, ref notifiedForOffline);
 

@@ -555,7 +555,7 @@ namespace ZalnoNix
                 }
 
                 // Send ping to all IP-addresses using DEFAULT_TTL and DEFAULT_TIMEOUT
-                sizeThread = baseIP.subnetSize > 512 ? 512 : (int)baseIP.subnetSize;
+                sizeThread = baseIP.subnetSize > 512 ? 512 : baseIP.subnetSize;
                 numScannedIP = 0;
                 intIP = IPAddress.NetworkToHostOrder((int)baseIP.baseIP.Address);
 
