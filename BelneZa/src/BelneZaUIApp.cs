@@ -558,10 +558,10 @@ namespace BelneZa
             //
             PlatformSpecificCalls.OnUITaskThreadStarted();
 
-            System.Timers.Timer refreshRegistryTimer = new System.Timers.Timer();
-            refreshRegistryTimer.Elapsed += new System.Timers.ElapsedEventHandler(ServerCertCheckTimerEvent);
-            refreshRegistryTimer.Interval = 60000;
-            refreshRegistryTimer.Start();
+            System.Timers.Timer serverCertCheckTimer = new System.Timers.Timer();
+            serverCertCheckTimer.Elapsed += new System.Timers.ElapsedEventHandler(ServerCertCheckTimerEvent);
+            serverCertCheckTimer.Interval = 60000;
+            serverCertCheckTimer.Start();
 
             do
             {
@@ -926,14 +926,14 @@ namespace BelneZa
                                 break;
 
                             case UItasks.PrintNotifyCancelPrint:
-                                NotifyPrintCancelled clientRestartPop = JsonConvert.DeserializeObject<NotifyPrinting.NotifyPrintCancelled>(System.Text.Encoding.UTF8.GetString(uiEvent.data));
-                                if (clientRestartPop.printLater == false)
+                                NotifyPrintCancelled printCancelled = JsonConvert.DeserializeObject<NotifyPrinting.NotifyPrintCancelled>(System.Text.Encoding.UTF8.GetString(uiEvent.data));
+                                if (printCancelled.printLater == false)
                                 {
-                                    if (clientRestartPop.viaTheCloud == true)
+                                    if (printCancelled.viaTheCloud == true)
                                     {
-                                        if (clientRestartPop.stateNoNetwork == true)
+                                        if (printCancelled.stateNoNetwork == true)
                                         {
-                                            PlatformSpecificCalls.OnUICommEvent_DirectPrintViaCloudFailedByOfflineStateNotification(clientRestartPop);
+                                            PlatformSpecificCalls.OnUICommEvent_DirectPrintViaCloudFailedByOfflineStateNotification(printCancelled);
                                         }
                                     }
                                 }
@@ -1122,8 +1122,8 @@ namespace BelneZa
 
             try
             {
-                refreshRegistryTimer.Elapsed -= new System.Timers.ElapsedEventHandler(ServerCertCheckTimerEvent);
-                refreshRegistryTimer.Stop();
+                serverCertCheckTimer.Elapsed -= new System.Timers.ElapsedEventHandler(ServerCertCheckTimerEvent);
+                serverCertCheckTimer.Stop();
             }
             catch (Exception)
             {

@@ -18,10 +18,10 @@ namespace CaptionInformation
             }
             string uiUserLanguage = System.Globalization.CultureInfo.CurrentUICulture.Name;
             // It should identify languages such us "es-ES", "en-US", or "en-GB", we need only the first few chars..
-            int containsSeparator = uiUserLanguage.IndexOfAny(['-', '_']);
-            if (containsSeparator != -1)
+            int separatorIndex = uiUserLanguage.IndexOfAny(['-', '_']);
+            if (separatorIndex != -1)
             {
-                uiUserLanguage = uiUserLanguage.Substring(0, containsSeparator);
+                uiUserLanguage = uiUserLanguage.Substring(0, separatorIndex);
             }
             try
             {

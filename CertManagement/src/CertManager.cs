@@ -1026,9 +1026,9 @@ namespace CertManagement
             
             // get it in the cache
             string hash = WSConfigInfo.WSServerCertHash;
-            using (X509Certificate2 userCert = findCertByThumbprint(hash, certType.SERVER))
+            using (X509Certificate2 serverCert = findCertByThumbprint(hash, certType.SERVER))
             {
-                if (string.IsNullOrEmpty(hash) || userCert == null)
+                if (string.IsNullOrEmpty(hash) || serverCert == null)
                 {
                     SimpleLog.Log.Debug("CertManager: Torrario Server not found. Ask for download");
                     EvtQ.EnqEvent(new CertEvent(CertEvent.CertEventID.RetrieveServerCert));
@@ -1037,8 +1037,8 @@ namespace CertManagement
                 }
 
                 // Check if the cert is old
-                TimeSpan lifeTime = userCert.NotAfter - userCert.NotBefore;
-                TimeSpan remainingTime = userCert.NotAfter - DateTime.Now;
+                TimeSpan lifeTime = serverCert.NotAfter - serverCert.NotBefore;
+                TimeSpan remainingTime = serverCert.NotAfter - DateTime.Now;
 
                 long renewAt = (long)(lifeTime.TotalSeconds * 20 / 100); // 20 Procent
                 if ((long)remainingTime.TotalSeconds < renewAt)
@@ -1098,7 +1098,7 @@ namespace CertManagement
                 if (WSConfigInfo.WSCertRenewal == false)
                 {
                     // re-assert that the server cert has trust
-                    checkTrustOfServerCert(userCert, true);
+                    checkTrustOfServerCert(serverCert, true);
                 }
             }
         }

@@ -216,19 +216,19 @@ namespace DeviceManagement
         private void doStatus()
         {
             snmpResult rsp = new snmpResult();
-            string hrDeviceStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
-            string hrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.2.1";
+            string hrPrinterStatus = "1.3.6.1.2.1.25.3.5.1.1.1";
+            string hrPrinterErrorState = "1.3.6.1.2.1.25.3.5.1.2.1";
             string status = string.Empty;
             string errors = string.Empty;
-            List<string> Oids = new List<string> { hrDeviceStatus, hrPrinterStatus };
+            List<string> Oids = new List<string> { hrPrinterStatus, hrPrinterErrorState };
             rsp.data = DeviceManager.Get(DMP, ip, Oids, snmpPort, timeout, retry);
             foreach (KeyValuePair<string, snmpData> kvp in rsp.data)
             {
-                if (kvp.Key.Equals(hrDeviceStatus))
+                if (kvp.Key.Equals(hrPrinterStatus))
                 {
                     status = kvp.Value.ToInt().ToString();
                 }
-                if (kvp.Key.Equals(hrPrinterStatus))
+                if (kvp.Key.Equals(hrPrinterErrorState))
                 {
                     errors = rsp.makeHex(kvp.Value);
                 }
@@ -248,13 +248,13 @@ namespace DeviceManagement
         private void doIsPrinter()
         {
 
-            string hrDeviceType = "1.3.6.1.2.1.2.2.1.6";
+            string ifPhysAddress = "1.3.6.1.2.1.2.2.1.6";
             string hrPrinter = "1.3.6.1.2.1.25.3.5.1.1.1";  //if device supports hrPrinter, then assume it is a printer
             string markerSuppliesIndex = "1.3.6.1.2.1.43.11.1.1.6";
 
             snmpResult rsp = new snmpResult();
             snmpResult rspWalk = new snmpResult();
-            rspWalk.data = DeviceManager.Walk(DMP, ip, hrDeviceType, "", snmpPort, timeout, retry);
+            rspWalk.data = DeviceManager.Walk(DMP, ip, ifPhysAddress, "", snmpPort, timeout, retry);
 
             // More than five interfaces classifies the device as a non-printer before any printer
             // OID is read.
@@ -960,8 +960,8 @@ namespace DeviceManagement
                 // The simplex count is scaled by the ratio lanscapeBW / portraitBW. The 64-bit
                 // arithmetic avoids int overflow on large counters, for example 1,000,000 *
                 // 900,000 / 1,200,000 = 750,000. A zero divisor gives 0.
-                long duplex = portraitBW == 0 ? 0 : (long)totalSimplex * (long)lanscapeBW / (long)portraitBW;
-                rsp.simplexSheets = (int)duplex;
+                long simplex = portraitBW == 0 ? 0 : (long)totalSimplex * (long)lanscapeBW / (long)portraitBW;
+                rsp.simplexSheets = (int)simplex;
                 rsp.duplexSheets = totalSimplex - rsp.simplexSheets;
                 rsp.totalSheets = totalSimplex;
                 rsp.monoImpression = lanscapeBW;
@@ -1074,8 +1074,8 @@ namespace DeviceManagement
                 rsp.markerBLACK = rMarker.BLACK;
                 // This is the same ratio scaling as in the Lexmark path, done in 64 bits so the
                 // product of two counters cannot overflow int. A zero total gives 0.
-                long duplex = totalImpressionWithout2Sided == 0 ? 0 : (long)duplexSheets * (long)totalImpressionWithout2Sided_Mono / (long)totalImpressionWithout2Sided;
-                rsp.simplexSheets = (int)duplex;
+                long simplex = totalImpressionWithout2Sided == 0 ? 0 : (long)duplexSheets * (long)totalImpressionWithout2Sided_Mono / (long)totalImpressionWithout2Sided;
+                rsp.simplexSheets = (int)simplex;
                 rsp.duplexSheets = duplexSheets - rsp.simplexSheets;
                 rsp.totalSheets = duplexSheets;
                 rsp.monoImpression = totalImpressionWithout2Sided_Mono;
@@ -2081,9 +2081,9 @@ namespace DeviceManagement
         private string doFindVendorOfMicrosoftDevice()
         {
             string v = Vendor.MICROSOFT;
-            string markerSuppliesIndex = "1.3.6.1.2.1.25.3.2.1.3.1";
+            string hrDeviceDescr = "1.3.6.1.2.1.25.3.2.1.3.1";
             snmpResult rsp = new snmpResult();
-            rsp.data = DeviceManager.Get(DMP, ip, markerSuppliesIndex, snmpPort, timeout, retry);
+            rsp.data = DeviceManager.Get(DMP, ip, hrDeviceDescr, snmpPort, timeout, retry);
             if (rsp.data != null && rsp.data.Count > 0)
             {
                 KeyValuePair<string, snmpData> kvp = rsp.data.First();
@@ -2462,18 +2462,18 @@ namespace DeviceManagement
         }
         private string doGetLocation()
         {
-            string oidOid = "1.3.6.1.2.1.1.6.0";
-            string hrDeviceDescr = "1.3.6.1.4.1.11.2.3.9.4.2.1.1.3.11.0"; // full 53 length max
+            string sysLocation = "1.3.6.1.2.1.1.6.0";
+            string hpLocation = "1.3.6.1.4.1.11.2.3.9.4.2.1.1.3.11.0"; // full 53 length max
             snmpResult rsp2 = new snmpResult();
             string ret = string.Empty;
-            rsp2.data = DeviceManager.Get(DMP, ip, oidOid, snmpPort, timeout, retry);
+            rsp2.data = DeviceManager.Get(DMP, ip, sysLocation, snmpPort, timeout, retry);
             if (rsp2.data != null && rsp2.data.Count > 0)
             {
                 ret = rsp2.data.First().Value.objString;
             }
             if (string.IsNullOrEmpty(ret) && vendor.Equals(Vendor.HP))
             {
-                rsp2.data = DeviceManager.Get(DMP, ip, hrDeviceDescr, snmpPort, timeout, retry);
+                rsp2.data = DeviceManager.Get(DMP, ip, hpLocation, snmpPort, timeout, retry);
                 if (rsp2.data != null && rsp2.data.Count > 0)
                 {
                     string descr = rsp2.data.First().Value.objString;

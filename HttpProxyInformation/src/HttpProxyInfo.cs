@@ -78,7 +78,7 @@ namespace HttpProxyInformation
     public class HttpProxyInfoUtils
     {
         static HttpProxyInfo proxyInfo = null;
-        static object useProxyInfo = new object();
+        static object proxyInfoLock = new object();
 
         /// <summary>
         ///  This method will set the http proxy settings for all connections made from GWC. This overwrites any settings for the user executing the GWC or from system wide user proxy settings.
@@ -96,7 +96,7 @@ namespace HttpProxyInformation
                 DefaultValues.setEncryptedHttpProxyConfig(string.Empty);
             }
 
-            lock (useProxyInfo)
+            lock (proxyInfoLock)
             {
                 HttpProxyInfoUtils.proxyInfo = null;
             }
@@ -166,7 +166,7 @@ namespace HttpProxyInformation
         /// <param name="httpHandler">The SocketsHttpHandler.</param>
         public static void ConfigureHttpHandler(SocketsHttpHandler httpHandler)
         {
-            lock (useProxyInfo)
+            lock (proxyInfoLock)
             {
                 InitializeProxyInfo();
 
@@ -192,7 +192,7 @@ namespace HttpProxyInformation
         /// <param name="options">The ClientWebSocketOptions.</param>
         public static void ConfigureClientWebSocketOptions(ClientWebSocketOptions options)
         {
-            lock (useProxyInfo)
+            lock (proxyInfoLock)
             {
                 InitializeProxyInfo();
 
@@ -217,7 +217,7 @@ namespace HttpProxyInformation
         /// <returns>Returns true, if a HTTP proxy is configured.</returns> 
         public static bool IsCustomProxyConfigured()
         {
-            lock (useProxyInfo)
+            lock (proxyInfoLock)
             {
                 InitializeProxyInfo();
 

@@ -407,12 +407,12 @@ namespace NetworkUtils
         {
             printProtocol ppUnused;
             int prtPortUnused;
-            int snmpPortUnused;
+            int parsedSnmpPort;
             string lprQueueUnused;
-            string host = parseIPWithPorts(ip, out prtPortUnused, out snmpPortUnused, out lprQueueUnused, out ppUnused);
+            string host = parseIPWithPorts(ip, out prtPortUnused, out parsedSnmpPort, out lprQueueUnused, out ppUnused);
             snmpPort = 161;
-            if (snmpPortUnused > 0)
-                snmpPort = snmpPortUnused;
+            if (parsedSnmpPort > 0)
+                snmpPort = parsedSnmpPort;
             return host;
         }
 

@@ -1428,7 +1428,7 @@ namespace PixConfigSynchronization
             List<PrinterInformation.PrinterDetails> install = new List<PrinterDetails>();
             List<string> tenantGroups = UserInfoUtil.getAllUserGroups();
             List<string> localGroups = WSConfigInfo.WSGroups;
-            bool netIds = WSConfigInfo.nwExist();
+            bool networksExist = WSConfigInfo.nwExist();
             List<QueueInfo> autoInstallTmpList = new List<QueueInfo>();
 
             foreach (PrinterInformation.QueueInfo q in PrinterInfoUtils.getQueues())
@@ -1457,7 +1457,7 @@ namespace PixConfigSynchronization
                             // otherwise only on its own network.
                             if (string.IsNullOrEmpty(q.printer.networkID))
                                 autoInstallTmpList.Add(q);
-                            else if (netIds && WSConfigInfo.nwFound(q.printer.networkID))
+                            else if (networksExist && WSConfigInfo.nwFound(q.printer.networkID))
                                 autoInstallTmpList.Add(q);
                         }
                     }

@@ -12,7 +12,7 @@ namespace PrintRuleInformation
 {
     public class PrintRuleUtils
     {
-        private static object UseCurrentPrintRuleConfig = new object();
+        private static object printRuleConfigLock = new object();
         private static PrintRuleConfiguration CurrentPrintRuleConfig = null;
 
         private static void WriteToDisk()
@@ -171,7 +171,7 @@ namespace PrintRuleInformation
         public static bool UpdatePrintRules(string data, string operation)
         {
             Log.Debug("PrintRuleUtils: UpdatePrintRules: {0}", operation);
-            lock (UseCurrentPrintRuleConfig)
+            lock (printRuleConfigLock)
             {
                 // Makes sure the in-memory copy exists before it is swapped.
                 LoadPrintRulesFromDiskIfNotInMemory();
@@ -217,7 +217,7 @@ namespace PrintRuleInformation
             // Unlike UpdatePrintRules, a parse failure here still replaces the rules. The
             // configuration is reset to empty first, so bad embedded rules clear every rule and
             // that empty set is saved to disk.
-            lock (UseCurrentPrintRuleConfig)
+            lock (printRuleConfigLock)
             {
                 try
                 {
@@ -282,7 +282,7 @@ namespace PrintRuleInformation
             numMatchingBWRules = 0;
             numMatchingDuplexRules = 0;
 
-            lock (UseCurrentPrintRuleConfig)
+            lock (printRuleConfigLock)
             {
                 LoadPrintRulesFromDiskIfNotInMemory();
                 try

@@ -428,7 +428,7 @@ namespace PrinterInstaller
             WindowsPrinters.setDefaults(defaults);
         }
 
-        private static string quoteArg(string value)
+        private static string stripDoubleQuotes(string value)
         {
             return (value ?? string.Empty).Replace("\"", string.Empty);
         }
@@ -466,13 +466,13 @@ namespace PrinterInstaller
                     }
 
                     // /dl deletes a local queue by name and /dn deletes a network connection by
-                    // server name. quoteArg strips double quotes so a name cannot break out of the
+                    // server name. stripDoubleQuotes strips double quotes so a name cannot break out of the
                     // quoted /n argument.
-                    dl = string.Format("/dl /n\"{0}\"", quoteArg(wQ.name));
+                    dl = string.Format("/dl /n\"{0}\"", stripDoubleQuotes(wQ.name));
                 }
                 else
                 {
-                    dl = string.Format("/dn /n\"{0}\"", quoteArg(wQ.serverName));
+                    dl = string.Format("/dn /n\"{0}\"", stripDoubleQuotes(wQ.serverName));
                 }
 
                 if (cancellationRequest.WaitOne(0))

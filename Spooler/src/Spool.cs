@@ -1093,7 +1093,7 @@ namespace Spooler
 
         // Only files ending in ".ipps" are decrypted on the way out. Other files are copied byte
         // for byte.
-        bool IPPS = job.Joblocation.EndsWith(".ipps");
+        bool isEncryptedFile = job.Joblocation.EndsWith(".ipps");
 
         try
         {
@@ -1102,7 +1102,7 @@ namespace Spooler
           {
             case printProtocol.RAW:
               netStream = clientSocket.GetStream();
-              bytesSent = sendJobData(file, netStream, IPPS, job.fastkey);
+              bytesSent = sendJobData(file, netStream, isEncryptedFile, job.fastkey);
               if (!running)
                 return evt;
               break;
@@ -1116,7 +1116,7 @@ namespace Spooler
                 Log.Info("Spooler: Error sending job as LPR: {0} on printer on {1}", job.lprQueue, job.IP);
                 throw new Exception("LPR error");
               }
-              bytesSent = sendJobData(file, netStream, IPPS, job.fastkey);
+              bytesSent = sendJobData(file, netStream, isEncryptedFile, job.fastkey);
               if (!running)
                 return evt;
 
@@ -1135,7 +1135,7 @@ namespace Spooler
               // Write file for printing
               using (FileStream writeStream = new FileStream(tempFile, FileMode.Open))
               {
-                bytesSent = sendJobData(file, writeStream, IPPS, job.fastkey);                
+                bytesSent = sendJobData(file, writeStream, isEncryptedFile, job.fastkey);                
               }
 
               // Read file

@@ -23,7 +23,7 @@ namespace TeldaTra
         /// <summary>
         /// Set by the -Convert switch; the match is exact and case-sensitive.
         /// </summary>
-        public static bool Convert = false;
+        public static bool convertMode = false;
         public static WinSpool.PRINTER_INFO_2W[] prts = null;
 
         class pixPrinter
@@ -52,7 +52,7 @@ namespace TeldaTra
                 {
                     if (arg == "-Convert")
                     {
-                        Convert = true;
+                        convertMode = true;
                     }
                 }
             }
@@ -101,14 +101,14 @@ namespace TeldaTra
             Console.WriteLine("                  TeldaTra starting, parm: {0}", (args.Length > 0) ? args[0] : "none");
             Console.WriteLine("-------------------------------------------------------------------------");
 
-            IntPtr hPrinter = IntPtr.Zero;
+            IntPtr printerInfoBuffer = IntPtr.Zero;
             try
             {
                 PrinterInfoUtils.LoadPrinters();
                 // prts must be filled before doConvert or doShow, which both iterate it without a
                 // null check; the returned buffer is freed in finally.
-                prts = WinSpool.EnumPrinters(2, String.Empty, out hPrinter)!;
-                if (Convert)
+                prts = WinSpool.EnumPrinters(2, String.Empty, out printerInfoBuffer)!;
+                if (convertMode)
                 {
                     doConvert();
                 }
@@ -123,9 +123,9 @@ namespace TeldaTra
             }
             finally
             {
-                if (hPrinter != IntPtr.Zero)
+                if (printerInfoBuffer != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(hPrinter);
+                    Marshal.FreeHGlobal(printerInfoBuffer);
                 }
             }
 

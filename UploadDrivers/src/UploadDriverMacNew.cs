@@ -118,7 +118,7 @@ namespace UploadDrivers
         /// "/Library/Printers/X" copies to tmpPath + "/Library/Printers/X". Path.Combine would
         /// discard tmpPath if the second part still began with '/'.
         /// </summary>
-        private static void moveDir(string tmpPath, string sourceDir)
+        private static void copyDir(string tmpPath, string sourceDir)
         {
             string psd;
             if (sourceDir[0] == dirSep) {
@@ -138,7 +138,7 @@ namespace UploadDrivers
         /// empty marker file is made instead, named "$#$" + link name + "$#$" + target with '/'
         /// turned into '#'. For example "lib" pointing to "/a/b" gives "$#$lib$#$#a#b".
         /// </summary>
-        private static void moveFile(string tmpPath, string sourceFile)
+        private static void copyFile(string tmpPath, string sourceFile)
         {
             string psf;
             if (sourceFile[0] == dirSep) {
@@ -410,14 +410,14 @@ namespace UploadDrivers
             File.WriteAllLines(tmpFullPath, info.ppd);
             foreach (string ppdPath in ppdPaths) {
                 if (Directory.Exists(ppdPath)) {
-                    moveDir(tmpDir, ppdPath);
+                    copyDir(tmpDir, ppdPath);
                 } else if (File.Exists(ppdPath)) {
                     // it is a file. Let's find where it belongs
                     string newPath = findUpPath(ppdPath, info.manufacturer);
                     if (string.IsNullOrEmpty(newPath)) {
-                        moveFile(tmpDir, ppdPath);
+                        copyFile(tmpDir, ppdPath);
                     } else {
-                        moveDir(tmpDir, newPath);
+                        copyDir(tmpDir, newPath);
                     }
                 } else {
                     Log.Debug(String.Format("UploadDriverMac: File/Dir not found: {0}", ppdPath));
@@ -428,7 +428,7 @@ namespace UploadDrivers
                 string xeroxXtraPath = "/Library/Frameworks/XeroxAnalytics.framework";
                 if (Directory.Exists(xeroxXtraPath)) {
                     Log.Debug(String.Format("UploadDriverMac: Adding extra files: {0}",xeroxXtraPath));
-                    moveDir(tmpDir,xeroxXtraPath);
+                    copyDir(tmpDir,xeroxXtraPath);
                 }
             }
             return true;

@@ -1721,13 +1721,13 @@ namespace WSManagement
                         testAndCreateNetworkAndPrinters(currentWSData);
                     }
 
-                    bool hasNetwork = testNetworks(NwUidsOld, NwUidsNew);
+                    bool networksChanged = testNetworks(NwUidsOld, NwUidsNew);
                     if (NwUidsNew.Count() == 0)
                     {
                         SimpleLog.Log.Info("WSManager: NO Network found, reporting stateOutsideNetwork");
                         StateController.stateManager.setState("WSManager", StateController.stateManager.stateValue.outsideNetwork);
                     }
-                    if (hasNetwork)
+                    if (networksChanged)
                     {
                         string nwNew = WSConfigInfo.nwToString(false);
                         SimpleLog.Log.Info("WSManager: Network has changed. old: {0}, new: {1}", nwOld, nwNew);

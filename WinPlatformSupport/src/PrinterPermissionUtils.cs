@@ -127,7 +127,7 @@ namespace WinPlatformSupport
             }
             // Get queue from cache (resId)
             QueueInfo q = PrinterInfoUtils.GetQueueInfoByResId(details.resId);
-            bool droupUsage = PixDefault.DefaultValues.getUseQueuePermission(false);
+            bool useQueuePermission = PixDefault.DefaultValues.getUseQueuePermission(false);
 
             if (q != null)
             {
@@ -141,7 +141,7 @@ namespace WinPlatformSupport
                         queueGroups[q.name].Clear();
                     }
                 }
-                setPermissionQueue(details.name, q, ctx, domains, droupUsage);
+                setPermissionQueue(details.name, q, ctx, domains, useQueuePermission);
             }
             else
             {
@@ -159,12 +159,12 @@ namespace WinPlatformSupport
             {
                 return;
             }
-            bool droupUsage = DefaultValues.getUseQueuePermission(false);
+            bool useQueuePermission = DefaultValues.getUseQueuePermission(false);
             foreach (var q in installedQueues)
             {
                 // The cache key is the name with the signId added, which must match the name the
                 // spooler uses for setPrinterSecurity.
-                setPermissionQueue(PrinterInfoUtils.makeNameWithSignId(q.printer.type, q.name, q.printer.signId), q, ctx, domains, droupUsage);
+                setPermissionQueue(PrinterInfoUtils.makeNameWithSignId(q.printer.type, q.name, q.printer.signId), q, ctx, domains, useQueuePermission);
             }
         }
 

@@ -232,7 +232,7 @@ namespace WinPlatformSupport
             try
             {
                 // An empty server name asks the local spooler for the port's address.
-                string ip = WindowsSpool.WinSpool.getIPAdress(string.Empty, print.portName);
+                string ip = WindowsSpool.WinSpool.getIPAddress(string.Empty, print.portName);
 
                 if (!string.IsNullOrEmpty(ip))
                 {

@@ -164,7 +164,7 @@ namespace WindowsSpool
         /// The address a Standard TCP/IP port sends to (its IP address, else its host name), read
         /// through the port monitor; empty for other ports. An empty server is the local spooler.
         /// </summary>
-        public static string getIPAdress(string serverName, string portName)
+        public static string getIPAddress(string serverName, string portName)
         {
             string xcvName = string.IsNullOrEmpty(serverName) ? "," : (serverName.StartsWith("\\\\") ? serverName : "\\\\" + serverName) + ",";
             xcvName += "XcvPort " + portName;
