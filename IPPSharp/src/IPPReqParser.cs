@@ -178,14 +178,14 @@ public class IPPReqParser {
       }
 
 
-      IPPGroup prtAttrG = ippResponse.Groups.Find (g => g.Type.Equals (IPPGroupType.OperationAttributes));
+      IPPGroup operationGroup = ippResponse.Groups.Find (g => g.Type.Equals (IPPGroupType.OperationAttributes));
 
       prt.setPrinterState (IPPPrinterState.Stopped);
       prt.setPrinterStateReason ("paused");
       prt.setPrinterAcceptingJob (false);
 
-      IPPAttribute prj = new (IPPAttributeType.TextWithoutLanguage, "status-message", "OK");
-      prtAttrG.AddAttribute (prj);
+      IPPAttribute statusMessage = new (IPPAttributeType.TextWithoutLanguage, "status-message", "OK");
+      operationGroup.AddAttribute (statusMessage);
 
       Log.Debug ("IPP: PausePrinter, user: {0}", requestingusername);
 
@@ -217,14 +217,14 @@ public class IPPReqParser {
       }
 
 
-      IPPGroup prtAttrG = ippResponse.Groups.Find (g => g.Type.Equals (IPPGroupType.OperationAttributes));
+      IPPGroup operationGroup = ippResponse.Groups.Find (g => g.Type.Equals (IPPGroupType.OperationAttributes));
 
       prt.setPrinterState (IPPPrinterState.Idle);
       prt.setPrinterStateReason ("none");
       prt.setPrinterAcceptingJob (true);
 
-      IPPAttribute prj = new (IPPAttributeType.TextWithoutLanguage, "status-message", "OK");
-      prtAttrG.AddAttribute (prj);
+      IPPAttribute statusMessage = new (IPPAttributeType.TextWithoutLanguage, "status-message", "OK");
+      operationGroup.AddAttribute (statusMessage);
 
       Log.Debug ("IPP: ResumePrinter, user: {0}", requestingusername);
 

@@ -166,14 +166,14 @@ namespace InstallerUtils
                 // give a single reply.
                 if (!result.Exists(reply => reply.remoteIP.Equals(p.remoteIP)))  // Do not add duplicates (bldg sites may have same address)
                 {
-                    PingerReply prr = new PingerReply(p.remoteIP, p.localIP);
+                    PingerReply reply = new PingerReply(p.remoteIP, p.localIP);
                     // Unreachable answers still count as ERROR_TIMEOUT; timeouts and any other
                     // status count as CONNECTION_BROKEN, and only when onlyActive is false.
                     switch (p.status)
                     {
                         case IcmpMessage.IPStat.Success:
-                            prr.cc = ErrorCodes.SUCCESS;
-                            result.Add(prr);
+                            reply.cc = ErrorCodes.SUCCESS;
+                            result.Add(reply);
                             break;
                         case IcmpMessage.IPStat.DestinationNetworkUnreachable:
                         case IcmpMessage.IPStat.DestinationHostUnreachable:
@@ -183,14 +183,14 @@ namespace InstallerUtils
                             {
                                 continue;
                             }
-                            prr.cc = ErrorCodes.ERROR_TIMEOUT;
-                            result.Add(prr);
+                            reply.cc = ErrorCodes.ERROR_TIMEOUT;
+                            result.Add(reply);
                             break;
                         default:
                             if (!onlyActive)
                             {
-                                prr.cc = ErrorCodes.CONNECTION_BROKEN;
-                                result.Add(prr);
+                                reply.cc = ErrorCodes.CONNECTION_BROKEN;
+                                result.Add(reply);
                             }
                             break;
                     }
@@ -215,11 +215,11 @@ namespace InstallerUtils
         /// <returns>ErrorCodes</returns>
         public ErrorCodes doPing(IPAddress IP, int timeOut = 2000)
         {
-            List<PingerReply> pr = doPing(new List<string>() { IP.ToString() }, false, timeOut, 32);
+            List<PingerReply> replies = doPing(new List<string>() { IP.ToString() }, false, timeOut, 32);
             // An empty result means the address could not be parsed or pinged at all.
-            if (pr.Count() == 1)
+            if (replies.Count() == 1)
             {
-                return pr.First().cc;
+                return replies.First().cc;
             }
             return ErrorCodes.CONNECTION_NOT_ACTIVE;
         }
@@ -340,29 +340,29 @@ namespace InstallerUtils
                 SocketFlags sf = SocketFlags.None;
                 IPAddress localIP = IPAddress.Parse("127.0.0.1");
 
-                int rlen = 0;
+                int receivedLength = 0;
                 if (OperatingSystem.IsMacOS())
                 {
-                    rlen = icmpSock.EndReceiveFrom(result, ref endp);
+                    receivedLength = icmpSock.EndReceiveFrom(result, ref endp);
                 }
                 if (OperatingSystem.IsWindows())
                 {
                     IPPacketInformation ipInfo;
-                    rlen = icmpSock.EndReceiveMessageFrom(result, ref sf, ref endp, out ipInfo);
+                    receivedLength = icmpSock.EndReceiveMessageFrom(result, ref sf, ref endp, out ipInfo);
                     localIP = ipInfo.Address;  // Get local IP for sure
                 }
-                if (rlen > 0)                                // Data available
+                if (receivedLength > 0)                                // Data available
                 {
                     // The IHL field counts 32-bit words, e.g. 0x45 gives 5 << 2 = 20 bytes.
-                    int iph = (rxs.buf[0] & 0x0F) << 2;      // Length of IP header
+                    int ipHeaderLength = (rxs.buf[0] & 0x0F) << 2;      // Length of IP header
                     // Shorter packets cannot hold a full 8-byte ICMP header after the IP header.
-                    if (rlen < (iph + 8))                    // ICMP header size is 8 bytes (+data)
+                    if (receivedLength < (ipHeaderLength + 8))                    // ICMP header size is 8 bytes (+data)
                     {
-                        Log.Info("  rxCb Wrong Length: {0}, {1}", endp.ToString(), rlen);
+                        Log.Info("  rxCb Wrong Length: {0}, {1}", endp.ToString(), receivedLength);
                         return;
                     }
-                    int icmpLen = rlen - iph;
-                    icmp = new IcmpMessage(rxs.buf, iph, icmpLen);    // Reads ICMP header
+                    int icmpLen = receivedLength - ipHeaderLength;
+                    icmp = new IcmpMessage(rxs.buf, ipHeaderLength, icmpLen);    // Reads ICMP header
                     pingResponse(icmp, (IPEndPoint)endp, localIP);
                 }
 

@@ -92,7 +92,7 @@ namespace JobManagement
 
         private Spool spool;
         private CompCommServer compServer;
-        private ReleaseItemManager rim = new ReleaseItemManager();
+        private ReleaseItemManager releaseItemManager = new ReleaseItemManager();
 
         private object jobsLock = new object();
         private List<JobData> jobs = new List<JobData>();
@@ -263,18 +263,18 @@ namespace JobManagement
             {
                 jobs = restored;
             }
-            rim.readStatusFromDisk(restored);
+            releaseItemManager.readStatusFromDisk(restored);
 
             foreach (JobData jd in restored)
             {
-                releaseItem item = rim.findReleaseByJobJSON(jd.jdJSONfilename);
+                releaseItem item = releaseItemManager.findReleaseByJobJSON(jd.jdJSONfilename);
                 if (item == null && jd.jobinfo.mode == ModeType.NOW)
                 {
                     QueueInfo queue = PrinterInfoUtils.GetQueueInfoByResId(jd.QueueResID);
                     if (queue != null && queue.printer != null)
                     {
                         item = newLocalItem(jd, queue);
-                        rim.addNewReleaseItemToPrinter(item, queue.printer.signId);
+                        releaseItemManager.addNewReleaseItemToPrinter(item, queue.printer.signId);
                     }
                 }
                 if (item != null && item.trackinfo.printJobStatus == PrintJobStatus.AWAIT_PRINT && item.GetFirstAction() == JobServerActions.EOF)
@@ -349,7 +349,7 @@ namespace JobManagement
                 {
                     releaseItem item = newLocalItem(jd, queue);
                     writeJob(jd, item);
-                    rim.addNewReleaseItemToPrinter(item, queue.printer.signId);
+                    releaseItemManager.addNewReleaseItemToPrinter(item, queue.printer.signId);
                     spool.PrintJob(item, queue);
                 }
                 else
@@ -502,7 +502,7 @@ namespace JobManagement
             {
                 deleted = jobs.FindAll(j => j.serverState == JobServerState.CREATED && j.jobinfo.mode != ModeType.NOW
                     && !printJobIds.Contains(DefaultValues.getResourceID(j.JobID))
-                    && rim.findReleaseByJobJSON(j.jdJSONfilename) == null);
+                    && releaseItemManager.findReleaseByJobJSON(j.jdJSONfilename) == null);
             }
             foreach (JobData jd in deleted)
             {
@@ -537,20 +537,20 @@ namespace JobManagement
         /// </summary>
         public bool releasePrintJob(string releaseJobJSON)
         {
-            releaseJob rj = null;
+            releaseJob releaseJobData = null;
             try
             {
-                rj = JsonConvert.DeserializeObject<releaseJob>(releaseJobJSON);
+                releaseJobData = JsonConvert.DeserializeObject<releaseJob>(releaseJobJSON);
             }
             catch (Exception ex)
             {
                 Log.Error("JobManager: releaseJob, ex: {0}, JSON: {1}", ex.Message, releaseJobJSON);
             }
-            if (rj == null)
+            if (releaseJobData == null)
                 return false;
 
             JobEvent evt = new JobEvent(JobEvent.JobEventID.ReleaseJob);
-            evt.release = rj;
+            evt.release = releaseJobData;
             EvtQ.EnqEvent(evt);
             return true;
         }
@@ -571,7 +571,7 @@ namespace JobManagement
             foreach (JobData jd in list)
             {
                 JobDataForUI ui = new JobDataForUI(jd);
-                releaseItem item = rim.findReleaseByJobJSON(jd.jdJSONfilename);
+                releaseItem item = releaseItemManager.findReleaseByJobJSON(jd.jdJSONfilename);
                 if (item != null)
                 {
                     ui.printJobStatus = item.trackinfo.printJobStatus;
@@ -776,7 +776,7 @@ namespace JobManagement
             if (String.IsNullOrEmpty(jobUrl))
                 return;
 
-            releaseItem item = rim.findReleaseByJobJSON(jd.jdJSONfilename);
+            releaseItem item = releaseItemManager.findReleaseByJobJSON(jd.jdJSONfilename);
             string oldJobId = jd.JobID;
             bool inSpool = (item != null) && spool.IsItemQueuedForPrinting(item);
 
@@ -793,7 +793,7 @@ namespace JobManagement
                 {
                     spool.ChangePrintJobIDs(item.releaseId, oldJobId, item);
                 }
-                rim.onReleaseItemModified();
+                releaseItemManager.onReleaseItemModified();
             }
             writeJob(jd, item);
             Log.Info("JobManager: Job {0} registered as {1}", jd.InternalJobID, DefaultValues.getResourceID(jobUrl));
@@ -805,49 +805,49 @@ namespace JobManagement
             }
         }
 
-        private void releaseToPrinter(releaseJob rj)
+        private void releaseToPrinter(releaseJob releaseJobData)
         {
-            string releaseId = String.IsNullOrEmpty(rj.releaseId) ? localPrefix + Guid.NewGuid().ToString() : rj.releaseId;
-            if (rim.findReleaseById(DefaultValues.getResourceID(releaseId), DefaultValues.getResourceID(rj.jobUrl)) != null)
+            string releaseId = String.IsNullOrEmpty(releaseJobData.releaseId) ? localPrefix + Guid.NewGuid().ToString() : releaseJobData.releaseId;
+            if (releaseItemManager.findReleaseById(DefaultValues.getResourceID(releaseId), DefaultValues.getResourceID(releaseJobData.jobUrl)) != null)
             {
                 Log.Info("JobManager: Release {0} is already being printed", DefaultValues.getResourceID(releaseId));
                 return;
             }
 
-            QueueInfo queue = PrinterInfoUtils.GetQueueInfoByResId(DefaultValues.getResourceID(rj.queue));
+            QueueInfo queue = PrinterInfoUtils.GetQueueInfoByResId(DefaultValues.getResourceID(releaseJobData.queue));
             if (queue == null || queue.printer == null)
             {
-                Log.Error("JobManager: Release of {0}, queue {1} not found", DefaultValues.getResourceID(rj.jobUrl), rj.queue);
-                postTracking(rj.trackingUrl, new TrackingInfo { printJobStatus = PrintJobStatus.PRINT_FAILED, updateTime = DateTime.Now });
+                Log.Error("JobManager: Release of {0}, queue {1} not found", DefaultValues.getResourceID(releaseJobData.jobUrl), releaseJobData.queue);
+                postTracking(releaseJobData.trackingUrl, new TrackingInfo { printJobStatus = PrintJobStatus.PRINT_FAILED, updateTime = DateTime.Now });
                 return;
             }
 
-            JobData jd = findJob(rj.jobUrl);
-            if (rj.jobType != jobReleaseType.LOCAL_JOB || jd == null || !File.Exists(jd.jdJobLocation))
+            JobData jd = findJob(releaseJobData.jobUrl);
+            if (releaseJobData.jobType != jobReleaseType.LOCAL_JOB || jd == null || !File.Exists(jd.jdJobLocation))
             {
-                jd = downloadJob(rj, jd, queue);
+                jd = downloadJob(releaseJobData, jd, queue);
                 if (jd == null)
                 {
-                    postTracking(rj.trackingUrl, new TrackingInfo { printerId = DefaultValues.getResourceID(queue.printer.ID), printJobStatus = PrintJobStatus.PRINT_FAILED, updateTime = DateTime.Now });
+                    postTracking(releaseJobData.trackingUrl, new TrackingInfo { printerId = DefaultValues.getResourceID(queue.printer.ID), printJobStatus = PrintJobStatus.PRINT_FAILED, updateTime = DateTime.Now });
                     return;
                 }
             }
 
-            if (rj.printjobParameters != null)
-                releaseItem.translatePrintParameters(jd.jobinfo, rj.printjobParameters);
-            if (rj.upPrintjob != null)
-                releaseItem.translateUPParameters(jd.jobinfo, rj.upPrintjob);
+            if (releaseJobData.printjobParameters != null)
+                releaseItem.translatePrintParameters(jd.jobinfo, releaseJobData.printjobParameters);
+            if (releaseJobData.upPrintjob != null)
+                releaseItem.translateUPParameters(jd.jobinfo, releaseJobData.upPrintjob);
 
-            releaseItem item = new releaseItem(releaseId, queue.resId, rj.trackingUrl, jd);
-            item.releaseType = rj.jobType;
-            item.printJobParms = rj.printjobParameters;
-            item.upPrintjob = rj.upPrintjob;
-            item.downloadParms = new jobDownloadParameters(rj.downloadUrl, rj.deleteUrl, rj.pdl, rj.enumPdl);
+            releaseItem item = new releaseItem(releaseId, queue.resId, releaseJobData.trackingUrl, jd);
+            item.releaseType = releaseJobData.jobType;
+            item.printJobParms = releaseJobData.printjobParameters;
+            item.upPrintjob = releaseJobData.upPrintjob;
+            item.downloadParms = new jobDownloadParameters(releaseJobData.downloadUrl, releaseJobData.deleteUrl, releaseJobData.pdl, releaseJobData.enumPdl);
             writeJob(jd, item);
-            rim.addNewReleaseItemToPrinter(item, queue.printer.signId);
+            releaseItemManager.addNewReleaseItemToPrinter(item, queue.printer.signId);
             Log.Info("JobManager: Job {0} released on {1}", DefaultValues.getResourceID(jd.JobID), queue.printer.signId);
 
-            if (OperatingSystem.IsWindows() && rj.printjobParameters != null && (jd.jobinfo.pdl == JobPDL.PDF || jd.jobinfo.pdl == JobPDL.XPS))
+            if (OperatingSystem.IsWindows() && releaseJobData.printjobParameters != null && (jd.jobinfo.pdl == JobPDL.PDF || jd.jobinfo.pdl == JobPDL.XPS))
             {
                 if (reprint(item, queue))
                     return;
@@ -859,11 +859,11 @@ namespace JobManagement
         /// Stores the cloud's copy of a job (encrypted, as WebSrv stores a job) and tells the cloud
         /// through deleteUrl that its copy is no longer needed.
         /// </summary>
-        private JobData downloadJob(releaseJob rj, JobData jd, QueueInfo queue)
+        private JobData downloadJob(releaseJob releaseJobData, JobData jd, QueueInfo queue)
         {
-            if (String.IsNullOrEmpty(rj.downloadUrl))
+            if (String.IsNullOrEmpty(releaseJobData.downloadUrl))
             {
-                Log.Error("JobManager: Release of {0}, no local copy and no downloadUrl", DefaultValues.getResourceID(rj.jobUrl));
+                Log.Error("JobManager: Release of {0}, no local copy and no downloadUrl", DefaultValues.getResourceID(releaseJobData.jobUrl));
                 return null;
             }
 
@@ -871,11 +871,11 @@ namespace JobManagement
             if (newJob)
             {
                 jd = new JobData();
-                jd.jobinfo = rj.jobInfo ?? new JobInfo();
+                jd.jobinfo = releaseJobData.jobInfo ?? new JobInfo();
                 string jobLocation = Path.Combine(DefaultValues.JobPath, String.Format("{0}-{1}", jd.jobinfo.tenantUserId, Guid.NewGuid().ToString()));
                 jd.jdJobLocation = jobLocation + extIPPS;
                 jd.jdJSONfilename = jobLocation + ".json";
-                jd.JobID = rj.jobUrl;
+                jd.JobID = releaseJobData.jobUrl;
                 jd.InternalJobID = Guid.NewGuid().ToString();
                 jd.QueueID = queue.ID;
                 jd.QueueResID = queue.resId;
@@ -887,7 +887,7 @@ namespace JobManagement
                 byte[] data;
                 using (PixHttpClient client = PixHttpClient.Create("Default"))
                 {
-                    data = client.DownloadData(rj.downloadUrl);
+                    data = client.DownloadData(releaseJobData.downloadUrl);
                 }
                 using (FileStream fileStream = new FileStream(jd.jdJobLocation, FileMode.Create))
                 {
@@ -898,11 +898,11 @@ namespace JobManagement
                 }
                 jd.jobinfo.encryption = encryptionType.AES;
                 jd.downloadTime = DateTime.Now;
-                Log.Info("JobManager: Downloaded job {0}, {1} bytes", DefaultValues.getResourceID(rj.jobUrl), jd.jobinfo.printJobSize);
+                Log.Info("JobManager: Downloaded job {0}, {1} bytes", DefaultValues.getResourceID(releaseJobData.jobUrl), jd.jobinfo.printJobSize);
             }
             catch (Exception ex)
             {
-                Log.Error("JobManager: Download of {0} failed, ex: {1}", rj.downloadUrl, ex.Message);
+                Log.Error("JobManager: Download of {0} failed, ex: {1}", releaseJobData.downloadUrl, ex.Message);
                 deleteFile(jd.jdJobLocation);
                 return null;
             }
@@ -915,9 +915,9 @@ namespace JobManagement
                 }
             }
 
-            if (!String.IsNullOrEmpty(rj.deleteUrl))
+            if (!String.IsNullOrEmpty(releaseJobData.deleteUrl))
             {
-                ServerComm.srvResponse rsp = ServerComm.srvComm(rj.deleteUrl, false, false, null, String.Empty, true, "DELETE");
+                ServerComm.srvResponse rsp = ServerComm.srvComm(releaseJobData.deleteUrl, false, false, null, String.Empty, true, "DELETE");
                 Log.Debug("JobManager: Delete of the cloud copy, cc: {0}", rsp.StatusCode);
             }
             return jd;
@@ -930,7 +930,7 @@ namespace JobManagement
         /// </summary>
         private void spoolerState(SpoolerEventArgs e)
         {
-            releaseItem item = rim.findReleaseById(DefaultValues.getResourceID(e.GetReleaseID), DefaultValues.getResourceID(e.GetJobID));
+            releaseItem item = releaseItemManager.findReleaseById(DefaultValues.getResourceID(e.GetReleaseID), DefaultValues.getResourceID(e.GetJobID));
             if (item == null || item.jd == null)
             {
                 Log.Debug("JobManager: Spooler state {0} for an unknown job {1}", e.GetState, DefaultValues.getResourceID(e.GetJobID));
@@ -943,7 +943,7 @@ namespace JobManagement
             {
                 case spoolJobState.JobDone:
                     setTracking(item, queue, PrintJobStatus.PRINT_OK, e);
-                    rim.setReleaseItemReleased(item);
+                    releaseItemManager.setReleaseItemReleased(item);
                     ExternalJobMonitorManager.OnPrintJobReleased(item.jd.jobinfo.extJobIDs, (queue == null) ? String.Empty : queue.printer.ipAddress,
                         item.jd.jobinfo.color == true && !e.GetBWPrintRuleAppliedAtRelease, item.jd.jobinfo.duplex == true || e.GetDuplexPrintRuleAppliedAtRelease);
                     break;
@@ -965,7 +965,7 @@ namespace JobManagement
             retryAt.Remove(item.releaseId);
             item.AddAction(JobServerActions.TRACK_JOB);
             item.AddAction(JobServerActions.DONE);
-            rim.onReleaseItemModified();
+            releaseItemManager.onReleaseItemModified();
             writeJob(item.jd, item);
             processActions(item);
         }
@@ -1018,7 +1018,7 @@ namespace JobManagement
                         break;
                 }
                 item.RemoveFirstAction();
-                rim.onReleaseItemModified();
+                releaseItemManager.onReleaseItemModified();
             }
         }
 
@@ -1055,7 +1055,7 @@ namespace JobManagement
         /// </summary>
         private void deleteLocalJob(JobData jd, bool deletedInCloud)
         {
-            releaseItem item = rim.findReleaseByJobJSON(jd.jdJSONfilename);
+            releaseItem item = releaseItemManager.findReleaseByJobJSON(jd.jdJSONfilename);
             if (item != null && spool.IsItemQueuedForPrinting(item))
             {
                 Log.Info("JobManager: Job {0} is printing, not deleted", DefaultValues.getResourceID(jd.JobID));
@@ -1075,7 +1075,7 @@ namespace JobManagement
 
             if (item != null)
             {
-                rim.removeReleaseItem(item);
+                releaseItemManager.removeReleaseItem(item);
             }
             jd.serverState = JobServerState.Deleted;
             ExternalJobMonitorManager.OnPrintJobDeleted(jd.jobinfo.extJobIDs, deletedInCloud ? "Deleted in the cloud" : "Deleted");
@@ -1095,7 +1095,7 @@ namespace JobManagement
                 createJob(jd);
             }
 
-            foreach (releaseItem item in rim.getPendingReleaseItems())
+            foreach (releaseItem item in releaseItemManager.getPendingReleaseItems())
             {
                 if (item.GetFirstAction() != JobServerActions.EOF)
                 {
@@ -1239,7 +1239,7 @@ namespace JobManagement
 
         private void finishJob(releaseItem item)
         {
-            rim.removeReleaseItem(item);
+            releaseItemManager.removeReleaseItem(item);
             item.jd.serverState = JobServerState.DONE;
             removeJob(item.jd);
             Log.Info("JobManager: Job {0} done, {1}", DefaultValues.getResourceID(item.jd.JobID), item.trackinfo.printJobStatus);

@@ -38,11 +38,11 @@ namespace JobManagement
         {
             try
             {
-                PersistedReleaseItems prl = new PersistedReleaseItems();
+                PersistedReleaseItems persisted = new PersistedReleaseItems();
                 // The persisted object points at the live collections, so the file reflects their
                 // exact state at serialization time.
-                prl.ReleaseJobs = releaseJobs;
-                prl.ReleasedItems = releasedItems;
+                persisted.ReleaseJobs = releaseJobs;
+                persisted.ReleasedItems = releasedItems;
 
                 String pr_statusFilePath = System.IO.Path.Combine(DefaultValues.ConfPath, "Releases.json");
                 // FileMode.Create truncates an existing file, so every call replaces the whole
@@ -51,7 +51,7 @@ namespace JobManagement
                 {
                     // GetBytes never adds a byte order mark, whatever the constructor flag says,
                     // so the file holds plain UTF-8 JSON.
-                    byte[] b = new UTF8Encoding(true).GetBytes(JsonConvert.SerializeObject(prl));
+                    byte[] b = new UTF8Encoding(true).GetBytes(JsonConvert.SerializeObject(persisted));
                     fileStream.Write(b, 0, b.Length);
                 }
             }
@@ -67,7 +67,7 @@ namespace JobManagement
         /// </summary>
         void ReadFromDisk()
         {
-            PersistedReleaseItems prl = new PersistedReleaseItems();
+            PersistedReleaseItems persisted = new PersistedReleaseItems();
             String pr_statusFilePath = System.IO.Path.Combine(DefaultValues.ConfPath, "Releases.json");
             if (System.IO.File.Exists(pr_statusFilePath) == true)
             {
@@ -76,20 +76,20 @@ namespace JobManagement
                     String pr_releaseJson = System.IO.File.ReadAllText(pr_statusFilePath);
                     if (pr_releaseJson != null && pr_releaseJson.Length > 0)
                     {
-                        prl = JsonConvert.DeserializeObject<PersistedReleaseItems>(pr_releaseJson);
+                        persisted = JsonConvert.DeserializeObject<PersistedReleaseItems>(pr_releaseJson);
                     }
                 }
                 catch (Exception e)
                 {
                     Log.Error("ReleaseItemManager: ReadFromDisk: ERROR reading status from disk", e);
                     // The unreadable file is removed so the next start does not fail on it again.
-                    // prl is still the empty instance here.
+                    // persisted is still the empty instance here.
                     System.IO.File.Delete(pr_statusFilePath);
                 }
             }
             // Any items held in memory before the read are discarded.
-            this.releaseJobs = prl.ReleaseJobs;
-            this.releasedItems = prl.ReleasedItems;
+            this.releaseJobs = persisted.ReleaseJobs;
+            this.releasedItems = persisted.ReleasedItems;
         }
 
         /// <summary>
@@ -151,14 +151,14 @@ namespace JobManagement
             {
                 // Items are collected first because removing them inside the foreach would throw
                 // InvalidOperationException on the enumerated list.
-                List<releaseItem> rliTmp = new List<releaseItem>(); // catch all expired or faulty
+                List<releaseItem> itemsToPurge = new List<releaseItem>(); // catch all expired or faulty
 
                 // search released collection
                 foreach (releaseItem item in releasedItems)
                 {
                     if (item.jd == null || String.IsNullOrEmpty(item.jd.JobID) == true || allJobs.Find(j => j.JobID == item.jd.JobID) == null)
                     {
-                        rliTmp.Add(item);
+                        itemsToPurge.Add(item);
                     }
                 }
 
@@ -169,12 +169,12 @@ namespace JobManagement
                     {
                         if (item.jd == null || String.IsNullOrEmpty(item.jd.JobID) == true || allJobs.Find(j => j.JobID == item.jd.JobID) == null)
                         {
-                            rliTmp.Add(item);
+                            itemsToPurge.Add(item);
                         }
                     }
                 }
 
-                foreach (releaseItem item in rliTmp)
+                foreach (releaseItem item in itemsToPurge)
                 {
                     Log.Debug("ReleaseItemManager: cleanUpReleaseItems: Purging {0}", DefaultValues.getResourceID(item.releaseId));
                     // This takes usageLock again on the same thread. Monitor locks are reentrant,
@@ -183,7 +183,7 @@ namespace JobManagement
                 }
 
                 // Skips the disk write when nothing was purged.
-                if (rliTmp.Count > 0)
+                if (itemsToPurge.Count > 0)
                     WriteToDisk();
             }
         }
@@ -280,7 +280,7 @@ namespace JobManagement
         {
             lock (usageLock)
             {
-                List<releaseItem> rl = new List<releaseItem>();
+                List<releaseItem> pendingItems = new List<releaseItem>();
                 foreach (var jlPair in releaseJobs)
                 {
                     foreach (releaseItem item in jlPair.Value)
@@ -289,7 +289,7 @@ namespace JobManagement
                         if (j != null)
                         {
                             if (j.serverState != JobServerState.Deleted && item.GetFirstAction() != JobServerActions.TrackingDeleted)
-                                rl.Add(item);
+                                pendingItems.Add(item);
                         }
                     }
                 }
@@ -299,10 +299,10 @@ namespace JobManagement
                     if (j != null)
                     {
                         if (j.serverState != JobServerState.Deleted && item.GetFirstAction() != JobServerActions.TrackingDeleted)
-                            rl.Add(item);
+                            pendingItems.Add(item);
                     }
                 }
-                return rl;
+                return pendingItems;
             }
         }
 
@@ -401,12 +401,12 @@ namespace JobManagement
         {
             lock (usageLock)
             {
-                List<String> spl = new List<string>();
+                List<String> signIds = new List<string>();
                 foreach (var jlPair in releaseJobs)
                 {
-                    spl.Add(jlPair.Key);
+                    signIds.Add(jlPair.Key);
                 }
-                return spl;
+                return signIds;
             }
         }
 

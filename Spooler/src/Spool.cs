@@ -246,11 +246,11 @@ namespace Spooler
         if (clientRes.StatusCode == System.Net.HttpStatusCode.OK || clientRes.StatusCode == System.Net.HttpStatusCode.Created)
         {
           queue.prtLock = getLock(clientRes.JSON);
-          string wsss = string.Empty;
+          string queuedWorkstations = string.Empty;
           if (queue.prtLock.workstationQueue.Count() > 0)
           {
-            foreach (string wss in queue.prtLock.workstationQueue)
-              wsss += wss + ",";
+            foreach (string workstation in queue.prtLock.workstationQueue)
+              queuedWorkstations += workstation + ",";
           }
 
           // Only this comparison with our own workstation id makes the lock count as ours.
@@ -266,7 +266,7 @@ namespace Spooler
           {
             Log.Debug("Spooler: Updating printer lock, printer: {0}, claimed: {1}, owned by ws: {2}", queue.printerSignID, queue.prtLock.isClaimed(), queue.prtLock.lockOwnedByWS);
           }
-          Log.Debug("Spooler: Updating printer lock, printer: {0}, claimed: {1}, wss: {2}", queue.printerSignID, queue.prtLock.isClaimed(), wsss);
+          Log.Debug("Spooler: Updating printer lock, printer: {0}, claimed: {1}, wss: {2}", queue.printerSignID, queue.prtLock.isClaimed(), queuedWorkstations);
 
           res = true;
         }
@@ -1395,7 +1395,7 @@ namespace Spooler
     private bool doSendLPR(Socket client, spoolJob job, int lprJobNumber)
     {
       byte[] sendBuffer = new byte[0];
-      byte[] sendBuffer2 = new byte[0];
+      byte[] controlFile = new byte[0];
       byte[] recvBuffer = new byte[1];
       string printCmd = "";
       // The LPR job number is kept to three digits for the dfA/cfA names. For example, counter
@@ -1418,14 +1418,14 @@ namespace Spooler
       // This is the control file. The host, user, job name, the 'l' line naming the data file, the
       // unlink line and the title are each terminated by LF.
       printCmd = string.Format("H{0}\nPAdministrator\nJTorrarioJob\nldfA{1:000}{0}\nUdfA{1:000}{0}\nNTorrarioJob\n", DefaultValues.MachineName(), realJobNumber);
-      sendBuffer2 = new byte[printCmd.Length + 1];
+      controlFile = new byte[printCmd.Length + 1];
       // The control file must be followed by one zero byte. The buffer is one byte longer than the
       // text for that byte.
-      sendBuffer2[printCmd.Length] = 0;
-      Encoding.ASCII.GetBytes(printCmd, 0, printCmd.Length, sendBuffer2, 0);
+      controlFile[printCmd.Length] = 0;
+      Encoding.ASCII.GetBytes(printCmd, 0, printCmd.Length, controlFile, 0);
       // The announced count is the control file length without its trailing zero byte, hence
       // Length - 1.
-      printCmd = string.Format("{0} cfA{1:000}{2}\n", sendBuffer2.Length - 1, realJobNumber, DefaultValues.MachineName());
+      printCmd = string.Format("{0} cfA{1:000}{2}\n", controlFile.Length - 1, realJobNumber, DefaultValues.MachineName());
       sendBuffer = new byte[1 + printCmd.Length];
       sendBuffer[0] = 0x02;
       Encoding.ASCII.GetBytes(printCmd, 0, printCmd.Length, sendBuffer, 1);
@@ -1437,7 +1437,7 @@ namespace Spooler
       if (recvBuffer[0] != 0)
         return false;
 
-      client.Send(sendBuffer2);
+      client.Send(controlFile);
       if (client.Receive(recvBuffer, recvBuffer.Length, SocketFlags.None) != recvBuffer.Length)
         return false;
       if (recvBuffer[0] != 0)
