@@ -137,9 +137,6 @@ namespace ScanManagement
                         case ScanEvent.ScanEventID.ScanJobUploaded:
                             SMJobTransferred(e);
                             break;
-                        case ScanEvent.ScanEventID.Timeout:
-                            SMTestScanItems();
-                            break;
                     }
                 }
                 catch (Exception ex)
