@@ -57,6 +57,8 @@ namespace ProxyConnection
         private bool running = false;
 
         private string wsStateToken;
+        // The token the last login message carried.
+        private string loginWsStateToken;
 
         private EventQueue<ProxyEvent> EvtQ = new EventQueue<ProxyEvent>(EventComparer);
 
@@ -229,7 +231,7 @@ namespace ProxyConnection
                         case eAction.A13: proxyConnectFailed(e); break;
                         case eAction.A14: proxySendData(e); break;
                         // A token that arrives outside S3 is only stored. It reaches the server
-                        // later inside proxyAuthData on the next login.
+                        // inside proxyAuthData on the next login, or after the login under way.
                         case eAction.A15: wsStateToken = e.data; break;
                         case eAction.A16: 
                             // In S3 (logged in) a changed token is pushed on the live connection
@@ -435,6 +437,7 @@ namespace ProxyConnection
                 }
 
                 proxyAuthData authData = new proxyAuthData(DefaultValues.TenantID, name, PixAuthHandler.GetAT(PixAuthHandler.Auth.AUTO, null, true), wsStateToken);
+                loginWsStateToken = wsStateToken;
 
                 string msg;  
                 // Login message fields are "A|<auth json>|<urn>|<lastConnectionId>". On the first
@@ -480,6 +483,12 @@ namespace ProxyConnection
             stateManager.setState("ProxyManager", stateManager.stateValue.NO_PIX_ERROR);
             
             sendToMaster(proxyComm.proxyDataType.cmdConnect, null);
+
+            // A token stored while the login was under way did not go with it.
+            if (wsStateToken != loginWsStateToken)
+            {
+                proxySendWsTokenToServer();
+            }
 
             Log.Info("Proxy: Connection ready, endPoint: {0}", proxyUrl);
         }
