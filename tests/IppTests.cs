@@ -99,8 +99,8 @@ namespace Tests
             Assert.True(ops.CompareValue("11"));
             Assert.False(ops.CompareValue("5"));
 
-            // Collection built with Keyword member names: on the wire the names carry the
-            // memberAttrName tag, and the nested media-size collection sits inside its parent.
+            // IPPConfig's collection: on the wire the member names carry the memberAttrName tag,
+            // and the nested media-size collection sits inside its parent.
             IPPAttribute ready = attrs.Find(a => a.Name == "media-col-ready");
             Assert.Equal(IPPAttributeType.BegCollection, ready.Type);
             List<IPPAttributeType> readyTags = tags(ready);

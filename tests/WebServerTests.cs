@@ -304,7 +304,7 @@ namespace Tests
             string user = " ATTR name requesting-user-name " + UserName + "\n";
             string output = ipptool(printerUri("WEB1", "q-web"),
                 ippTest("Get-Printer-Attributes",
-                    " ATTR keyword requested-attributes printer-state,media-col-ready,operations-supported,copies-supported,sides-supported,printer-location,bogus-attribute\n",
+                    " ATTR keyword requested-attributes printer-state,media-col-ready,media-col-default,operations-supported,copies-supported,sides-supported,printer-location,bogus-attribute\n",
                     " STATUS successful-ok\n EXPECT printer-state OF-TYPE enum WITH-VALUE 3\n EXPECT media-col-ready OF-TYPE collection\n" +
                     " EXPECT operations-supported OF-TYPE enum WITH-VALUE 11\n EXPECT copies-supported OF-TYPE rangeOfInteger\n" +
                     " EXPECT sides-supported OF-TYPE keyword WITH-VALUE two-sided-short-edge\n EXPECT printer-location OF-TYPE text WITH-VALUE \"Floor 2, Room 201\"\n" +
@@ -320,6 +320,7 @@ namespace Tests
                     " STATUS successful-ok\n EXPECT job-id OF-TYPE integer WITH-VALUE $job-id\n EXPECT job-state OF-TYPE enum WITH-VALUE 5\n") +
                 ippTest("Get-Jobs", user, " STATUS successful-ok\n"));
             Assert.Contains("media-col-ready (collection) = {media-size={x-dimension=21000 y-dimension=29700} media-top-margin=423", output);
+            Assert.Contains("media-col-default (collection) = {media-size={x-dimension=21000 y-dimension=29700} media-top-margin=423", output);
 
             // Create-Job's copies come with Send-Document's document; the PDF gives its title,
             // copies and duplex.

@@ -223,64 +223,20 @@ namespace IPPSharp
 
         /// <summary>
         /// The attribute as RFC 8010 encodes it: the first value with the name, then every further
-        /// value with an empty name. A collection built with Keyword member names (as IPPConfig's
-        /// instance list does) gets memberAttrName tags on them, since the wire format needs those.
+        /// value with an empty name.
         /// </summary>
         public byte[] ToBytes()
         {
             using (MemoryStream m = new MemoryStream())
             {
                 writeValue(m, Type, Name, Value);
-
-                bool tagMemberNames = Type == IPPAttributeType.BegCollection && !subAttr.Any(s => s.Type == IPPAttributeType.MemberAttrName);
-                // One entry per open collection: true while a member name is expected next.
-                Stack<bool> expectName = new Stack<bool>();
-                if (tagMemberNames)
-                {
-                    expectName.Push(true);
-                }
-
                 foreach (IPPAttribute s in subAttr)
                 {
                     if (ReferenceEquals(s, this))
                     {
                         continue;
                     }
-                    IPPAttributeType tag = s.Type;
-                    if (tagMemberNames)
-                    {
-                        if (s.Type == IPPAttributeType.EndCollection)
-                        {
-                            if (expectName.Count > 0)
-                            {
-                                expectName.Pop();
-                            }
-                        }
-                        else if (expectName.Count == 0)
-                        {
-                            // Next value of a 1setOf collection.
-                            if (s.Type == IPPAttributeType.BegCollection)
-                            {
-                                expectName.Push(true);
-                            }
-                        }
-                        else if (expectName.Peek())
-                        {
-                            tag = IPPAttributeType.MemberAttrName;
-                            expectName.Pop();
-                            expectName.Push(false);
-                        }
-                        else
-                        {
-                            expectName.Pop();
-                            expectName.Push(true);
-                            if (s.Type == IPPAttributeType.BegCollection)
-                            {
-                                expectName.Push(true);
-                            }
-                        }
-                    }
-                    writeValue(m, tag, null, s.Value);
+                    writeValue(m, s.Type, null, s.Value);
                 }
                 return m.ToArray();
             }

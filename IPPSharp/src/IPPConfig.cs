@@ -101,44 +101,44 @@ namespace IPPSharp
 
             new IPPAttribute(IPPAttributeType.BegCollection, "media-col-default", null, new IPPAttribute[]
             {
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-size"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-size"),
                 new IPPAttribute(IPPAttributeType.BegCollection,null,null),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"x-dimension"),
-                new IPPAttribute(IPPAttributeType.Integer,null,0),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"y-dimension"),
-                new IPPAttribute(IPPAttributeType.Integer,null,0),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"x-dimension"),
+                new IPPAttribute(IPPAttributeType.Integer,null,21000),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"y-dimension"),
+                new IPPAttribute(IPPAttributeType.Integer,null,29700), // A4
                 new IPPAttribute(IPPAttributeType.EndCollection,null,null),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-top-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-top-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-bottom-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-bottom-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-left-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-left-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-right-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-right-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
                 new IPPAttribute(IPPAttributeType.EndCollection,null,null)
             }),
 
             new IPPAttribute(IPPAttributeType.BegCollection, "media-col-ready", null, new IPPAttribute[]
             {
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-size"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-size"),
                 new IPPAttribute(IPPAttributeType.BegCollection,null,null),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"x-dimension"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"x-dimension"),
                 new IPPAttribute(IPPAttributeType.Integer,null,21000),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"y-dimension"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"y-dimension"),
                 new IPPAttribute(IPPAttributeType.Integer,null,29700), // A4
                 new IPPAttribute(IPPAttributeType.EndCollection,null,null),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-top-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-top-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-bottom-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-bottom-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-left-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-left-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-right-margin"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-right-margin"),
                 new IPPAttribute(IPPAttributeType.Integer,null,423),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-source"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-source"),
                 new IPPAttribute(IPPAttributeType.Keyword,null,"tray"),
-                new IPPAttribute(IPPAttributeType.Keyword,null,"media-type"),
+                new IPPAttribute(IPPAttributeType.MemberAttrName,null,"media-type"),
                 new IPPAttribute(IPPAttributeType.NameWithoutLanguage,null,"stationary"),
                 new IPPAttribute(IPPAttributeType.EndCollection,null,null)
             }),
@@ -219,7 +219,7 @@ namespace IPPSharp
         /// <summary>
         /// Static list shared by all instances, and it is not added to values anywhere here. In its
         /// collections every member name carries the MemberAttrName tag with its value following,
-        /// which differs from the instance list above, where member names carry the Keyword tag.
+        /// as in the instance list above.
         /// Each BegCollection must be matched by its EndCollection, and nested media-size
         /// collections open and close inside their parent. Sizes are in hundredths of a millimetre,
         /// so 21000 x 29700 is 210 x 297 mm, and each margin of 423 is 4.23 mm.
