@@ -584,19 +584,19 @@ namespace ConfigurationUtils
         }
 
         /// <summary>
-        /// Installed queues on the client's secure (https) port are moved to its IPP (http) port.
+        /// Installed queues on the client's IPP (http) port are moved to its secure (https) port.
         /// </summary>
         public static void ConvertHTTPPrintQueues()
         {
-            convertPrintQueues(getHttpsPortPrefix(), getIppPortPrefix());
+            convertPrintQueues(getIppPortPrefix(), getHttpsPortPrefix());
         }
 
         /// <summary>
-        /// Installed queues on the client's IPP (http) port are moved to its secure (https) port.
+        /// Installed queues on the client's secure (https) port are moved to its IPP (http) port.
         /// </summary>
         public static void ConvertHTTPSPrintQueues()
         {
-            convertPrintQueues(getIppPortPrefix(), getHttpsPortPrefix());
+            convertPrintQueues(getHttpsPortPrefix(), getIppPortPrefix());
         }
 
         /// <summary>

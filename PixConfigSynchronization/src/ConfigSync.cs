@@ -1536,7 +1536,7 @@ namespace PixConfigSynchronization
                                     // since other types of operations need the database to be up to date
                                     // in order to succeed.
                                     //
-                                    if (status.status == PrinterInformation.PrinterStatus.Removed)
+                                    if (status.status == PrinterInformation.PrinterStatus.Installed || status.status == PrinterInformation.PrinterStatus.Updated)
                                     {
                                         taskResult_HasSuccessfulInstall = true;
                                     }
@@ -1711,8 +1711,8 @@ namespace PixConfigSynchronization
                 }
             }
 
-            // Secure HTTPS printing is used only when HTTP printing is on and the server
-            // certificate is trusted.
+            // HTTP printing (plain http on IppPrintPort, which WebSrv accepts once it is on) is
+            // used only when it is on and the server certificate is trusted.
             bool httpPrintGetsUsed = enableHttpPrint && WSConfigInfo.WSServerCertIsTrusted;
                                                         // We only support secure printing when the server is trusted, which
                                                         // it isn't e.g. if https port 631 is blocked, or if the server cert
