@@ -117,8 +117,8 @@ namespace InstallerUtils
                         catch (Exception exP)
                         {
                             Log.Error("DoPing: Trying IP: {0}, ex: {1}", sIP, exP.Message);
-                            // This item's pingSent stays false, so the wait loop below only ends
-                            // if its send completion still runs.
+                            // SendAsync marks an item whose send fails at once as sent, so the
+                            // wait loop below does not hang on it.
                             pi.result = ErrorCodes.CONNECTION_NOT_ACTIVE;
                         }
                     }
@@ -305,10 +305,12 @@ namespace InstallerUtils
             catch (SocketException ex)
             {
                 Log.Error("Ping: SE ", ex);
+                Ping_sent(p);
             }
             catch (Exception ex)
             {
                 Log.Error("Ping: Ex ", ex);
+                Ping_sent(p);
             }
         }
 
