@@ -18,6 +18,8 @@ namespace CompCommunication
     {
         public const int ALLClients = -1;
         public const int NotValid = -2;
+        // A logon frame holds a user name, a session or a SID.
+        private const int MaxLogonFrameSize = 4096;
         Func<int, int, byte[], bool> dataReceived;
         Func<int, string, bool, bool> clientConnection;
         Func<IPEndPoint, IPEndPoint, bool> incomingConnectionFilter;
@@ -358,6 +360,9 @@ namespace CompCommunication
                         }
 
                         stream = new SslStream(tcpClient.GetStream(), false);
+                        // Until its logon is done a read waits 30 s at most, so a client that stays
+                        // silent frees the listen thread.
+                        stream.ReadTimeout = 30000;
 
                         try
                         {
@@ -467,6 +472,7 @@ namespace CompCommunication
                         client.userSID = Encoding.UTF8.GetString(data);
 
                         Log.Debug("CompCommServer[{0}:{1}]: Client connected, username: {2}, sess: {3}", port, client.handle, client.username, client.userSession);
+                        stream.ReadTimeout = Timeout.Infinite;
 
                         lock (clients)
                         {
@@ -607,6 +613,11 @@ namespace CompCommunication
                     return (false);
                 }
                 size = BitConverter.ToInt32(readBuffer, 0);
+                // Before its logon is done (no SID yet) a client sends only short logon frames.
+                if (client.userSID == null && size > MaxLogonFrameSize)
+                {
+                    return false;
+                }
                 if (bufferRead(client.stream, readBuffer, 4) == 0)
                 {
                     return (false);
