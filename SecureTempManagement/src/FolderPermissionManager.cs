@@ -24,7 +24,12 @@ public class FolderPermissionManager : IDisposable
         ChangeOwner = changeOwner;
         ChangePermission = changePermission;
 
-        Apply();
+        // A folder whose owner and permissions cannot be set to this user (e.g. one that another
+        // user made first under a shared root) is not used.
+        if (!Apply())
+        {
+            throw new UnauthorizedAccessException($"{Name}: not able to secure {FolderPath}");
+        }
 
         try
         {
@@ -42,7 +47,7 @@ public class FolderPermissionManager : IDisposable
         }
     }
 
-    private void Apply()
+    private bool Apply()
     {
         lock (Applying)
         {
@@ -51,10 +56,12 @@ public class FolderPermissionManager : IDisposable
                 Directory.CreateDirectory(FolderPath);
                 ChangeOwner(FolderPath);
                 ChangePermission(FolderPath);
+                return true;
             }
             catch (Exception ex)
             {
                 Log.Error("FolderPermissionManager[{0}]: Not able to set permissions of {1}: {2}", Name, FolderPath, ex.Message);
+                return false;
             }
         }
     }

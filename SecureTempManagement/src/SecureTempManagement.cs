@@ -195,6 +195,10 @@ public static class SecureTempManager
                 p.StartInfo.UseShellExecute = false;
                 p.Start();
                 p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    throw new UnauthorizedAccessException($"{p.StartInfo.FileName} failed for {folderPath}");
+                }
             }
         }
         else if (OperatingSystem.IsWindows())
@@ -222,6 +226,10 @@ public static class SecureTempManager
                 p.StartInfo.UseShellExecute = false;
                 p.Start();
                 p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    throw new UnauthorizedAccessException($"{p.StartInfo.FileName} failed for {folderPath}");
+                }
             }
         }
         else if (OperatingSystem.IsWindows())
