@@ -167,7 +167,7 @@ namespace Tests
                 device.Start();
                 Task serve = Task.Run(() =>
                 {
-                    for (int i = 0; i < 2; i++)
+                    for (int i = 0; i < 4; i++)
                     {
                         HttpListenerContext ctx = device.GetContext();
                         string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
@@ -213,8 +213,17 @@ namespace Tests
                 Assert.Equal(200, (int)answered["status"]);
                 Assert.Equal("<status>ready 1</status>", (string)answered["data"]);
 
+                // A DEVCOMM task whose answer is a file: the device's answer goes to the upload link
+                args["isFileUploadResponse"] = true;
+                args["uploadLink"] = "http://127.0.0.1:" + port + "/dev/upload";
+                result = task("DEVCOMM", args);
+                Assert.Equal("OK", (string)result["errorCode"]);
+                Assert.Equal(200, (int)JObject.Parse((string)result["result"])["status"]);
+
                 Assert.True(serve.Wait(TimeSpan.FromSeconds(10)));
-                Assert.All(seen, r => Assert.Equal("POST /dev/status 1 text/plain hello device", r));
+                Assert.All(seen.Take(3), r => Assert.Equal("POST /dev/status 1 text/plain hello device", r));
+                Assert.StartsWith("PUT /dev/upload", seen[3]);
+                Assert.EndsWith("<status>ready 2</status>", seen[3]);
             }
         }
 

@@ -1142,6 +1142,7 @@ namespace DeviceCommManager
                 data.cb = evt.cb;
 
                 proxyArgs arg = JsonConvert.DeserializeObject<proxyArgs>(data.args);
+                data.pArgs = arg;
 
                 if ((arg.timeoutMs < 100) || (arg.timeoutMs > 120000))
                     arg.timeoutMs = 60000;
